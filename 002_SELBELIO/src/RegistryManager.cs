@@ -175,7 +175,7 @@ namespace SELBELIO
 					}
 
 					// Stored as REG_SZ whatever type TPD_DRIVERVERSION has.
-					regkey.SetValue(regkey_DriverVersion, GlobalCommon.VersionInfo.TPD_DRIVERVERSION, RegistryValueKind.String);
+					regkey.SetValue(regkey_DriverVersion, VersionInfo.TPD_DRIVERVERSION, RegistryValueKind.String);
 
 					if (regkey != null)
 					{

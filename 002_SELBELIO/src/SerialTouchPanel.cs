@@ -659,7 +659,7 @@ namespace SELBELIO
                 // LogLevel設定
                 if (Utility.IsDebug())
                 {
-                    Utility.loglevel = Utility.LogLevel.DBG;
+                    Utility.loglevel = Utility.LogLevel.Dbg;
                 }
                 else
                 {
@@ -674,11 +674,11 @@ namespace SELBELIO
                     // turns it off, overriding the INI setting.
                     if (100 == manager.LogLevel) //100であること
                     {
-                        Utility.loglevel |= GlobalCommon.GlobalFunction.Utility.LogLevel.INFO;
+                        Utility.loglevel |= GlobalCommon.GlobalFunction.Utility.LogLevel.Info;
                     }
                     else //0~99に範囲で選択させる方法が本当は良いが、INIファイルをすでにいじっているかもしれないので。、、
                     {
-                        Utility.loglevel &= ~GlobalCommon.GlobalFunction.Utility.LogLevel.INFO;
+                        Utility.loglevel &= ~GlobalCommon.GlobalFunction.Utility.LogLevel.Info;
                     }
                 }
 

@@ -101,7 +101,7 @@ namespace TPManager
 
                     return _instanceUSB;
 
-                case GlobalCommon.DefaultValue.DeviceTypes.Serial:  // Serial
+                case GlobalCommon.DefaultValue.DeviceTypes.SERIAL:  // Serial
                     if (_instanceSerial == null)
                     {
                         lock(syncRoot)

@@ -8,11 +8,12 @@ using System.Windows.Forms;
 using System.Timers;
 
 using GlobalCommon;
+using DefaultValue = GlobalCommon.DefaultValue;
 using GlobalCommon.GlobalFunction;
 using GlobalCommon.IniData;
 using GlobalCommon.RegistryRap;
 using GlobalCommon.Win32Rap;
-using GlobalCommon.Win32Rap.W32Struct;
+using static GlobalCommon.Win32Rap.W32Struct;
 
 namespace TPManager
 {
@@ -74,7 +75,7 @@ namespace TPManager
             {
                 switch (value.DeviceType)
                 {
-                    case DefaultValue.DeviceTypes.Serial: 
+                    case DefaultValue.DeviceTypes.SERIAL: 
                         _reg = new SerialRegistryRapper(0); 
                         break;
                     case DefaultValue.DeviceTypes.USB: 
@@ -311,8 +312,6 @@ namespace TPManager
         /// <param name="y">変換元、変換先Y座標</param>
         private void CoordinatesConvertToDisplay(bool vhidmode, ref int x, ref int y)
         {
-            Rectangle opeArea = reg.OperationArea;
-
             // Panel 0..1024 is scaled to target pixels. For example, 512 on a 1920-wide target
             // gives 960. Multiplying before dividing keeps precision in integer arithmetic.
             x = x * this.TargetBounds.Width / 1024;
@@ -476,16 +475,16 @@ namespace TPManager
                     int ox, oy;
                     switch (reg.Rotate)
                     {
-                        case DefaultValue.RotateCollection.Rotate_180:
+                        case DefaultValue.RotateCollection.Rotate180:
                             x = 1024 - x;
                             y = 1024 - y;
                             break;
-                        case DefaultValue.RotateCollection.Rotate_90:
+                        case DefaultValue.RotateCollection.Rotate90:
                             ox = x;
                             x = 1024 - y;
                             y = ox;
                             break;
-                        case DefaultValue.RotateCollection.Rotate_270:
+                        case DefaultValue.RotateCollection.Rotate270:
                             oy = y;
                             y = 1024 - x;
                             x = oy;
@@ -711,9 +710,9 @@ namespace TPManager
                                 else
                                 {
                                     // The threshold is compared against time since the press.
-                                    // Until that check fails, the state stays PreWaiting and the
+                                    // Until it has passed, the state stays PreWaiting and the
                                     // animation does not start.
-                                    if (regRoot.RightClickThreshold < _rightButtonWaitLimit.ElapsedMilliseconds)
+                                    if (_rightButtonWaitLimit.ElapsedMilliseconds < regRoot.RightClickThreshold)
                                     {
                                         Utility.DbgLog("RightClick prewaiting.");
                                     }

@@ -8,6 +8,11 @@ using System.Collections;
 using System.Runtime.InteropServices;
 using GlobalCommon;
 using GlobalCommon.GlobalFunction;
+using DefaultValue = GlobalCommon.DefaultValue;
+using IniData = GlobalCommon.IniData;
+using ProcessConnection = GlobalCommon.ProcessConnection;
+using RegistryRap = GlobalCommon.RegistryRap;
+using Win32Rap = GlobalCommon.Win32Rap;
 
 namespace TPManager
 {
@@ -662,16 +667,16 @@ namespace TPManager
             int ret = -1;
             switch (oac)
             {
-                case DefaultValue.OperationAreaCollection.display1:
-                case DefaultValue.OperationAreaCollection.display2:
-                case DefaultValue.OperationAreaCollection.display3:
-                case DefaultValue.OperationAreaCollection.display4:
-                case DefaultValue.OperationAreaCollection.display5:
-                case DefaultValue.OperationAreaCollection.display6:
-                case DefaultValue.OperationAreaCollection.display7:
-                case DefaultValue.OperationAreaCollection.display8:
-                case DefaultValue.OperationAreaCollection.display9:
-                case DefaultValue.OperationAreaCollection.display10:
+                case DefaultValue.OperationAreaCollection.Disp1:
+                case DefaultValue.OperationAreaCollection.Disp2:
+                case DefaultValue.OperationAreaCollection.Disp3:
+                case DefaultValue.OperationAreaCollection.Disp4:
+                case DefaultValue.OperationAreaCollection.Disp5:
+                case DefaultValue.OperationAreaCollection.Disp6:
+                case DefaultValue.OperationAreaCollection.Disp7:
+                case DefaultValue.OperationAreaCollection.Disp8:
+                case DefaultValue.OperationAreaCollection.Disp9:
+                case DefaultValue.OperationAreaCollection.Disp10:
                     // displayN maps to index N-1 when at least N screens exist. For example,
                     // display2 with 3 screens gives 1, and display4 with 3 screens gives -1. Any
                     // other area value gives -1.

@@ -44,7 +44,7 @@ namespace TPManager
         /// <param name="touchEventEnable"></param>
         /// <param name="touchEventTargetHandle"></param>
         public MyThreadSerial(int index, bool touchEventEnable, HandleRef touchEventTargetHandle)
-            : base(index, DeviceTypes.Serial, touchEventEnable, touchEventTargetHandle)
+            : base(index, DeviceTypes.SERIAL, touchEventEnable, touchEventTargetHandle)
         {
             //Serial
             SerialRegistryRapper srr = new SerialRegistryRapper(index);
@@ -91,7 +91,7 @@ namespace TPManager
             }
             keys.DeviceID = sr.SerialPortName;
             keys.DeviceNo = sr.DeviceNo;
-            keys.DeviceType = DeviceTypes.Serial;
+            keys.DeviceType = DeviceTypes.SERIAL;
             // Firmware calibration comes from this thread's own flag, unlike USB, which reads it
             // from the panel.
             keys.FirmwareCalibration = _fFirmwareCalibration;
@@ -122,7 +122,7 @@ namespace TPManager
 
             SerialRegistryRapper sr = (SerialRegistryRapper)_regData;
 
-            keys.DeviceType = DeviceTypes.Serial;
+            keys.DeviceType = DeviceTypes.SERIAL;
             keys.DeviceID = sr.SerialPortName;
             keys.DeviceNo = _index;
             keys.UniqueCode = sr.SerialPortName;

@@ -14,7 +14,6 @@ using GlobalCommon.Win32Rap;
 using GlobalCommon.GlobalFunction;
 using GlobalCommon.RegistryRap;
 using GlobalCommon.ProcessConnection;
-using GlobalCommon.StringParser;
 using GlobalCommon.DefaultValue;
 using GlobalCommon.IniData;
 
@@ -106,7 +105,7 @@ namespace TPManager
             stm = ServiceThreadsManager.GetInstance(DeviceTypes.USB);
             stm.Reboot();
 
-            stm = ServiceThreadsManager.GetInstance(DeviceTypes.Serial);
+            stm = ServiceThreadsManager.GetInstance(DeviceTypes.SERIAL);
             stm.Reboot();
 
             // In VHID mode the logon watch is not started. Otherwise the watch later switches both
@@ -130,7 +129,7 @@ namespace TPManager
             stm = ServiceThreadsManager.GetInstance(DeviceTypes.USB);
             stm.Stop();
 
-            stm = ServiceThreadsManager.GetInstance(DeviceTypes.Serial);
+            stm = ServiceThreadsManager.GetInstance(DeviceTypes.SERIAL);
             stm.Stop();
         }
 
@@ -235,7 +234,7 @@ namespace TPManager
                     stm = ServiceThreadsManager.GetInstance(DeviceTypes.USB);
                     stm.SetVHIDMode(false);
 
-                    stm = ServiceThreadsManager.GetInstance(DeviceTypes.Serial);
+                    stm = ServiceThreadsManager.GetInstance(DeviceTypes.SERIAL);
                     stm.SetVHIDMode(false);
 
 
@@ -272,7 +271,7 @@ namespace TPManager
                 {
                     stm.Reboot();
 
-                    stm = ServiceThreadsManager.GetInstance(DeviceTypes.Serial);
+                    stm = ServiceThreadsManager.GetInstance(DeviceTypes.SERIAL);
                     stm.Reboot();
                     Utility.DbgLog("DeviceList Reboot end.(DeviceChange)");
                 }
@@ -300,7 +299,7 @@ namespace TPManager
                 stm = ServiceThreadsManager.GetInstance(DeviceTypes.USB);
                 stm.Reboot();
 
-                stm = ServiceThreadsManager.GetInstance(DeviceTypes.Serial);
+                stm = ServiceThreadsManager.GetInstance(DeviceTypes.SERIAL);
                 stm.Reboot();
             }
             Utility.DbgLog("DeviceList update end.(DisplayChange)");
@@ -320,28 +319,28 @@ namespace TPManager
 
             switch (request.RequestMode)
             {
-                case DriverRequestMode.ReqCalibOnHW: result = this.ReqCalibrationOnHW(request); break;//capture終えた。registryはサービスじゃないとReloadしないから、一回止める
-                case DriverRequestMode.ReqCalibOnSW: result = this.ReqCalibrationOnSW(request); break;//capture終えた。registryはサービスじゃないとReloadしないから、一回止める
-                case DriverRequestMode.ReqCalibOnRegDefault: result = this.ReqCalibrationOnDefault(request); break;//capture終えた。registryはサービスじゃないとReloadしないから、一回止める
-                case DriverRequestMode.ReqCalibOff: result = this.ReqCalibrationOff(request); break;//capture終えた。registryはサービスじゃないとReloadしないから、一回止める
-                case DriverRequestMode.ReqRegReload: result = this.ReqRegistryReload(request); break;
-                case DriverRequestMode.ReqStatusGet: result = this.ReqStatusGet(request); break;
-                case DriverRequestMode.ReqListGet: result = this.ReqListGet(request); break;
-                case DriverRequestMode.ReqDevReset: result = this.ReqDeviceReset(request); break;
-                case DriverRequestMode.ReqIDChange: result = this.ReqIDChange(request); break;
-                case DriverRequestMode.ReqCalibStart: result = this.ReqCalibrationStart(request); break;
-                case DriverRequestMode.ReqCalibSetup: result = this.ReqCalibrationSetup(request); break;
-                case DriverRequestMode.ReqCalibManual: result = this.ReqCalibrationManual(request); break;
-                case DriverRequestMode.ReqCalibLoadw: result = this.ReqCalibrationLoad(request); break;
-                case DriverRequestMode.ReqCalibEnd: result = this.ReqCalibrationBeforeEnd(request); break;
-                case DriverRequestMode.ReqTPEStatusGet: result = this.ReqTouchPanelEventStatusGet(request); break;
-                case DriverRequestMode.ReqTPEStatusSet: result = this.ReqTouchPanelEventStatusSet(request); break;
-                case DriverRequestMode.ReqTPENotifyOn: result = this.ReqTouchPanelEventNotifyOn(request); break;
-                case DriverRequestMode.ReqTPENotifyOff: result = this.ReqTouchPanelEventNotifyOff(request); break;
-                case DriverRequestMode.ReqSendCommand: result = this.ReqSendCommand(request); break;
-                case DriverRequestMode.ReqRegApiError: result = this.RegisterApiError(request); break;
-                case DriverRequestMode.ReqUnregApiError: result = this.UnregisterApiError(request); break;
-                case DriverRequestMode.ReqTPSRC: result = this.ReqTPSetRightClickMode(request); break;
+                case DriverRequestMode.CalibrationOnHW: result = this.ReqCalibrationOnHW(request); break;//capture終えた。registryはサービスじゃないとReloadしないから、一回止める
+                case DriverRequestMode.CalibrationOnSW: result = this.ReqCalibrationOnSW(request); break;//capture終えた。registryはサービスじゃないとReloadしないから、一回止める
+                case DriverRequestMode.CalibrationOnDefault: result = this.ReqCalibrationOnDefault(request); break;//capture終えた。registryはサービスじゃないとReloadしないから、一回止める
+                case DriverRequestMode.CalibrationOff: result = this.ReqCalibrationOff(request); break;//capture終えた。registryはサービスじゃないとReloadしないから、一回止める
+                case DriverRequestMode.RegistryReload: result = this.ReqRegistryReload(request); break;
+                case DriverRequestMode.StatusGet: result = this.ReqStatusGet(request); break;
+                case DriverRequestMode.ListGet: result = this.ReqListGet(request); break;
+                case DriverRequestMode.DeviceReset: result = this.ReqDeviceReset(request); break;
+                case DriverRequestMode.IDChange: result = this.ReqIDChange(request); break;
+                case DriverRequestMode.CalibrationStart: result = this.ReqCalibrationStart(request); break;
+                case DriverRequestMode.CalibrationSetup: result = this.ReqCalibrationSetup(request); break;
+                case DriverRequestMode.CalibrationManual: result = this.ReqCalibrationManual(request); break;
+                case DriverRequestMode.CalibrationLoad: result = this.ReqCalibrationLoad(request); break;
+                case DriverRequestMode.CalibrationBeforeEnd: result = this.ReqCalibrationBeforeEnd(request); break;
+                case DriverRequestMode.TPEventEnableGet: result = this.ReqTouchPanelEventStatusGet(request); break;
+                case DriverRequestMode.TPEventEnableSet: result = this.ReqTouchPanelEventStatusSet(request); break;
+                case DriverRequestMode.TPEventNotifyOn: result = this.ReqTouchPanelEventNotifyOn(request); break;
+                case DriverRequestMode.TPEventNotifyOff: result = this.ReqTouchPanelEventNotifyOff(request); break;
+                case DriverRequestMode.TPSendCommand: result = this.ReqSendCommand(request); break;
+                case DriverRequestMode.TPRegisterApiError: result = this.RegisterApiError(request); break;
+                case DriverRequestMode.TPUnregisterApiError: result = this.UnregisterApiError(request); break;
+                case DriverRequestMode.TPSetRightClickMode: result = this.ReqTPSetRightClickMode(request); break;
 
                 default:
                     Utility.ErrLogL("unsupported requestmode[{0}]", request.RequestMode);
@@ -399,7 +398,7 @@ namespace TPManager
                     dsi = new DeviceStatusItem(req.DeviceType, int.TryParse(keys.DeviceID, out nDeviceID) ? nDeviceID : -1,
                         keys.UniqueCode, keys.DeviceID, keys.IsEEPROM, keys.FirmwareCalibration, true);
                     break;
-                case DeviceTypes.Serial: dsi = new DeviceStatusItem(req.DeviceType, keys.DeviceNo, keys.UniqueCode, keys.DeviceID, keys.IsEEPROM, keys.FirmwareCalibration, true); break;
+                case DeviceTypes.SERIAL: dsi = new DeviceStatusItem(req.DeviceType, keys.DeviceNo, keys.UniqueCode, keys.DeviceID, keys.IsEEPROM, keys.FirmwareCalibration, true); break;
                 default: throw new ArgumentOutOfRangeException(req.DeviceType.ToString());
             }
             return dsi;

@@ -7,7 +7,7 @@ using GlobalCommon.GlobalData;
 using GlobalCommon.GlobalFunction;
 using GlobalCommon.Win32Rap;
 using GlobalCommon.Win32Rap.W32Types;
-using GlobalCommon.Win32Rap.W32Struct;
+using static GlobalCommon.Win32Rap.W32Struct;
 using GlobalCommon.IniData;
 using SELBELIO;
 
@@ -61,15 +61,15 @@ namespace TPManager
             {
                 object arg = null;
                 object Result;
-                if ((stp.ExecCommand(TPDIOCMD.TPD_IOCTL_GET_DEVICEINFO, ref arg, out Result) == false) || 
-                    Result == null || Result.GetType() != typeof(TPD_DEVINFO))
+                if ((stp.ExecCommand(TPDIOCMD.DEVICE_GETINFO, ref arg, out Result) == false) || 
+                    Result == null || Result.GetType() != typeof(SELBELIO.TPD_DEVINFO))
                 {
                     Utility.ErrLogL("GetDeviceInfo err[{0}][path={1},id={2}]", false, _path, _id);
                     ret = false;
                     return ret;
                 }
 
-                TPD_DEVINFO devinfo = (TPD_DEVINFO)Result;
+                SELBELIO.TPD_DEVINFO devinfo = (SELBELIO.TPD_DEVINFO)Result;
                 info.id = devinfo.ID;
                 info.available = devinfo.Available;
                 info.iseeprom = devinfo.IsEEPROM;
@@ -186,7 +186,7 @@ namespace TPManager
             object arg = null;
             object Result;
 
-            ret = stp.ExecCommand(raw ? TPDIOCMD.TPD_IOCTL_RUN_RAW : TPDIOCMD.TPD_IOCTL_RUN, ref arg, out Result);
+            ret = stp.ExecCommand(raw ? TPDIOCMD.MODE_STARTRAW : TPDIOCMD.MODE_STARTCAL, ref arg, out Result);
             if (!ret)
             {
                 Utility.ErrLogL("Serial device run err[{0}][path={1},id={2}]", ret, _path, _id);
@@ -219,7 +219,7 @@ namespace TPManager
             object arg = null;
             object Result;
 
-            ret = stp.ExecCommand(TPDIOCMD.TPD_IOCTL_RELOAD_REGISTRY, ref arg, out Result);
+            ret = stp.ExecCommand(TPDIOCMD.REGISTRY_RELOAD, ref arg, out Result);
             if (!ret)
             {
                 Utility.ErrLogL("ReloadRegistry err[{0}][path={1},id={2}]", ret, _path, _id);
@@ -261,7 +261,7 @@ namespace TPManager
 
             object arg = null;
             object Result;
-            ret = stp.ExecCommand(TPDIOCMD.TPD_IOCTL_SETUP_CALIBRATION, ref arg, out Result);
+            ret = stp.ExecCommand(TPDIOCMD.CALIBRATION_SETUP, ref arg, out Result);
             if (!ret)
             {
                 Utility.ErrLogL("ExecDeviceIoControl err[{0}][path={1},id={2}]", ret, _path, _id);
@@ -288,7 +288,7 @@ namespace TPManager
             // back into calibData.
             object arg = calibData;
             object Result;
-            ret = stp.ExecCommand(TPDIOCMD.TPD_IOCTL_SETUP_CALIBRATION_MANUAL, ref arg, out Result);
+            ret = stp.ExecCommand(TPDIOCMD.CALIBRATION_SETUP_MANUAL, ref arg, out Result);
             if (!ret)
             {
                 Utility.ErrLogL("ExecDeviceIoControl err[{0}][path={1},id={2}]", ret, _path, _id);
@@ -317,7 +317,7 @@ namespace TPManager
 
             object arg = null;
             object Result;
-            ret = stp.ExecCommand(TPDIOCMD.TPD_IOCTL_LOAD_CALIBRATION, ref arg, out Result);
+            ret = stp.ExecCommand(TPDIOCMD.CALIBRATION_LOAD, ref arg, out Result);
             if (!ret)
             {
                 Utility.ErrLogL("ExecDeviceIoControl err[{0}][path={1},id={2}]", ret, _path, _id);
@@ -429,7 +429,7 @@ namespace TPManager
             {
                 object arg = null;
                 object Result;
-                if ((stp.ExecCommand(TPDIOCMD.TPD_IOCTL_REQ_DEVSTATE, ref arg, out Result) == false) || 
+                if ((stp.ExecCommand(TPDIOCMD.DEVICE_GETSTATE, ref arg, out Result) == false) || 
                     Result == null || Result.GetType() != typeof(TPDPACKET))
                 {
                     Utility.ErrLogL("ReqDeviceStateAsync err[{0}][path={1},id={2}]", false, _path, _id);
@@ -474,7 +474,7 @@ namespace TPManager
             {
                 object arg = Request;
                 object res;
-                ret = stp.ExecCommand(TPDIOCMD.TPD_IOCTL_UTILITY_EX, ref arg, out res);
+                ret = stp.ExecCommand(TPDIOCMD.SEND_COMMAND, ref arg, out res);
                 if (!ret)
                 {
                     Utility.ErrLogL("ExecDeviceIoControl err[{0}][path={1},id={2}]", ret, _path, _id);

@@ -8,7 +8,7 @@ using GlobalCommon.GlobalData;
 using GlobalCommon.GlobalFunction;
 using GlobalCommon.Win32Rap;
 using GlobalCommon.Win32Rap.W32Types;
-using GlobalCommon.Win32Rap.W32Struct;
+using static GlobalCommon.Win32Rap.W32Struct;
 using GlobalCommon.IniData;
 
 namespace TPManager

@@ -6,7 +6,7 @@ using System.Threading;
 using GlobalCommon.GlobalFunction;
 
 using GlobalCommon.Win32Rap;
-using GlobalCommon.Win32Rap.W32Struct;
+using static GlobalCommon.Win32Rap.W32Struct;
 
 
 namespace TPManager
@@ -103,7 +103,7 @@ namespace TPManager
 
             // Get present device information set
             IntPtr infoset_handle = new IntPtr(-1);
-            infoset_handle = W32Function.SetupDiGetClassDevs(ref hidGuid, null, IntPtr.Zero, (uint)SDICGDFLAGS_ENUM.DIGCF_PRESENT | (uint)SDICGDFLAGS_ENUM.DIGCF_DEVICEINTERFACE);
+            infoset_handle = W32Function.SetupDiGetClassDevs(ref hidGuid, null, IntPtr.Zero, W32FixedValue.DIGCF_PRESENT | W32FixedValue.DIGCF_DEVICEINTERFACE);
 
             // SetupDiGetClassDevs reports failure as INVALID_HANDLE_VALUE, which is -1 at the
             // pointer width of the process.
@@ -395,7 +395,7 @@ namespace TPManager
                 sec.nLength = Marshal.SizeOf(sec);
                 // The device is opened for read with no sharing, and 0x3 is passed as the creation
                 // disposition; a second opener will fail while this handle is held.
-                IntPtr pHandle = W32Function.CreateFile(path, (uint)W32Struct.EFileAccess.GenericRead,
+                IntPtr pHandle = W32Function.CreateFile(path, W32FixedValue.GENERIC_READ,
                                                          0, ref sec, 0x3, 0, 0);                
                 if (IsAvailableHandle(pHandle) == false)
                 {

@@ -29,7 +29,31 @@ namespace GlobalCommon.DefaultValue {
 		ServiceInactive,
 
 		/// <summary>未使用項目あり</summary>
-		UnusedRegistrySetting
+		UnusedRegistrySetting,
+
+		/// <summary>運用（補正あり）</summary>
+		OPERATION,
+
+		/// <summary>セットアップ（RAW）</summary>
+		SETUP_RAW,
+
+		/// <summary>セットアップ（補正）</summary>
+		SETUP_CAL,
+
+		/// <summary>セットアップ（正規化）</summary>
+		SETUP_NORMALIZATION,
+
+		/// <summary>キャリブレーション結果</summary>
+		CALIBRATION_RESULT,
+
+		/// <summary>停止</summary>
+		OFF,
+
+		/// <summary>待機（RAW後）</summary>
+		CONTINUE_RAW,
+
+		/// <summary>待機（補正後）</summary>
+		CONTINUE_CAL
 	}
 
 	/// <summary>
@@ -42,6 +66,9 @@ namespace GlobalCommon.DefaultValue {
 
 		/// <summary>SERIAL</summary>
 		SERIAL,
+
+		/// <summary>どのデバイスでもない（ロック保持者なし）</summary>
+		MES_tpMICU,
 
 	}
 
@@ -110,7 +137,12 @@ namespace GlobalCommon.DefaultValue {
 		/// <summary>
 		/// 物理ディスプレイ最大値
 		/// </summary>
-		PhysicalMax = 10
+		PhysicalMax = 10,
+
+		/// <summary>
+		/// SELBELIO既定値：パネル全域（1024）
+		/// </summary>
+		SELBELIO_AREA_A1024 = 1024
 	}
 
 	/// <summary>
@@ -147,6 +179,42 @@ namespace GlobalCommon.DefaultValue {
 	/// </summary>
 	public enum LockControlAuthorityCollection {
 		Administrator = 1,
-		User = 2
+		User = 2,
+		OnlyMine,
+		Maintenance,
+		Local,
+		Normal
+	}
+
+	/// <summary>
+	/// Calibrator exit codes (the same numbers as CalibratorExitCode) and argument parse results,
+	/// which are 0 or below so that a parse result above 0 is the count of options.
+	/// </summary>
+	public enum Results {
+		Normal = CalibratorExitCode.AllClear,
+		ModifyFailed = CalibratorExitCode.CalibrationOK_AnotherNG,
+		FileNotFound = CalibratorExitCode.InitializeFailed,
+		MultiInvoke = CalibratorExitCode.AlwaysRunning,
+		RemotingFailed = CalibratorExitCode.DriverNotConnect,
+		NoDeviceFound = CalibratorExitCode.ListGetFailed,
+		ModeChangeFailed = CalibratorExitCode.DriverModeChangeFailed,
+		DeviceUnavailable = CalibratorExitCode.TargetNothing,
+		NormalCancel = CalibratorExitCode.CalibrationFailed,
+		OtherException = CalibratorExitCode.UnknownError,
+
+		NoArgument = 0,
+		ArgumentNotFound = -1,
+		UnknownArgument = -2,
+		InvalidArgumentFormat = -3,
+		OutOfRangeArgument = -4,
+		SafetyCheckFailed = -5
+	}
+
+	/// <summary>
+	/// デバイスID種別
+	/// </summary>
+	public enum DeviceIDTypes {
+		/// <summary>複数デバイス共通（個別のIDではない）</summary>
+		MulchDevice = -2
 	}
 }

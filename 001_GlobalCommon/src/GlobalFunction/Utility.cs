@@ -14,7 +14,6 @@ using System.Windows.Forms;
 using GlobalCommon;
 using GlobalCommon.IniData;
 using GlobalCommon.DefaultValue;
-using GlobalCommon.DataStructure;
 using GlobalCommon.Win32Rap;
 using GlobalCommon.ResourceStrings;
 
@@ -93,7 +92,7 @@ namespace GlobalCommon.GlobalFunction
         public static bool ValidateDevice(DeviceTypes type, int no)
         {
             // tpyeが不定
-            if ((type != DeviceTypes.SPI) && (type != DeviceTypes.SERIAL))
+            if ((type != DeviceTypes.USB) && (type != DeviceTypes.SERIAL))
             {
                 return false;
             }
@@ -550,7 +549,7 @@ namespace GlobalCommon.GlobalFunction
         /// <param name="val">変換対象</param>
         /// <param name="defVal">変換できなかったときの値</param>
         /// <returns>変換後</returns>
-        public static int ConvertStringToInt(string val, int defVal)
+        public static int ConvertStringToInt(this string val, int defVal)
         {
             try
             {
@@ -602,7 +601,7 @@ namespace GlobalCommon.GlobalFunction
         /// <param name="val">変換対象</param>
         /// <param name="defVal">変換できなかったときの値</param>
         /// <returns>変換後</returns>
-        public static bool ConvertStringToBool(string val, bool defVal)
+        public static bool ConvertStringToBool(this string val, bool defVal)
         {
             try
             {

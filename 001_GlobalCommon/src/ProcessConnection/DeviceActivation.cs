@@ -28,6 +28,31 @@ namespace GlobalCommon.ProcessConnection {
 		/// <summary>
 		/// 組込失敗
 		/// </summary>
-		NG
+		NG,
+
+		/// <summary>
+		/// 稼働中
+		/// </summary>
+		ONLINE,
+
+		/// <summary>
+		/// 停止中
+		/// </summary>
+		OFFLINE,
+
+		/// <summary>
+		/// 状態応答のない版（状態取得不可）
+		/// </summary>
+		REVISION,
+
+		/// <summary>
+		/// 使用可能
+		/// </summary>
+		ENABLED,
+
+		/// <summary>
+		/// 不明
+		/// </summary>
+		Other
 	}
 }

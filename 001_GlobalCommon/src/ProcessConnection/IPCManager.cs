@@ -137,11 +137,17 @@ namespace GlobalCommon.ProcessConnection {
 
 				// The channel opens its port when it is built, so the security descriptor must be
 				// complete before this line.
+#if MONO
+				// Mono has neither the secured constructor nor a securable unix channel.
+				this.serverChannel = new IpcServerChannel(ipcProperties, null);
+				ChannelServices.RegisterChannel(this.serverChannel, false);
+#else
 				this.serverChannel = new IpcServerChannel(ipcProperties, null, securityDesc);
 
 				// Passing true turns on channel security, so both ends must register with security
 				// on to talk.
 				ChannelServices.RegisterChannel(this.serverChannel, true);
+#endif
 
 				this.connection = new IPCConnection();
 
@@ -162,8 +168,12 @@ namespace GlobalCommon.ProcessConnection {
 
 				this.clientChannel = new IpcClientChannel();
 
+#if MONO
+				ChannelServices.RegisterChannel(this.clientChannel, false);
+#else
 				// Security must be on here as well, to match the server's secure channel.
 				ChannelServices.RegisterChannel(this.clientChannel, true);
+#endif
 
 				// Activator.GetObject only makes a proxy; a missing server shows up on the first
 				// call, not here.

@@ -129,6 +129,11 @@ namespace GlobalCommon.Win32Rap {
 		public const uint TPD_IOCTL_DEVICE_SETID = 0x842;
 		public const uint TPD_IOCTL_SEND_COMMAND = 0x850;
 
+		/// <summary>
+		/// Device interface class of the touch panel driver, enumerated with the SetupDi calls.
+		/// </summary>
+		public static readonly Guid TPD_INTERFACE_GUID = new Guid("5B1C2E7A-3F4D-4A8E-9C61-2D7B0E84F1A3");
+
 		// device mode
 		public const byte DEVICE_MODE_INIT = 0;	// Initialize Mode	
 		/// <summary>

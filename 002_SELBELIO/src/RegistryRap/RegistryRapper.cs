@@ -426,7 +426,7 @@ namespace SELBELIO.RegistryRap
             string path;
             switch (DeviceType)
             {
-                case GlobalCommon.DefaultValue.DeviceTypes.Serial:
+                case GlobalCommon.DefaultValue.DeviceTypes.SERIAL:
                     path = GlobalCommon.IniData.IniManager.GetInstance().PathRegistrySERIAL;
                     break;
                 case GlobalCommon.DefaultValue.DeviceTypes.USB:
@@ -989,7 +989,7 @@ namespace SELBELIO.RegistryRap
         public Boolean PowerSupply { get; set; }
 
         public SerialRegistryRapper(int no)
-            : base(GlobalCommon.DefaultValue.DeviceTypes.Serial, no)
+            : base(GlobalCommon.DefaultValue.DeviceTypes.SERIAL, no)
         {
 
         }

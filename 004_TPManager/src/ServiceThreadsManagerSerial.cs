@@ -1,0 +1,118 @@
+using System;
+using System.Runtime.InteropServices;
+using GlobalCommon.RegistryRap;
+
+namespace TPManager
+{
+    /// <summary>
+    /// Serial touch panels: slot n runs the panel on the port of registry key n while that key is
+    /// in use (_Filter).
+    /// </summary>
+    public sealed class ServiceThreadsManagerSerial : ServiceThreadsManager
+    {
+        private static ServiceThreadsManagerSerial _instance = null;
+        private static object syncRoot = new object();
+
+        public static ServiceThreadsManagerSerial GetInstance()
+        {
+            if (_instance == null)
+            {
+                lock (syncRoot)
+                {
+                    if (_instance == null)
+                    {
+                        _instance = new ServiceThreadsManagerSerial();
+                    }
+                }
+            }
+            return _instance;
+        }
+
+        private ServiceThreadsManagerSerial()
+        {
+            for (int i = 0; i < mythread.Length; i++)
+            {
+                mythread[i] = new MyThreadSerial(i, TouchEventEnable[i], TouchEventTargetHandle[i]);
+            }
+        }
+
+        public override bool Reboot()
+        {
+            Stop();
+            bool ret = true;
+            for (int i = 0; i < mythread.Length; i++)
+            {
+                SerialRegistryRapper reg = new SerialRegistryRapper(i);
+                if (reg.LoadRegistry() && reg.UsefulFlag && !String.IsNullOrEmpty(reg.SerialPortName))
+                {
+                    ret &= Start(reg.SerialPortName, i);
+                }
+            }
+            return ret;
+        }
+
+        public override bool Start(string unique, int regno)
+        {
+            MyThread thread = GetDeviceThread(regno);
+            return thread != null && thread.Start(new TouchPanelDeviceSerial(unique));
+        }
+
+        public override DeviceKeys[] GetDeviceKeyList(bool available)
+        {
+            DeviceKeys[] list = new DeviceKeys[mythread.Length];
+            for (int i = 0; i < mythread.Length; i++)
+            {
+                if (!mythread[i]._fThreadRunning || (available && !mythread[i]._fDeviceRunning) || !mythread[i].GetDeviceKeys(ref list[i]))
+                {
+                    list[i].DeviceNo = -1;
+                }
+            }
+            return list;
+        }
+
+        /// <summary>
+        /// The slot of a serial panel is its registry number.
+        /// </summary>
+        public override bool GetDeviceKey(string unique, int regno, ref DeviceKeys keys)
+        {
+            MyThread thread = GetDeviceThread(regno);
+            return thread != null && thread.GetUniqueCode() == unique && thread.GetDeviceKeys(ref keys);
+        }
+
+        public override bool ReloadRegistry(string unique, int regno)
+        {
+            MyThread thread = GetDeviceThread(regno);
+            return thread != null && thread.GetUniqueCode() == unique && thread.ReloadRegistry();
+        }
+
+        public override bool GetTouchEventStatus(string unique, out bool enable)
+        {
+            MyThread thread = GetDeviceThread(unique);
+            enable = thread != null && thread.TouchEventEnable;
+            return thread != null;
+        }
+
+        public override bool SetTouchEventStatus(string unique, bool enable)
+        {
+            int i = Array.IndexOf(mythread, GetDeviceThread(unique));
+            if (i < 0)
+                return false;
+            TouchEventEnable[i] = mythread[i].TouchEventEnable = enable;
+            return true;
+        }
+
+        public override bool RegisterTouchEventNotify(string unique, HandleRef handle)
+        {
+            int i = Array.IndexOf(mythread, GetDeviceThread(unique));
+            if (i < 0)
+                return false;
+            TouchEventTargetHandle[i] = mythread[i].TouchEventTargetHandle = handle;
+            return true;
+        }
+
+        public override bool DeregisterTouchEventNotify(string unique)
+        {
+            return RegisterTouchEventNotify(unique, new HandleRef(null, IntPtr.Zero));
+        }
+    }
+}
