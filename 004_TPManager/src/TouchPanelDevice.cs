@@ -142,6 +142,7 @@ namespace TPManager
                 info.available = dev.available != 0;
                 info.iseeprom = dev.IsEEPROM;
                 info.firmCalib = dev.FirmwareCalibration;
+                _firmwareCalibration = dev.FirmwareCalibration;
                 return true;
             }
             finally
@@ -177,7 +178,6 @@ namespace TPManager
             _id = info.id;
             _available = info.available;
             _isOnEEPROM = info.iseeprom;
-            _firmwareCalibration = info.firmCalib;
             _deviceStatus = DeviceActivation.ENABLED;
             return true;
         }
@@ -209,10 +209,11 @@ namespace TPManager
         public virtual bool Run(bool raw)
         {
             IOCTL mode = raw ? IOCTL.RUN_RAW : IOCTL.RUN;
+            TP_INFO info = new TP_INFO();
             if (!ExecIoctl(mode))
                 return false;
             _lastmode = mode;
-            return true;
+            return GetDeviceInfo(ref info);
         }
 
         public virtual bool ReloadRegistry()
@@ -222,7 +223,6 @@ namespace TPManager
                 return false;
             _available = info.available;
             _isOnEEPROM = info.iseeprom;
-            _firmwareCalibration = info.firmCalib;
             return true;
         }
 
