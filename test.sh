@@ -5,6 +5,7 @@ set -o pipefail
 cd "$(dirname "$0")" || exit 1
 dotnet build TouchPanel.slnx || exit 1
 run=$(mktemp -d /tmp/tp-test.XXXXXX)
+export TMPDIR="$run"
 mkdir -p "$run/registry" "$run/home"
 xvfb-run -a -s "-screen 0 1024x768x24" dotnet test tests/Tests.csproj --no-build \
     -e MONO_REGISTRY_PATH="$run/registry" -e HOME="$run/home" -e MONO_IOMAP=all \

@@ -1,16 +1,27 @@
 using System;
 using System.Windows.Forms;
 using GlobalCommon;
+using DefaultValue = GlobalCommon.DefaultValue;
 using GlobalCommon.ResourceStrings;
 using GlobalCommon.ProcessConnection;
 using System.Runtime.Remoting;
 using System.Threading;
+#if MONO
+using System.IO;
+#endif
 
 namespace Calibrator {
     /// <summary>
     /// コマンドラインツール
     /// </summary>
     static class Program {
+#if MONO
+        /// <summary>
+        /// Mono's named mutex is seen by its own process only, so a lock on this file keeps a
+        /// second process out instead. It is held until the process ends.
+        /// </summary>
+        private static FileStream instanceLock;
+#endif
 
         /// <summary>
         /// アプリケーションのメイン エントリ ポイントです。
@@ -32,6 +43,11 @@ namespace Calibrator {
                     if (!m.WaitOne(0, false)) {
                         return (int)DefaultValue.Results.MultiInvoke;
                     }
+#if MONO
+                    instanceLock = new FileStream(Path.Combine(Path.GetTempPath(), "RENVARELTouchPanelCalibrationUtility.lock"),
+                        FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
+                    instanceLock.Lock(0, 1);
+#endif
                 } catch (Exception e) {
                     Console.WriteLine(e.Message);
                     // Any exception while acquiring, including an abandoned mutex, is also
@@ -64,7 +80,7 @@ namespace Calibrator {
                     DeviceStatusItem[] devices = null;
 
                     // search devices
-                    request = new DriverRequest(DriverRequestMode.SerialDriverSearchRequest, main.regs.DeviceType, 0, "");
+                    request = new DriverRequest(DriverRequestMode.ListGet, main.regs.DeviceType, 0, "");
                     res = man.ExecRequest(request);
                     // Value is read only when Result is true. A failed search and an empty list
                     // both return NoDeviceFound.
@@ -105,7 +121,7 @@ namespace Calibrator {
                     }
 
                     // change mode to calibrating
-                    request = new DriverRequest(DriverRequestMode.DriverCalibratingModeReq, currentDevice.DeviceType, currentDevice.ID, currentDevice.UniqueCode);
+                    request = new DriverRequest(DriverRequestMode.CalibrationStart, currentDevice.DeviceType, currentDevice.ID, currentDevice.UniqueCode);
                     res = man.ExecRequest(request);
                     if (!(res.Result)) {
                         System.Windows.Forms.MessageBox.Show(
@@ -125,7 +141,7 @@ namespace Calibrator {
                     // return normal mode or calibrated mode
                     if (main.CalibrationResult) {
                         // calibrated mode change
-                        request = new DriverRequest(DriverRequestMode.DriverCalibratedModeReq, currentDevice.DeviceType, currentDevice.ID, currentDevice.UniqueCode);
+                        request = new DriverRequest(DriverRequestMode.CalibrationSetup, currentDevice.DeviceType, currentDevice.ID, currentDevice.UniqueCode);
                         res = man.ExecRequest(request);
                         if (!(res.Result)) {
                             // Only SERIAL and USB show a dialog. Any other type still returns
@@ -153,7 +169,7 @@ namespace Calibrator {
                         return (int)DefaultValue.Results.Normal;
                     } else {
                         // normal mode change
-                        request = new DriverRequest(DriverRequestMode.DriverNormalModeReq, currentDevice.DeviceType, currentDevice.ID, currentDevice.UniqueCode);
+                        request = new DriverRequest(DriverRequestMode.CalibrationOnDefault, currentDevice.DeviceType, currentDevice.ID, currentDevice.UniqueCode);
                         res = man.ExecRequest(request);
                         if (!(res.Result)) {
                             System.Windows.Forms.MessageBox.Show(

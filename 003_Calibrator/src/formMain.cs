@@ -15,6 +15,7 @@ using GlobalCommon.DefaultValue;
 using GlobalCommon.RegistryRap;
 using GlobalCommon.ProcessConnection;
 using GlobalCommon.Win32Rap;
+using GlobalFunction = GlobalCommon.GlobalFunction;
 
 
 namespace Calibrator
@@ -421,7 +422,7 @@ namespace Calibrator
 				Bitmap myBitmap = new Bitmap( 64, 64 );
 				Image myImage;
 				Bitmap mask = new Bitmap( 64, 64 );
-				string reqPath = Path.Combine( Path.GetDirectoryName( Assembly.GetExecutingAssembly().Location ), @"Resource\CalibratorCursor.png" );
+				string reqPath = Path.Combine( Path.GetDirectoryName( Assembly.GetExecutingAssembly().Location ), "Resource", "CalibratorCursor.png" );
 				myImage = Image.FromFile(reqPath, true);
 				using( Graphics tmpGraphics = Graphics.FromImage( myBitmap ) )
 				{
@@ -466,7 +467,7 @@ namespace Calibrator
             ScreenInfo[] screens = GlobalFunction.ScreenInfo.AllScreens;
             GlobalFunction.ScreenInfo PrimaryScreen = GlobalFunction.ScreenInfo.PrimaryScreen;
 
-            byte OperationArea = regs.OperationArea;
+            byte OperationArea = (byte)regs.OperationArea;
 			ScreenInfo scrInfo;
 
 			if ((int)OperationArea <= screens.Length)
@@ -799,7 +800,7 @@ namespace Calibrator
                     //スタンドアロンモードOFF要求
                     try
                     {
-                        if (!DeviceStateChange(DriverRequestMode.UPWD_KIOSKMODEOFF))
+                        if (!DeviceStateChange(DriverRequestMode.CalibrationOnSW))
                         {
                             MessageBox.Show(ResourceTranslator.GetDialogMessageString(ResStrDiagMes.CalibrateSWOnModeChangeFailed),
                                             ResourceTranslator.GetDialogCaptionString(ResStrDiagCap.CalibrateSWOnModeChangeFailed),
@@ -984,7 +985,7 @@ namespace Calibrator
                 //スタンドアロンモードOFF要求
                 try
                 {
-                    if( !DeviceStateChange( DriverRequestMode.UPWD_CALIBRATEOFF ) )
+                    if( !DeviceStateChange( DriverRequestMode.CalibrationOff ) )
                     {
                         MessageBox.Show(ResourceTranslator.GetDialogMessageString(ResStrDiagMes.TimeoutCalibrateOffModeChangeFailed),
                                         ResourceTranslator.GetDialogCaptionString(ResStrDiagCap.TimeoutCalibrateOffModeChangeFailed),
@@ -1105,7 +1106,7 @@ namespace Calibrator
                 //スタンドアロンモードOFF要求
                 try
                 {
-                    if (!DeviceStateChange(DriverRequestMode.UPWD_CALIBRATEOFF))
+                    if (!DeviceStateChange(DriverRequestMode.CalibrationOff))
                     {
                         MessageBox.Show(ResourceTranslator.GetDialogMessageString(ResStrDiagMes.EscapeCalibrateOffModeChangeFailed),
                                         ResourceTranslator.GetDialogCaptionString(ResStrDiagCap.EscapeCalibrateOffModeChangeFailed),
@@ -1118,6 +1119,8 @@ namespace Calibrator
                                     ResourceTranslator.GetDialogCaptionString(ResStrDiagCap.EscapeCalibrateOffModeChangeException),
                                     MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
                 }
+
+                CalibrationResult = false;
             }
 
             Log("calibration cancel.");
@@ -1165,7 +1168,7 @@ namespace Calibrator
 					//スタンドアロンモードOFF要求
 					try
 					{
-						if( !DeviceStateChange( DriverRequestMode.UPWD_CALIBRATEOFF ) )
+						if( !DeviceStateChange( DriverRequestMode.CalibrationOff ) )
 	                    {
 	                        MessageBox.Show(ResourceTranslator.GetDialogMessageString(ResStrDiagMes.EscapeCalibrateOffModeChangeFailed),
                                             ResourceTranslator.GetDialogCaptionString(ResStrDiagCap.EscapeCalibrateOffModeChangeFailed),
@@ -1178,6 +1181,8 @@ namespace Calibrator
                                         ResourceTranslator.GetDialogCaptionString(ResStrDiagCap.EscapeCalibrateOffModeChangeException),
                                         MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
 	                }
+
+					CalibrationResult = false;
 	            }
 
 				DialogResult ret = MessageBox.Show(ResourceTranslator.GetDialogMessageString(ResStrDiagMes.CalibratingEscape),

@@ -18,6 +18,13 @@ namespace GlobalCommon.ProcessConnection {
 		public event CallEventHandler OnCall;
 
 		/// <summary>
+		/// 公開中は期限切れにしない（Monoはリース時間0を即時期限切れとして扱う）
+		/// </summary>
+		public override object InitializeLifetimeService() {
+			return null;
+		}
+
+		/// <summary>
 		/// 要求を登録処理へ渡し、その応答を返す（複数登録時は最後の処理の応答）
 		/// </summary>
 		public DriverResponse DataTrance(DriverRequest request) {
