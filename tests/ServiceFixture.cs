@@ -23,6 +23,8 @@ public sealed class ServiceFixture : IDisposable
     public string Journal { get { return Path.Combine(Dir, "journal.txt"); } }
     public string SerialFeed { get { return Path.Combine(Dir, "serial.feed"); } }
     public string UsbFeed { get { return Path.Combine(Dir, "usb0.feed"); } }
+    public string Usb1Feed { get { return Path.Combine(Dir, "usb1.feed"); } }
+    public string UsbPanels { get { return UsbFeed + ",0,1;" + Usb1Feed + ",1,0"; } }
 
     private Process _panel;
     private AppDomain _domain;
@@ -33,11 +35,13 @@ public sealed class ServiceFixture : IDisposable
     internal ServiceFixture(string args)
     {
         Directory.CreateDirectory(Dir);
+        File.WriteAllText(Journal, "");
         File.WriteAllText(SerialFeed, "");
         File.WriteAllText(UsbFeed, "");
-        File.WriteAllText(Path.Combine(Dir, "usb1.feed"), "");
+        File.WriteAllText(Usb1Feed, "");
         Environment.SetEnvironmentVariable("TP_JOURNAL", Journal);
-        Environment.SetEnvironmentVariable("TP_USB_PANELS", UsbFeed + ",0,1;" + Path.Combine(Dir, "usb1.feed") + ",1,0");
+        Environment.SetEnvironmentVariable("TP_USB_PANELS", UsbPanels);
+        Environment.SetEnvironmentVariable("TP_MONITORS", "0,0,1024,768;1024,0,1024,768");
         _panel = Process.Start(new ProcessStartInfo(Path.Combine(LibraryTests.TestDir, "../../../../stubs/serialpanel"),
             SerialPort + " " + SerialFeed) { UseShellExecute = false, RedirectStandardError = true });
         _panel.ErrorDataReceived += (s, e) => { };
@@ -55,17 +59,28 @@ public sealed class ServiceFixture : IDisposable
             serial.WriteRegistry(false);
             USBRegistryRapper usb = new USBRegistryRapper(i);
             usb.RegistryKeyClear(false);
+            // USB panel 1 drives the second monitor.
+            usb.OperationArea = i == 1 ? OperationAreaCollection.Disp2 : OperationAreaCollection.Disp1;
             usb.WriteRegistry(false);
         }
-        using (RegistryKey root = Registry.LocalMachine.CreateSubKey(@"SYSTEM\CurrentControlSet\Services\MES_2X"))
+        foreach (string root in new[] { "MES_2X", "SELBELIO" })
         {
-            root.SetValue("HibernationRepairWork", 0, RegistryValueKind.DWord);
-            root.SetValue("RightClickEnable", 0, RegistryValueKind.DWord);
+            Root(root, "HibernationRepairWork", 1);
+            Root(root, "RightClickEnable", 0);
+            Root(root, "RightClickEffect", 1);
         }
 
         _domain = LibraryTests.NewDomain("service");
         Runner = (ServiceRunner)_domain.CreateInstanceAndUnwrap(typeof(ServiceRunner).Assembly.FullName, typeof(ServiceRunner).FullName);
         Runner.Start(args.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries));
+    }
+
+    public static void Root(string driver, string name, int value)
+    {
+        using (RegistryKey root = Registry.LocalMachine.CreateSubKey(@"SYSTEM\CurrentControlSet\Services\" + driver))
+        {
+            root.SetValue(name, value, RegistryValueKind.DWord);
+        }
     }
 
     public DriverResponse Exec(DriverRequestMode mode, DeviceTypes type, int no, string unique, params object[] ex)
@@ -89,14 +104,18 @@ public sealed class ServiceFixture : IDisposable
     }
 
     /// <summary>
-    /// Appends the feed lines one by one and returns the journal lines they caused.
+    /// Appends the feed lines one by one ("wait N" pauses N ms) and returns the journal lines they
+    /// caused.
     /// </summary>
     public string[] Touch(string feed, params string[] lines)
     {
         int start = File.Exists(Journal) ? File.ReadAllLines(Journal).Length : 0;
         foreach (string line in lines)
         {
-            File.AppendAllText(feed, line + "\n");
+            if (line.StartsWith("wait "))
+                Thread.Sleep(int.Parse(line.Substring(5)));
+            else
+                File.AppendAllText(feed, line + "\n");
             Thread.Sleep(150);
         }
         Thread.Sleep(feed == SerialFeed ? 900 : 300);
@@ -105,7 +124,8 @@ public sealed class ServiceFixture : IDisposable
 
     public void Dispose()
     {
-        Runner.Stop();
+        if (Runner.RunningThreads(DeviceTypes.SERIAL) > 0)
+            Runner.Stop();
         AppDomain.Unload(_domain);
         _panel.Kill();
         _panel.WaitForExit();

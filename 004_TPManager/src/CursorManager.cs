@@ -233,7 +233,7 @@ namespace TPManager
                     var bmpMask     = new System.Drawing.Bitmap(64, 64);
                     var imgPath     = System.IO.Path.Combine(
                         System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location),
-                        OutImagePrefix + this.CursorPath[i]
+                        "Resource", this.CursorPath[i]
                     );
                     var img         = System.Drawing.Image.FromFile(imgPath, true);
                     using (var gcColor = System.Drawing.Graphics.FromImage((System.Drawing.Image)bmpColor))
