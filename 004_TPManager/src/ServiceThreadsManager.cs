@@ -525,13 +525,35 @@ namespace TPManager
 
         #region "[Control] TouchEvent "
         /// <summary>
-        /// Touch-event control is left to each transport. The per-slot TouchEventEnable and
-        /// TouchEventTargetHandle arrays above exist for these overrides.
+        /// Touch-event control goes to the thread that runs the device. The per-slot
+        /// TouchEventEnable and TouchEventTargetHandle arrays above keep the setting of each slot.
         /// </summary>
-        public abstract bool GetTouchEventStatus(string unique, out bool enable);
-        public abstract bool SetTouchEventStatus(string unique, bool enable);
-        public abstract bool RegisterTouchEventNotify(string unique, HandleRef handle);
-        public abstract bool DeregisterTouchEventNotify(string unique);
+        public bool GetTouchEventStatus(string unique, out bool enable)
+        {
+            MyThread thread = GetDeviceThread(unique);
+            enable = thread != null && thread.TouchEventEnable;
+            return thread != null;
+        }
+        public bool SetTouchEventStatus(string unique, bool enable)
+        {
+            int i = Array.IndexOf(mythread, GetDeviceThread(unique));
+            if (i < 0)
+                return false;
+            TouchEventEnable[i] = mythread[i].TouchEventEnable = enable;
+            return true;
+        }
+        public bool RegisterTouchEventNotify(string unique, HandleRef handle)
+        {
+            int i = Array.IndexOf(mythread, GetDeviceThread(unique));
+            if (i < 0)
+                return false;
+            TouchEventTargetHandle[i] = mythread[i].TouchEventTargetHandle = handle;
+            return true;
+        }
+        public bool DeregisterTouchEventNotify(string unique)
+        {
+            return RegisterTouchEventNotify(unique, new HandleRef(null, System.IntPtr.Zero));
+        }
         #endregion
 
         #region "[Control] System control"

@@ -134,35 +134,5 @@ namespace TPManager
             MyThread thread = GetDeviceThread(unique);
             return thread != null && thread.ReloadRegistry();
         }
-
-        public override bool GetTouchEventStatus(string unique, out bool enable)
-        {
-            MyThread thread = GetDeviceThread(unique);
-            enable = thread != null && thread.TouchEventEnable;
-            return thread != null;
-        }
-
-        public override bool SetTouchEventStatus(string unique, bool enable)
-        {
-            int i = Array.IndexOf(mythread, GetDeviceThread(unique));
-            if (i < 0)
-                return false;
-            TouchEventEnable[i] = mythread[i].TouchEventEnable = enable;
-            return true;
-        }
-
-        public override bool RegisterTouchEventNotify(string unique, HandleRef handle)
-        {
-            int i = Array.IndexOf(mythread, GetDeviceThread(unique));
-            if (i < 0)
-                return false;
-            TouchEventTargetHandle[i] = mythread[i].TouchEventTargetHandle = handle;
-            return true;
-        }
-
-        public override bool DeregisterTouchEventNotify(string unique)
-        {
-            return RegisterTouchEventNotify(unique, new HandleRef(null, IntPtr.Zero));
-        }
     }
 }
