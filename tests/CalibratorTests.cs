@@ -84,8 +84,8 @@ public class CalibratorTests : IDisposable {
 
     // Centre of target slot s (slot / 3 = column, slot % 3 = row).
     static Point Target(formMain f, int s) {
-        int[] c = { 1, 5, 9 };
-        return new Point(f.Width * c[s / 3] / 10, f.Height * c[s % 3] / 10);
+        int[] c = { 1, 3, 5 };
+        return new Point(f.Width * c[s / 3] / 6, f.Height * c[s % 3] / 6);
     }
 
     static void Tap(formMain f, Point p, int ticks = 0) {
@@ -121,8 +121,8 @@ public class CalibratorTests : IDisposable {
             // (12444.5, 512.5), the left and right edges are parallel.
             Assert.Equal(new[] { 99, 919, 99, 919, -1, -1, -1, -1, -1 }, Values("CroX_", 9));
             Assert.Equal(new[] { 106, 133, 919, 892, -1, -1, -1, -1, -1 }, Values("CroY_", 9));
-            Assert.Equal(new[] { 102, 921, 102, 921, -1, -1, -1, -1, -1 }, Values("CalX_", 9));
-            Assert.Equal(new[] { 102, 102, 921, 921, -1, -1, -1, -1, -1 }, Values("CalY_", 9));
+            Assert.Equal(new[] { 170, 852, 170, 852, -1, -1, -1, -1, -1 }, Values("CalX_", 9));
+            Assert.Equal(new[] { 170, 170, 852, 852, -1, -1, -1, -1, -1 }, Values("CalY_", 9));
             Assert.Equal(new[] { 124445555, 0, 0, 0, 0, 0, 0, 0 }, Values("CrsX_", 8));
             Assert.Equal(new[] { 5125000, 0, 0, 0, 0, 0, 0, 0 }, Values("CrsY_", 8));
         } else {
@@ -130,9 +130,9 @@ public class CalibratorTests : IDisposable {
             for (int s = 0; s < 9; s++) taps[s] = Target(f, s);
             TapAll(f, Nine, taps);
             // A square grid: row-major captures, no vanishing points.
-            Assert.Equal(new[] { 101, 511, 920, 101, 511, 920, 101, 511, 920 }, Values("CroX_", 9));
-            Assert.Equal(new[] { 101, 101, 101, 511, 511, 511, 920, 920, 920 }, Values("CroY_", 9));
-            Assert.Equal(new[] { 102, 511, 921, 102, 511, 921, 102, 511, 921 }, Values("CalX_", 9));
+            Assert.Equal(new[] { 169, 511, 852, 169, 511, 852, 169, 511, 852 }, Values("CroX_", 9));
+            Assert.Equal(new[] { 170, 170, 170, 511, 511, 511, 852, 852, 852 }, Values("CroY_", 9));
+            Assert.Equal(new[] { 170, 511, 852, 170, 511, 852, 170, 511, 852 }, Values("CalX_", 9));
             Assert.Equal(new[] { 0, 0, 0, 0, 0, 0, 0, 0 }, Values("CrsX_", 8));
         }
         // The check screen: OK closes with the new values kept.

@@ -56,7 +56,7 @@ public class ServiceTests
     {
         USBRegistryRapper reg = new USBRegistryRapper(0);
         Assert.True(reg.LoadRegistry());
-        // Panel 102..921 of the capture points are expected at 0..1023 wide target points.
+        // Panel 170..852 of the capture points are expected at 0..1023 wide target points.
         reg.CalibPt_ExpectX[0] = reg.CalibPt_ExpectX[2] = 0;
         reg.CalibPt_ExpectX[6] = reg.CalibPt_ExpectX[8] = 1023;
         Assert.True(reg.WriteRegistry(false));
@@ -65,7 +65,7 @@ public class ServiceTests
             string path = _svc.UsbPath(0);
             Assert.True(_svc.Exec(DriverRequestMode.CalibrationOnSW, DeviceTypes.USB, 0, path).Result);
             Assert.Equal(new[] { "button=0 x=1023 y=512", "button=1 x=0 y=0", "button=1 x=1023 y=512", "button=0 x=0 y=0" },
-                Hid(_svc.Touch(_svc.UsbFeed, "down 921 512", "up")));
+                Hid(_svc.Touch(_svc.UsbFeed, "down 852 512", "up")));
         }
         finally
         {

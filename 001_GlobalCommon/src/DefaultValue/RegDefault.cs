@@ -21,9 +21,9 @@ namespace GlobalCommon.DefaultValue {
 		/// 値は画面をAreaDivideNumで割った位置に合わせてある。
 		/// </summary>
 		public static readonly Point[] CalibrationPointExpect = {
-			new Point(102, 102), new Point(102, 511), new Point(102, 921),
-			new Point(511, 102), new Point(511, 511), new Point(511, 921),
-			new Point(921, 102), new Point(921, 511), new Point(921, 921),
+			new Point(170, 170), new Point(170, 511), new Point(170, 852),
+			new Point(511, 170), new Point(511, 511), new Point(511, 852),
+			new Point(852, 170), new Point(852, 511), new Point(852, 852),
 		};
 
 		/// <summary>
@@ -72,7 +72,7 @@ namespace GlobalCommon.DefaultValue {
 	/// キャリブレーション画面の分割数（ターゲットは1/Nと(N-1)/Nの位置）
 	/// </summary>
 	public static class AreaDivideNum {
-		public const int Horizontal = 10;
-		public const int Vertical = 10;
+		public const int Horizontal = 6;
+		public const int Vertical = 6;
 	}
 }
