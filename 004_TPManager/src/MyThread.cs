@@ -522,7 +522,7 @@ namespace TPManager
                 return false;
             }
             Utility.DbgLog("start[{0},{1}]", _type, _touchPanel._id);
-            // Without EEPROM this does nothing and still returns true. _cmdE2PData is set before
+            // Without EEPROM nothing is sent and false is returned. _cmdE2PData is set before
             // the request because the worker reads it from that shared field.
             if (_touchPanel._isOnEEPROM)
             {
@@ -534,7 +534,7 @@ namespace TPManager
                     return false;
                 }
             }
-            return true;
+            return _touchPanel._isOnEEPROM;
         }
         public bool LoadCalibration(ref Win32Rap.W32Struct.TPD_EEPROM_LOAD_DATA calibData)
         {
@@ -546,7 +546,7 @@ namespace TPManager
                 return false;
             }
             Utility.DbgLog("start[{0},{1}]", _type, _touchPanel._id);
-            // Without EEPROM calibData is left unchanged and the call still returns true.
+            // Without EEPROM calibData is left unchanged and false is returned.
             if (_touchPanel._isOnEEPROM)
             {
                 r = ReqCore(Command.LoadCalibration, ref args);
@@ -560,7 +560,7 @@ namespace TPManager
                     calibData.PointNum, calibData.PointNum_X, calibData.PointNum_Y,
                     calibData.XMax, calibData.YMax);
             }
-            return true;
+            return _touchPanel._isOnEEPROM;
         }
         /// <summary>
         /// Unlike the mode commands, this does not need the driver enabled or the device open, so
@@ -986,6 +986,7 @@ namespace TPManager
                                             // matches the new ID before the driver reloads its
                                             // settings.
                                             PrepareStart(_touchPanel);
+                                            AfterReloadRegistry();
                                             bRet = _touchPanel.ReloadRegistry();
                                         }
                                         else

@@ -102,12 +102,13 @@ namespace TPManager
             MyThread thread = null;
 
             // Matching is an exact, case-sensitive string compare on the first slot that matches.
-            // Slots with a null code are skipped. A stopped thread that still holds its code is
-            // still returned, so callers that need a live device must also check _fThreadRunning.
+            // Slots without a code (empty while no panel is bound) are skipped. A stopped thread
+            // that still holds its code is still returned, so callers that need a live device must
+            // also check _fThreadRunning.
             foreach (MyThread mt in mythread)
             {
                 string s = mt.GetUniqueCode();
-                if (s != null && s.Equals(UniqueCode))
+                if (!String.IsNullOrEmpty(s) && s.Equals(UniqueCode))
                 {
                     thread = mt;
                     break;
