@@ -559,10 +559,22 @@ namespace TPManager
 
         #region "[Control] System control"
         /// <summary>
-        /// System-level operations are transport specific and have no shared default.
+        /// System-level operations are transport specific and have no shared default; the key
+        /// list is that of the running threads (DeviceNo -1 for a slot without one).
         /// </summary>
         public abstract bool Reboot();
-        public abstract DeviceKeys[] GetDeviceKeyList(bool available);
+        public DeviceKeys[] GetDeviceKeyList(bool available)
+        {
+            DeviceKeys[] list = new DeviceKeys[mythread.Length];
+            for (int i = 0; i < mythread.Length; i++)
+            {
+                if (!mythread[i]._fThreadRunning || (available && !mythread[i]._fDeviceRunning) || !mythread[i].GetDeviceKeys(ref list[i]))
+                {
+                    list[i].DeviceNo = -1;
+                }
+            }
+            return list;
+        }
         public abstract bool GetDeviceKey(string unique, int regno, ref DeviceKeys keys);
         public abstract bool Start(string unique, int regno);
         public abstract bool ReloadRegistry(string unique, int regno);

@@ -56,19 +56,6 @@ namespace TPManager
             return thread != null && thread.Start(new TouchPanelDeviceSerial(unique));
         }
 
-        public override DeviceKeys[] GetDeviceKeyList(bool available)
-        {
-            DeviceKeys[] list = new DeviceKeys[mythread.Length];
-            for (int i = 0; i < mythread.Length; i++)
-            {
-                if (!mythread[i]._fThreadRunning || (available && !mythread[i]._fDeviceRunning) || !mythread[i].GetDeviceKeys(ref list[i]))
-                {
-                    list[i].DeviceNo = -1;
-                }
-            }
-            return list;
-        }
-
         /// <summary>
         /// The slot of a serial panel is its registry number.
         /// </summary>

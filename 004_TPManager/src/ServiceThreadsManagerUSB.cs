@@ -110,19 +110,6 @@ namespace TPManager
             return thread != null && thread.Start(new TouchPanelDeviceUSB(unique));
         }
 
-        public override DeviceKeys[] GetDeviceKeyList(bool available)
-        {
-            DeviceKeys[] list = new DeviceKeys[mythread.Length];
-            for (int i = 0; i < mythread.Length; i++)
-            {
-                if (!mythread[i]._fThreadRunning || (available && !mythread[i]._fDeviceRunning) || !mythread[i].GetDeviceKeys(ref list[i]))
-                {
-                    list[i].DeviceNo = -1;
-                }
-            }
-            return list;
-        }
-
         public override bool GetDeviceKey(string unique, int regno, ref DeviceKeys keys)
         {
             MyThread thread = GetDeviceThread(unique);
