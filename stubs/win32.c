@@ -591,10 +591,21 @@ EXPORT HANDLE SetupDiGetClassDevs(const GUID *cls, const char *enumerator, void 
     return (HANDLE)h;
 }
 
+/* Locks the handle table and returns the device-info set, or unlocks and returns NULL. */
+static struct devinfo_set *lock_set(HANDLE hset)
+{
+    struct hobj *o;
+
+    stub_lock();
+    o = stub_handle_get(hset, H_DEVINFO);
+    if (!o)
+        stub_unlock();
+    return o ? o->ptr : NULL;
+}
+
 EXPORT BOOL SetupDiEnumDeviceInterfaces(HANDLE hset, void *devinfo, const GUID *ifguid, int index,
                                         struct sp_device_interface_data *data)
 {
-    struct hobj *o;
     struct devinfo_set *set;
     int i, k = 0;
 
@@ -603,13 +614,9 @@ EXPORT BOOL SetupDiEnumDeviceInterfaces(HANDLE hset, void *devinfo, const GUID *
         return fail(ERROR_INVALID_PARAMETER);
     if (data->cbSize != sizeof *data)
         return fail(ERROR_INVALID_USER_BUFFER);
-    stub_lock();
-    o = stub_handle_get(hset, H_DEVINFO);
-    if (!o) {
-        stub_unlock();
+    set = lock_set(hset);
+    if (!set)
         return fail(ERROR_INVALID_HANDLE);
-    }
-    set = o->ptr;
     for (i = 0; i < set->n; i++)
         if (guid_eq(&set->cls[i], ifguid) && k++ == index) {
             data->InterfaceClassGuid = set->cls[i];
@@ -628,19 +635,14 @@ EXPORT BOOL SetupDiGetDeviceInterfaceDetail(HANDLE hset, const struct sp_device_
                                             struct sp_device_interface_detail_data_a *detail,
                                             int size, int *required, void *devinfo)
 {
-    struct hobj *o;
     struct devinfo_set *set;
     size_t need;
     int i;
 
     (void)devinfo;
-    stub_lock();
-    o = stub_handle_get(hset, H_DEVINFO);
-    if (!o) {
-        stub_unlock();
+    set = lock_set(hset);
+    if (!set)
         return fail(ERROR_INVALID_HANDLE);
-    }
-    set = o->ptr;
     i = data ? (int)data->Reserved - 1 : -1;
     if (!data || data->cbSize != sizeof *data || i < 0 || i >= set->n) {
         stub_unlock();
