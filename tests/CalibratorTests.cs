@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Threading;
@@ -13,20 +14,26 @@ using Xunit;
 
 // The Calibrator runs here in the test process: the command line it parses is set through Mono's
 // own main-args call, its message boxes are answered by a timer, and taps go to its panel handlers.
-// The screen is the 1024x768 Xvfb screen of test.sh. Serial device 3 keeps apart from other tests.
+// The screen is the 1024x768 Xvfb screen of test.sh. It calibrates the serial panel of
+// ServiceFixture (registry slot 0) through the service, as Program.Main connects it.
+[Collection("service")]
 public class CalibratorTests : IDisposable {
-    const string Key = @"SYSTEM\CurrentControlSet\Services\SELBELIO\3";
+    const string Key = @"SYSTEM\CurrentControlSet\Services\SELBELIO\0";
     static readonly BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
 
     [DllImport("__Internal")]
     static extern int mono_runtime_set_main_args(int argc, string[] argv);
 
+    readonly ServiceFixture svc;
     readonly string[] testArgs = Environment.GetCommandLineArgs();
+    readonly Dictionary<string, object> saved = new Dictionary<string, object>();
+    IPCManager connection;
     readonly List<string> boxes = new List<string>();
     readonly System.Windows.Forms.Timer answerer = new System.Windows.Forms.Timer { Interval = 50 };
     DialogResult reply = DialogResult.OK;
 
-    public CalibratorTests() {
+    public CalibratorTests(ServiceFixture svc) {
+        this.svc = svc;
         // A box is answered with `reply`; its caption is kept in `boxes`.
         answerer.Tick += (s, e) => {
             foreach (Form f in Application.OpenForms)
@@ -35,10 +42,15 @@ public class CalibratorTests : IDisposable {
         answerer.Start();
     }
 
+    // The fixture's settings and mode come back for the tests after this one.
     public void Dispose() {
         answerer.Dispose();
         mono_runtime_set_main_args(testArgs.Length, testArgs);
-        Registry.LocalMachine.DeleteSubKeyTree(Key, false);
+        if (connection != null) ((IDisposable)connection).Dispose();
+        if (saved.Count == 0) return;
+        using (RegistryKey k = Registry.LocalMachine.CreateSubKey(Key))
+            foreach (KeyValuePair<string, object> v in saved) k.SetValue(v.Key, v.Value);
+        svc.Exec(DriverRequestMode.CalibrationOnDefault, DeviceTypes.SERIAL, 0, ServiceFixture.SerialPort);
     }
 
     static void Args(params string[] a) {
@@ -48,11 +60,11 @@ public class CalibratorTests : IDisposable {
         mono_runtime_set_main_args(argv.Length, argv);
     }
 
-    // Old settings of serial device 3: every capture 500, expect 100, cross 7.
-    static void Device(int points, bool eeprom, int timeOut = 0) {
-        Registry.CurrentUser.CreateSubKey(@"Control Panel\Mouse").Close();
+    // Old settings of the serial panel: every capture 500, expect 100, cross 7. The fixture's
+    // settings are kept for Dispose.
+    void Device(int points, bool eeprom, int timeOut = 0) {
         using (RegistryKey k = Registry.LocalMachine.CreateSubKey(Key)) {
-            k.SetValue("OperationArea", 1); k.SetValue("DriverEnable", 0);
+            foreach (string name in k.GetValueNames()) saved[name] = k.GetValue(name);
             k.SetValue("EEPROMEnable", eeprom ? 1 : 0); k.SetValue("PointCnt", points); k.SetValue("TimeOut", timeOut);
             for (int i = 0; i < 9; i++) {
                 k.SetValue("CroX_" + i, 500); k.SetValue("CroY_" + i, 500); k.SetValue("CalX_" + i, 100); k.SetValue("CalY_" + i, 100);
@@ -73,14 +85,23 @@ public class CalibratorTests : IDisposable {
 
     static void Call(formMain f, string name, params object[] a) { typeof(formMain).GetMethod(name, Any).Invoke(f, a); }
 
-    static formMain Start(bool eeprom) {
-        Args("/DEV:SERIAL", "/ID:3");
+    // The form gets the panel and the connection as Program.Main gives them: the serial panel
+    // of ID 0 as the service lists it, switched to calibrating.
+    formMain Start() {
+        Args("/DEV:SERIAL", "/ID:0");
         formMain f = new formMain();
         Assert.True(f.ConstactInitialize);
-        f.SetDeviceList(new DeviceStatusItem(DeviceTypes.SERIAL, 3, "", "", eeprom, false, false));
+        connection = new IPCManager(false);
+        DeviceStatusItem dev = connection.ExecRequest(new DriverRequest(DriverRequestMode.ListGet, DeviceTypes.SERIAL, 0, "")).Value.Single(d => d.ID == 0);
+        Assert.True(connection.ExecRequest(new DriverRequest(DriverRequestMode.CalibrationStart, dev.DeviceType, dev.ID, dev.UniqueCode)).Result);
+        f.SetIPCConnection(connection);
+        f.SetDeviceList(dev);
         f.Show();
         return f;
     }
+
+    // The pointer output of the service for a touch of the serial panel at (x, y).
+    string[] Touch(int x, int y) { return ServiceTests.Hid(svc.Touch(svc.SerialFeed, "down " + x + " " + y, "up")); }
 
     // Centre of target slot s (slot / 3 = column, slot % 3 = row).
     static Point Target(formMain f, int s) {
@@ -112,9 +133,9 @@ public class CalibratorTests : IDisposable {
     [Theory]
     [InlineData(4)]
     [InlineData(9)]
-    public void SerialPanelWithoutEepromIsCalibratedAndOkKeepsIt(int points) {
+    public void SerialPanelWithEepromOffIsCalibratedAndOkKeepsIt(int points) {
         Device(points, false);
-        formMain f = Start(false);
+        formMain f = Start();
         if (points == 4) {
             TapAll(f, Four, Keystone);
             // Driver order 0,6,2,8 (row-major), unused slots -1; the top and bottom edges meet at
@@ -125,6 +146,8 @@ public class CalibratorTests : IDisposable {
             Assert.Equal(new[] { 170, 170, 852, 852, -1, -1, -1, -1, -1 }, Values("CalY_", 9));
             Assert.Equal(new[] { 124445555, 0, 0, 0, 0, 0, 0, 0 }, Values("CrsX_", 8));
             Assert.Equal(new[] { 5125000, 0, 0, 0, 0, 0, 0, 0 }, Values("CrsY_", 8));
+            // The service runs the new points in software: a capture point gives its target.
+            Assert.Equal(RequestTests.Click(852, 852, 1), Touch(919, 892));
         } else {
             Point[] taps = new Point[9];
             for (int s = 0; s < 9; s++) taps[s] = Target(f, s);
@@ -142,26 +165,29 @@ public class CalibratorTests : IDisposable {
         ok.PerformClick();
         Assert.True(f.IsDisposed && f.CalibrationResult);
         Assert.Equal(saved, Values("CroX_", 9));
+        Assert.Empty(boxes);
     }
 
     [Fact]
     public void EepromDeviceClosesRightAfterSaving() {
         Device(4, true);
-        formMain f = Start(true);
+        formMain f = Start();
         TapAll(f, Four, Keystone);
         Assert.True(f.IsDisposed && f.CalibrationResult);
         Assert.Equal(new[] { 99, 919, 99, 919, -1, -1, -1, -1, -1 }, Values("CroX_", 9));
+        Assert.Empty(boxes);
     }
 
-    // After a save, Cancel, ESC->Yes and timeout->Cancel write the old values back and end
-    // without a result (NormalCancel).
+    // After a save, Cancel, ESC->Yes and timeout->Cancel write the old values back, switch the
+    // service's calibration off and end without a result (NormalCancel); ESC and the timeout ask
+    // first.
     [Theory]
-    [InlineData("cancel")]
-    [InlineData("escape")]
-    [InlineData("timeout")]
-    public void LeavingTheCheckScreenRestoresTheOldValues(string way) {
+    [InlineData("cancel", 0)]
+    [InlineData("escape", 1)]
+    [InlineData("timeout", 1)]
+    public void LeavingTheCheckScreenRestoresTheOldValues(string way, int asked) {
         Device(4, false, 15);
-        formMain f = Start(false);
+        formMain f = Start();
         TapAll(f, Four, Keystone);
         Assert.Equal(99, Values("CroX_", 9)[0]);
         if (way == "cancel") ((Button)Get(f, "btnCancel")).PerformClick();
@@ -171,6 +197,8 @@ public class CalibratorTests : IDisposable {
         Assert.False(f.CalibrationResult);
         Assert.Equal(new[] { 500, 500, 500, 500, -1, -1, -1, -1, -1 }, Values("CroX_", 9));
         Assert.Equal(new[] { 7, 7, 7, 7, 7, 7, 7, 7 }, Values("CrsX_", 8));
+        Assert.Equal(asked, boxes.Count);
+        Assert.Equal(RequestTests.Click(919, 892, 1), Touch(919, 892));
     }
 
     // Before a save: ESC->No goes on, timeout->OK starts again at the first target, ESC->Yes
@@ -178,7 +206,7 @@ public class CalibratorTests : IDisposable {
     [Fact]
     public void EscapeAndTimeoutBeforeSaving() {
         Device(4, false, 15);
-        formMain f = Start(false);
+        formMain f = Start();
         Tap(f, Keystone[0]);
         reply = DialogResult.No;
         Call(f, "formMain_KeyDown", f, new KeyEventArgs(Keys.Escape));
@@ -193,6 +221,7 @@ public class CalibratorTests : IDisposable {
         Assert.True(f.IsDisposed);
         Assert.False(f.CalibrationResult);
         Assert.Equal(500, Values("CroX_", 9)[0]);
+        Assert.Equal(3, boxes.Count);
     }
 
     // The MSTP.ini values (set here as formMain_Load reads them): a hold shorter than
@@ -201,7 +230,7 @@ public class CalibratorTests : IDisposable {
     [Fact]
     public void ClickTimerCloseTimerAndClickArea() {
         Device(4, false);
-        formMain f = Start(false);
+        formMain f = Start();
         typeof(formMain).GetField("iniClickTimer", Any).SetValue(f, 300);
         typeof(formMain).GetField("iniCloseTimer", Any).SetValue(f, 3000);
         typeof(formMain).GetField("iniClickArea", Any).SetValue(f, 20);
@@ -215,6 +244,7 @@ public class CalibratorTests : IDisposable {
         Assert.True(f.IsDisposed);
         Assert.False(f.CalibrationResult);
         Assert.Equal(500, Values("CroX_", 9)[0]);
+        Assert.Empty(boxes);
     }
 
     [Theory]
@@ -232,7 +262,8 @@ public class CalibratorTests : IDisposable {
         Assert.Equal(expected, new ArgumentParser().Initialize());
     }
 
-    // A second instance ends MultiInvoke; a bad command line shows the ArgumentParseFailed box
+    // A second instance ends MultiInvoke; without its language table (here the test host, not
+    // Calibrator.exe, is the entry assembly it is looked for beside) it shows the plain error box
     // and ends FileNotFound.
     [Fact]
     public void ProgramExitCodes() {
@@ -250,9 +281,8 @@ public class CalibratorTests : IDisposable {
         done.Set();
         other.Join();
 
-        Args("/DEV:PCI", "/ID:0");
         Assert.Equal((int)Results.FileNotFound, program.GetMethod("Main", Any).Invoke(null, null));
-        Assert.Single(boxes);
+        Assert.Equal("Error", Assert.Single(boxes));
         // The instance lock (Mono) is let go, so a Calibrator started later by this process runs.
         ((IDisposable)program.GetField("instanceLock", Any).GetValue(null)).Dispose();
     }

@@ -47,7 +47,7 @@ public class RequestTests
         return _svc.Exec(DriverRequestMode.ListGet, type, 0, "").Value.Single(d => d.ID == 0);
     }
 
-    private static string[] Click(int x, int y, int button)
+    internal static string[] Click(int x, int y, int button)
     {
         return new[] { "button=0 x=" + x + " y=" + y, "button=" + button + " x=0 y=0", "button=" + button + " x=" + x + " y=" + y, "button=0 x=0 y=0" };
     }
