@@ -93,12 +93,52 @@ public class LibraryTests
         Assert.Equal(-1, driver.CalibPt_CaptureX[4]);
     }
 
+    /// <summary>
+    /// SELBELIO reads the EEPROM's calibration; once the panel stops answering, every reset
+    /// fails and the load fails instead of handing on empty points.
+    /// </summary>
+    [Fact]
+    public void SerialEepromCalibrationLoadedAndRefusedWhenThePanelIsGone()
+    {
+        const string port = "/dev/ttyUSB71";
+        SerialRegistryRapper w = new SerialRegistryRapper(3);
+        w.RegistryKeyClear(false);
+        w.UsefulFlag = true;
+        w.SerialPortName = port;
+        Assert.True(w.WriteRegistry(false));
+        System.Diagnostics.Process panel = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(
+            Path.Combine(TestDir, "../../../../stubs/serialpanel"), port + " " + Path.Combine(Environment.GetEnvironmentVariable("TP_RUN_DIR"), "gone.feed")) { UseShellExecute = false, RedirectStandardError = true });
+        panel.ErrorDataReceived += (s, e) => { };
+        panel.BeginErrorReadLine();
+        for (int i = 0; i < 100 && !File.Exists(port); i++)
+            System.Threading.Thread.Sleep(20);
+        SELBELIO.SerialTouchPanel stp = new SELBELIO.SerialTouchPanel();
+        try
+        {
+            Assert.True(stp.Open(port, false));
+            object arg = null, result;
+            Assert.True(stp.ExecCommand(SELBELIO.TPDIOCMD.CALIBRATION_LOAD, ref arg, out result));
+            Assert.Equal(921, ((GlobalCommon.Win32Rap.W32Struct.TPD_EEPROM_LOAD_DATA)result).CAL_X[3]);
+
+            panel.Kill();
+            panel.WaitForExit();
+            Assert.False(stp.ExecCommand(SELBELIO.TPDIOCMD.CALIBRATION_LOAD, ref arg, out result));
+            Assert.Null(result);
+        }
+        finally
+        {
+            stp.Close();
+            if (!panel.HasExited)
+                panel.Kill();
+        }
+    }
+
     [Fact]
     public void MstpIniMergedAndReloadedWithRangeClamps()
     {
         IniManager ini = IniManager.GetInstance();
         string update = Path.Combine(Environment.GetEnvironmentVariable("TP_RUN_DIR"), "update.ini");
-        File.WriteAllText(update, "[MSTP]\nDefPt=75\nFlowControl=2\nComOpenRetryInterval=20\nRangeStartX_1=10\nRangeStartY_1=20\nRangeEndX_1=1000\nRangeEndY_1=900\n");
+        File.WriteAllText(update, "[MSTP]\nDefPt=75\nFlowControl=2\nComOpenRetryInterval=20\nRangeStartX_1=10\nRangeStartY_1=20\nRangeEndX_1=1000\nRangeEndY_1=900\nPriority=high\nLogLevel=errl\n");
         string saved = File.ReadAllText(ini.IniFilePath);
         try
         {
@@ -110,7 +150,11 @@ public class LibraryTests
             Assert.Equal(10, ini.GetRangeStartX()[0]);
             Assert.Equal(900, ini.GetRangeEndY()[0]);
             Assert.Equal(new[] { true, false, false, false }, ini.GetIsRange());
-            Assert.Equal("ErrL", ini.LogLevel);
+            Assert.Equal(GlobalCommon.GlobalFunction.Utility.LogLevel.ErrL, ini.LogLevelToEnum);
+            // A priority that is not a member name falls back to High, and is saved so.
+            Assert.Equal("High", ini.Priority);
+            Assert.Equal(System.Diagnostics.ProcessPriorityClass.High, ini.PriorityToPPC);
+            Assert.Equal(200, GlobalCommon.GlobalFunction.Utility.ConvertStringToByte("200", 0));
         }
         finally
         {

@@ -663,7 +663,7 @@ namespace SELBELIO
                 }
                 else
                 {
-                    Utility.loglevel = (Utility.LogLevel)Enum.Parse(typeof(Utility.LogLevel), GlobalCommon.IniData.IniManager.GetInstance().LogLevel);
+                    Utility.loglevel = (Utility.LogLevel)Enum.Parse(typeof(Utility.LogLevel), GlobalCommon.IniData.IniManager.GetInstance().LogLevel, true);
                 }
 
                 // レジストリの値でログレベルを再設定
@@ -1851,12 +1851,12 @@ namespace SELBELIO
                             );
                     }
                     Utility.SDRLog("---------- EEPROM dump end ----------");
-                    // The loop ends after the first attempt that gets past the reset and rate
-                    // steps. A later failure returns false without retrying.
-                    break;
+                    // The first attempt that gets past the reset and rate steps returns. A later
+                    // failure returns false without retrying.
+                    return true;
                 } while (++execCnt < 5);
 
-                return true;
+                return false;
             }
             catch (Exception e)
             {

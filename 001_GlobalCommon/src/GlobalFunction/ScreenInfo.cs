@@ -97,7 +97,7 @@ namespace GlobalCommon.GlobalFunction
                 DisplayList.Clear();
                 if (!W32Function.EnumDisplayMonitors(System.IntPtr.Zero, System.IntPtr.Zero, MonitorEnumProc, System.IntPtr.Zero))
                 {
-                    Utility.ErrLogL("EnumDisplayMonitors Err(code:0x{0})", Marshal.GetLastWin32Error());
+                    Utility.ErrLogL("EnumDisplayMonitors Err(code:0x{0:X})", Marshal.GetLastWin32Error());
                 }
                 // The returned array is a copy, so the next call clearing DisplayList does not
                 // affect earlier results.

@@ -74,12 +74,11 @@ namespace GlobalCommon.GlobalFunction
         /// <returns>NullChar('\0')までのstring</returns>
         public static string StringFromCString(char[] ca)
         {
-            // Only trailing NULs are trimmed. For {'a','\0','b','\0'} the result is "a\0b", not
-            // "a".
             string sRet = new string(ca);
 
             /* NullChar('\0')を削除 */
-            return sRet.TrimEnd('\0');
+            int n = sRet.IndexOf('\0');
+            return (n < 0) ? sRet : sRet.Substring(0, n);
         }
 
         /// <summary>
@@ -235,7 +234,9 @@ namespace GlobalCommon.GlobalFunction
             {
                 // The memory queue is written out with code page 932, matching the encoding of the
                 // file log.
-                File.WriteAllLines(dst, queue.ToArray(), Encoding.GetEncoding(932));
+                string[] lines;
+                lock (syncObject) lines = queue.ToArray();
+                File.WriteAllLines(dst, lines, Encoding.GetEncoding(932));
             }
             else
             {
@@ -580,9 +581,9 @@ namespace GlobalCommon.GlobalFunction
             {
                 if (val != null)
                 {
-                    // Only the first character is read, and it is converted as its character code:
-                    // "5" gives 53, not 5. An empty string throws and returns defVal.
-                    return Convert.ToByte(val[0]);
+                    // Text that is not a number from 0 to 255, the empty string included, throws and
+                    // returns defVal.
+                    return Convert.ToByte(val);
                 }
                 else
                 {

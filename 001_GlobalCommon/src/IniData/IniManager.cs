@@ -238,9 +238,9 @@ namespace GlobalCommon.IniData
         {
             get
             {
-                // Enum.Parse is called here without ignoring case, so the text must match a member
-                // name exactly.
-                return (Utility.LogLevel)Enum.Parse(typeof(Utility.LogLevel), LogLevel);
+                // Enum.Parse ignores case here, so the lowercase "errl" that the setter keeps is
+                // read as ErrL.
+                return (Utility.LogLevel)Enum.Parse(typeof(Utility.LogLevel), LogLevel, true);
             }
         }
 
@@ -745,7 +745,7 @@ namespace GlobalCommon.IniData
             Language = sb.ToString();
 
             PriorityEnable = Utility.getIniString(filepath, INI_KEY_SECTION, INI_KEY_PRIORITY, INI_DEFAULT_PRIORITY.ToString(),sb,true);
-            if (PriorityEnable) _priority = sb.ToString();
+            if (PriorityEnable) Priority = sb.ToString();
  
             CenterDefEnable = Utility.getIniString(filepath, INI_KEY_SECTION, INI_KEY_DEFPT, INI_DEFAULT_DEFPT.ToString(), sb, true);
             if (CenterDefEnable)
@@ -1023,7 +1023,7 @@ namespace GlobalCommon.IniData
                     Dictionary<string, string> keyAndValue = GetKeyValueAll(soruceFile, section);
                     foreach (KeyValuePair<string, string> keyValue in keyAndValue)
                     {
-                        W32Function.WritePrivateProfileString(section, keyValue.Key, keyValue.Value, destFile);
+                        ret &= W32Function.WritePrivateProfileString(section, keyValue.Key, keyValue.Value, destFile);
                     }
                 }
             }

@@ -645,10 +645,10 @@ namespace GlobalCommon.RegistryRap
         {
             String sData;
             this.Serialize(out sData);
-            var cs = new MD5CryptoServiceProvider();
             // MD5 is used here only to detect changes. ASCII encoding suits this string because it
             // is built from numbers, enum names, True/False and the registry path.
-            return cs.ComputeHash(System.Text.Encoding.ASCII.GetBytes(sData));
+            using (var cs = new MD5CryptoServiceProvider())
+                return cs.ComputeHash(System.Text.Encoding.ASCII.GetBytes(sData));
         }
 
         /// <summary>
@@ -1710,7 +1710,7 @@ namespace GlobalCommon.RegistryRap
                 this.RegistryKeyClose();
             }
             // 成功したので実行機とハッシュ値を揃える
-            this.HashReset();
+            if (result) this.HashReset();
 
             return result;
         }

@@ -221,11 +221,10 @@ namespace GlobalCommon.RegistryRap
         {
             //このクラスのシリアライズ
             string specificValue;
-            // Encoding.ASCII turns characters outside ASCII, such as Japanese text in DisplayName,
-            // into '?', so changes between such characters are not seen by the hash.
             Serialize(out specificValue);
             //ハッシュ値計算
-            return (new MD5CryptoServiceProvider()).ComputeHash(Encoding.ASCII.GetBytes(specificValue));
+            using (MD5CryptoServiceProvider cs = new MD5CryptoServiceProvider())
+                return cs.ComputeHash(Encoding.UTF8.GetBytes(specificValue));
         }
 
         /// <summary>

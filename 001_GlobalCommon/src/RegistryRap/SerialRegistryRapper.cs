@@ -80,7 +80,7 @@ namespace GlobalCommon.RegistryRap
 
             // ハッシュ生成
             btData = Encoding.ASCII.GetBytes(sData);
-            result = cryptmd5.ComputeHash(btData);
+            using (cryptmd5) result = cryptmd5.ComputeHash(btData);
 
             return result;
         }

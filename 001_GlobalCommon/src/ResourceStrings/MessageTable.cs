@@ -239,9 +239,6 @@ namespace GlobalCommon.ResourceStrings
                         }
                     }
                     Utility.DbgLog("Resource file include end. (count:{0})", msgHash.Count);
-                    // The parser is only closed on success; an exception while reading skips this
-                    // call.
-                    p.Close();
                 }
             }
             catch (Exception ex)
@@ -251,6 +248,11 @@ namespace GlobalCommon.ResourceStrings
                     ex.Message.Replace('\n',' '));
 
                 return false;
+            }
+            finally
+            {
+                // The parser is closed on success and when reading throws.
+                if (p != null) p.Close();
             }
 
             return true;

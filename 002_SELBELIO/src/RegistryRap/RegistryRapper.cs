@@ -729,7 +729,7 @@ namespace SELBELIO.RegistryRap
         /// *****************************************************************
         public virtual bool LoadRegistry()
         {
-            // Opens the device key first; it is closed only on the success path below.
+            // Opens the device key first; it is closed on every path in the finally below.
             if (RegistryKeyOpen() == false)
             {
                 return false;
@@ -852,8 +852,8 @@ namespace SELBELIO.RegistryRap
             }
             catch (System.Exception e)
             {
-                // Returns before RegistryKeyClose and before the hash is recomputed; fields read
-                // before the error keep their new values.
+                // Returns before the hash is recomputed; fields read before the error keep their
+                // new values.
                 Console.WriteLine(e.Message);
                 Console.WriteLine("RegistryValue load error!");
                 // 読み出しエラー
@@ -867,11 +867,11 @@ namespace SELBELIO.RegistryRap
                     regedit.Close();
                     regedit = null;
                 }
+                // Registry keyを閉じる
+                RegistryKeyClose();
             }
 
 
-            // レジストリの読み出しに成功したら、Registry keyを閉じる
-            RegistryKeyClose();
             // The hash is taken only after a complete load, so it becomes the baseline for
             // IsChanged.
             this.Hash = this.HashCalc();
@@ -1078,11 +1078,11 @@ namespace SELBELIO.RegistryRap
             }
 
             // The base copy runs after the serial fields; when it fails, the serial fields are
-            // already overwritten.
+            // already overwritten and the target keeps its old baseline.
             bool ret = base.FullCopy(ref regs, changeFlag);
 
             // 更新通知フラグがfalseなら
-            if (changeFlag == false)
+            if (ret && changeFlag == false)
             {
                 regs.Hash = regs.HashCalc();
             }
@@ -1118,14 +1118,14 @@ namespace SELBELIO.RegistryRap
             {
                 Console.WriteLine(e.Message);
                 Console.WriteLine("RegistryValue load error!");
+                RegistryKeyClose();
                 // 読み出しエラー
                 return false;
             }
 
-            // The hash is recomputed even when the base load fails, so the baseline then reflects
-            // a partly loaded state.
+            // The hash is recomputed only when the base load succeeds.
             bool ret = base.LoadRegistry();
-            this.Hash = this.HashCalc();
+            if (ret) this.Hash = this.HashCalc();
             return ret;
         }
 
