@@ -156,7 +156,16 @@ public class ServiceRunner : MarshalByRefObject
 
     public void DeviceChange() { Func.CallbackDeviceChange(); }
 
-    public void DisplayChange() { Func.CallbackDispChange(); }
+    /// <summary>
+    /// Hands the messages to the service's hidden window on its own thread, as Windows posts them.
+    /// </summary>
+    public void Messages(params int[] msgs)
+    {
+        System.Windows.Forms.Form trap = (System.Windows.Forms.Form)typeof(ServiceFunc).GetField("wpt", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Func);
+        MethodInfo wndProc = typeof(WndProcTrap).GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance);
+        foreach (int msg in msgs)
+            trap.Invoke((Action)(() => wndProc.Invoke(trap, new object[] { System.Windows.Forms.Message.Create(trap.Handle, msg, IntPtr.Zero, IntPtr.Zero) })));
+    }
 
     public int RunningThreads(DeviceTypes type)
     {

@@ -154,10 +154,13 @@ public class ServiceTests
         finally
         {
             Environment.SetEnvironmentVariable("TP_USB_PANELS", _svc.UsbPanels);
+            _svc.Runner.DeviceChange();
         }
 
+        // A new monitor: WM_DISPLAYCHANGE, then WM_DEVICECHANGE within the 100 ms wait.
         Assert.True(_svc.Exec(DriverRequestMode.CalibrationOnHW, DeviceTypes.USB, 0, _svc.UsbPath(0)).Result);
-        _svc.Runner.DisplayChange();
+        _svc.Runner.Messages(0x007E, 0x0219);
+        Thread.Sleep(500);
         Assert.Equal(2, _svc.Exec(DriverRequestMode.ListGet, DeviceTypes.USB, 0, "").Value.Length);
         Assert.False(FirmwareCalibration(0));
     }

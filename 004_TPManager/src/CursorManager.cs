@@ -20,22 +20,22 @@ namespace TPManager
         /// </summary>
         readonly string[] CursorPath = new string[] { "1.PNG", "2.PNG", "3.PNG", "4.PNG", "5.PNG", "6.PNG", "7.PNG", "8.PNG" };
         /// <summary>
-        /// Default handles are captured once per instance, before any custom cursor replaces the
-        /// system set, and are what index 0 puts back.
+        /// Default handles are captured once, before any instance replaces the system set, and are
+        /// what index 0 puts back for both instances.
         /// </summary>
-        readonly IntPtr Def_NORMAL      = W32Function.LoadCursor((uint)SysCursors.OCR_NORMAL);      /* Normal select              */
-        readonly IntPtr Def_IBEAM       = W32Function.LoadCursor((uint)SysCursors.OCR_IBEAM);       /* I beam                     */
-        readonly IntPtr Def_WAIT        = W32Function.LoadCursor((uint)SysCursors.OCR_WAIT);        /* Wait                       */
-        readonly IntPtr Def_CROSS       = W32Function.LoadCursor((uint)SysCursors.OCR_CROSS);       /* Cross hair                 */
-        readonly IntPtr Def_UP          = W32Function.LoadCursor((uint)SysCursors.OCR_UP);          /* UP arrow                   */
-        readonly IntPtr Def_SIZENWSE    = W32Function.LoadCursor((uint)SysCursors.OCR_SIZENWSE);    /* Size NW SE                 */
-        readonly IntPtr Def_SIZENESW    = W32Function.LoadCursor((uint)SysCursors.OCR_SIZENESW);    /* Size NE SW                 */
-        readonly IntPtr Def_SIZEWE      = W32Function.LoadCursor((uint)SysCursors.OCR_SIZEWE);      /* Size W E                   */
-        readonly IntPtr Def_SIZENS      = W32Function.LoadCursor((uint)SysCursors.OCR_SIZENS);      /* Size N S                   */
-        readonly IntPtr Def_SIZEALL     = W32Function.LoadCursor((uint)SysCursors.OCR_SIZEALL);     /* Size all                   */
-        readonly IntPtr Def_NO          = W32Function.LoadCursor((uint)SysCursors.OCR_NO);          /* Slashed circle             */
-        readonly IntPtr Def_HAND        = W32Function.LoadCursor((uint)SysCursors.OCR_HAND);        /* Hand                       */
-        readonly IntPtr Def_APPSTARTING = W32Function.LoadCursor((uint)SysCursors.OCR_APPSTARTING); /* Appstarting                */
+        static readonly IntPtr Def_NORMAL      = W32Function.LoadCursor((uint)SysCursors.OCR_NORMAL);      /* Normal select              */
+        static readonly IntPtr Def_IBEAM       = W32Function.LoadCursor((uint)SysCursors.OCR_IBEAM);       /* I beam                     */
+        static readonly IntPtr Def_WAIT        = W32Function.LoadCursor((uint)SysCursors.OCR_WAIT);        /* Wait                       */
+        static readonly IntPtr Def_CROSS       = W32Function.LoadCursor((uint)SysCursors.OCR_CROSS);       /* Cross hair                 */
+        static readonly IntPtr Def_UP          = W32Function.LoadCursor((uint)SysCursors.OCR_UP);          /* UP arrow                   */
+        static readonly IntPtr Def_SIZENWSE    = W32Function.LoadCursor((uint)SysCursors.OCR_SIZENWSE);    /* Size NW SE                 */
+        static readonly IntPtr Def_SIZENESW    = W32Function.LoadCursor((uint)SysCursors.OCR_SIZENESW);    /* Size NE SW                 */
+        static readonly IntPtr Def_SIZEWE      = W32Function.LoadCursor((uint)SysCursors.OCR_SIZEWE);      /* Size W E                   */
+        static readonly IntPtr Def_SIZENS      = W32Function.LoadCursor((uint)SysCursors.OCR_SIZENS);      /* Size N S                   */
+        static readonly IntPtr Def_SIZEALL     = W32Function.LoadCursor((uint)SysCursors.OCR_SIZEALL);     /* Size all                   */
+        static readonly IntPtr Def_NO          = W32Function.LoadCursor((uint)SysCursors.OCR_NO);          /* Slashed circle             */
+        static readonly IntPtr Def_HAND        = W32Function.LoadCursor((uint)SysCursors.OCR_HAND);        /* Hand                       */
+        static readonly IntPtr Def_APPSTARTING = W32Function.LoadCursor((uint)SysCursors.OCR_APPSTARTING); /* Appstarting                */
         #endregion
 
         #region Private Propaties
@@ -335,19 +335,19 @@ namespace TPManager
                 bool ret = false;
                 // Each call's failure is OR-ed in, so all thirteen shapes are still attempted
                 // after one fails and the result is true only if all succeed.
-                ret  |= !W32Function.SetSysCursor(this.Def_NORMAL,      (uint)SysCursors.OCR_NORMAL);       /* Normal select              */
-                ret  |= !W32Function.SetSysCursor(this.Def_IBEAM,       (uint)SysCursors.OCR_IBEAM);        /* I beam                     */
-                ret  |= !W32Function.SetSysCursor(this.Def_WAIT,        (uint)SysCursors.OCR_WAIT);         /* Wait                       */
-                ret  |= !W32Function.SetSysCursor(this.Def_CROSS,       (uint)SysCursors.OCR_CROSS);        /* Cross hair                 */
-                ret  |= !W32Function.SetSysCursor(this.Def_UP,          (uint)SysCursors.OCR_UP);           /* UP arrow                   */
-                ret  |= !W32Function.SetSysCursor(this.Def_SIZENWSE,    (uint)SysCursors.OCR_SIZENWSE);     /* Size NW SE                 */
-                ret  |= !W32Function.SetSysCursor(this.Def_SIZENESW,    (uint)SysCursors.OCR_SIZENESW);     /* Size NE SW                 */
-                ret  |= !W32Function.SetSysCursor(this.Def_SIZEWE,      (uint)SysCursors.OCR_SIZEWE);       /* Size W E                   */
-                ret  |= !W32Function.SetSysCursor(this.Def_SIZENS,      (uint)SysCursors.OCR_SIZENS);       /* Size N S                   */
-                ret  |= !W32Function.SetSysCursor(this.Def_SIZEALL,     (uint)SysCursors.OCR_SIZEALL);      /* Size all                   */
-                ret  |= !W32Function.SetSysCursor(this.Def_NO,          (uint)SysCursors.OCR_NO);           /* Slashed circle             */
-                ret  |= !W32Function.SetSysCursor(this.Def_HAND,        (uint)SysCursors.OCR_HAND);         /* Hand                       */
-                ret  |= !W32Function.SetSysCursor(this.Def_APPSTARTING, (uint)SysCursors.OCR_APPSTARTING);  /* Appstarting                */
+                ret  |= !W32Function.SetSysCursor(Def_NORMAL,      (uint)SysCursors.OCR_NORMAL);       /* Normal select              */
+                ret  |= !W32Function.SetSysCursor(Def_IBEAM,       (uint)SysCursors.OCR_IBEAM);        /* I beam                     */
+                ret  |= !W32Function.SetSysCursor(Def_WAIT,        (uint)SysCursors.OCR_WAIT);         /* Wait                       */
+                ret  |= !W32Function.SetSysCursor(Def_CROSS,       (uint)SysCursors.OCR_CROSS);        /* Cross hair                 */
+                ret  |= !W32Function.SetSysCursor(Def_UP,          (uint)SysCursors.OCR_UP);           /* UP arrow                   */
+                ret  |= !W32Function.SetSysCursor(Def_SIZENWSE,    (uint)SysCursors.OCR_SIZENWSE);     /* Size NW SE                 */
+                ret  |= !W32Function.SetSysCursor(Def_SIZENESW,    (uint)SysCursors.OCR_SIZENESW);     /* Size NE SW                 */
+                ret  |= !W32Function.SetSysCursor(Def_SIZEWE,      (uint)SysCursors.OCR_SIZEWE);       /* Size W E                   */
+                ret  |= !W32Function.SetSysCursor(Def_SIZENS,      (uint)SysCursors.OCR_SIZENS);       /* Size N S                   */
+                ret  |= !W32Function.SetSysCursor(Def_SIZEALL,     (uint)SysCursors.OCR_SIZEALL);      /* Size all                   */
+                ret  |= !W32Function.SetSysCursor(Def_NO,          (uint)SysCursors.OCR_NO);           /* Slashed circle             */
+                ret  |= !W32Function.SetSysCursor(Def_HAND,        (uint)SysCursors.OCR_HAND);         /* Hand                       */
+                ret  |= !W32Function.SetSysCursor(Def_APPSTARTING, (uint)SysCursors.OCR_APPSTARTING);  /* Appstarting                */
 
                 GlobalCommon.GlobalFunction.Utility.DbgLog("Changing cursor to default result.[{0}]", new object[] { !ret });
                 // Inverted so the return means success, matching the documented true as OK.

@@ -432,7 +432,7 @@ namespace TPManager
                      * TAS未管理デバイス   ：レジストリ設定優先
                      * それ以外：EEPROM設定優先
                      */
-                    if (_touchPanel._isOnEEPROM && _regData.EEPROMEnable)
+                    if (_touchPanel != null && _touchPanel._isOnEEPROM && _regData.EEPROMEnable)
                     {
                         cmd = Command.ChangeCalMode;
                     }

@@ -137,9 +137,9 @@ namespace TPManager
         /// <returns></returns>
         public override bool ChangeDeviceID(string newid)
         {
-            // Needs a bound panel. Whatever that panel reports, a serial device always returns
+            // Whatever the bound panel reports, and without one, a serial device always returns
             // false.
-            if (!_touchPanel._isOnEEPROM)
+            if (_touchPanel == null || !_touchPanel._isOnEEPROM)
             {
                 Utility.WrnLog("It is only the EEPROM deployment device, that can change DeviceID. And I am serial...");
                 return false;
@@ -157,8 +157,7 @@ namespace TPManager
         /// <returns></returns>
         public override bool Start(TouchPanelDevice tp)
         {
-            // tp may be null in the log, but it is dereferenced later if PrepareStart fails, and
-            // the serial path neither opens nor checks the device.
+            // tp may be null in the logs; the serial path neither opens nor checks the device.
             Utility.DbgLog("start[{0},{1}]", _type, tp != null ? tp._path : "null");
 
             //既に実行中のはずなら、エラー
@@ -173,7 +172,7 @@ namespace TPManager
             // take effect on a restart.
             if (!PrepareStart(tp) || _regData == null)
             {
-                Utility.ErrLogL("PrepareStart err[{0}]", tp._path);
+                Utility.ErrLogL("PrepareStart err[{0}]", tp != null ? tp._path : "null");
                 return false;
             }
 

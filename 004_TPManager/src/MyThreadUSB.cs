@@ -45,9 +45,8 @@ namespace TPManager
 
         public override bool ChangeDeviceID(string newid)
         {
-            // Checked before the running state, so this dereferences _touchPanel and needs Start
-            // to have bound a panel first.
-            if (!_touchPanel._isOnEEPROM)
+            // Checked before the running state; without a bound panel the change is refused.
+            if (_touchPanel == null || !_touchPanel._isOnEEPROM)
             {
                 Utility.WrnLog("It is only the EEPROM deployment device, that can change DeviceID.");
                 return false;
@@ -121,6 +120,7 @@ namespace TPManager
             if (!PrepareStart(tp) || _regData == null)
             {
                 Utility.ErrLogL("PrepareStart err[{0}]", tp._path);
+                tp.Close();
                 return false;
             }
 

@@ -148,6 +148,7 @@ namespace TPManager
             catch
             {
                 ret = false;
+                Close();
             }
             return ret;
         }

@@ -104,6 +104,7 @@ namespace TPManager
                 // The buffer is freed here on the normal path; the catch block frees it only when
                 // an exception comes earlier.
                 Marshal.FreeHGlobal(iptr);
+                iptr = IntPtr.Zero;
 
                 if (!ret || dwSize != size)
                 {

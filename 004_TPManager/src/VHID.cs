@@ -44,7 +44,7 @@ namespace TPManager
         private VHID()
         {
             // Initialize is called from the constructor and may be called again by callers; each
-            // successful call overwrites the handle without closing the old one.
+            // call closes the handle it replaces.
             Initialize();
         }
 
@@ -460,7 +460,9 @@ namespace TPManager
                 Utility.DbgLog("Device Path Length = {0}", path.Length);
 
                 // The handle is assigned even on failure, so a failed open leaves _handle invalid
-                // and IsUseful returns false.
+                // and IsUseful returns false. An earlier handle is closed first, since the device
+                // is opened without sharing.
+                if (IsAvailableHandle(_handle)) W32Function.CloseHandle(_handle);
                 _handle = CreateFile(path);
                 if (IsAvailableHandle(_handle) == false)
                 {

@@ -17,6 +17,11 @@ namespace TPManager
             {
                 components.Dispose();
             }
+            if (disposing)
+            {
+                timDispChange.Dispose();
+                timDevChange.Dispose();
+            }
             base.Dispose(disposing);
         }
 

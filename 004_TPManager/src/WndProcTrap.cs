@@ -61,9 +61,9 @@ namespace TPManager
                 case 0x007E:  //WM_DISPLAYCHANGE
                 {
                     GlobalCommon.GlobalFunction.Utility.DbgLog("Catch event at display change.");
-                    // Stopping both timers drops any pending device notice, and restarting this
-                    // one resets its 100ms wait, so a burst of messages gives one call 100ms after
-                    // the last.
+                    // Stopping both timers drops any pending device notice, since the display
+                    // handler restarts every panel, and restarting this one resets its 100ms
+                    // wait, so a burst of messages gives one call 100ms after the last.
                     timDispChange.Stop();
                     timDevChange.Stop();
                     timDispChange.Start();
@@ -72,9 +72,8 @@ namespace TPManager
                 case 0x219:   //WM_DEVICECHANGE
                 {
                     GlobalCommon.GlobalFunction.Utility.DbgLog("Catch event at device change.");
-                    // As with the display case, any pending display notice is dropped and only the
-                    // device notice fires.
-                    timDispChange.Stop();                    
+                    // A pending display notice is kept: a new monitor sends both messages, and only
+                    // the display handler remaps the panels.
                     timDevChange.Stop();
                     timDevChange.Start();
                 }
