@@ -873,6 +873,8 @@ namespace Calibrator
                         sf.Alignment = StringAlignment.Center;
                         // The prompt is centred horizontally at one sixth of the form height.
                         gx.DrawString(iniMessage, f, Brushes.Black, (float)(this.Width / 2), (float)(this.Height / 6), sf);
+                        f.Dispose();
+                        sf.Dispose();
 
                         //回答を書き込む
                         //十字の上に、バツを重ねて描写する
@@ -881,6 +883,7 @@ namespace Calibrator
                             Bitmap MarkerB = (Bitmap)bmpMarker_CenterAfter.Clone();
                             Point Marker_P = GetTargetPointer( MarkerPos , MarkerB );
                             gx.DrawImage( MarkerB, Marker_P.X, Marker_P.Y );
+                            MarkerB.Dispose();
                         }
 
                         // The slot is added after the earlier marks are drawn, so the target now
@@ -888,6 +891,7 @@ namespace Calibrator
                         oldTarget.Add( TargetDrawCount );
 
                         gx.DrawImage( bmpMarker, ImagePos.X, ImagePos.Y );
+                        bmpMarker.Dispose();
 
                         pnlBase.Invalidate();
                         TimeOutTimerChange( true );
@@ -1907,6 +1911,8 @@ namespace Calibrator
                     sf.Alignment = StringAlignment.Center;
                     gx.DrawString( iniEndMessageTop, f, Brushes.Black, (float)( this.Width / 2 ), (float)( this.Height / 4 ), sf );
                     gx.DrawString( iniEndMessageBottom, f, Brushes.Black, (float)( this.Width / 2 ), (float)( this.Height * 4 / 6 ), sf );
+                    f.Dispose();
+                    sf.Dispose();
 
                     pnlBase.Invalidate();
                 }
@@ -2145,16 +2151,17 @@ namespace Calibrator
 
 			if( 0 < iniClickArea )
 			{
-				// p is the tolerance as a percentage of the screen size. Example: a screen 1920
-				// wide and CalibrationClickArea 5 give p.X = 96.
-				p.X = (int)(screenX * (iniClickArea / 100f));
-				p.Y = (int)(screenY * (iniClickArea / 100f));
+				// p is the tolerance as a percentage of the 0..1023 panel range, which the loop
+				// below scales to the screen. Example: CalibrationClickArea 5 gives p.X = 51.
+				p.X = (int)(1023 * (iniClickArea / 100f));
+				p.Y = (int)(1023 * (iniClickArea / 100f));
 			}
 
 			for( int i = 0; i < 9; i++ )
 			{
-				// Continuing the example, slot 0 with X 165 gives x = (165 − 96) × 1920 / 1023 =
-				// 129 and width = 192 × 1920 / 1023 = 360. With CalibrationClickArea 0 every
+				// Continuing the example on a screen 1920 wide, slot 0 with X 165 gives x =
+				// (165 − 51) × 1920 / 1023 = 213 and width = 102 × 1920 / 1023 = 191, 5 % of the
+				// screen on each side of the point. With CalibrationClickArea 0 every
 				// rectangle is empty, and MouseUp then skips the area checks.
 				int x = (iniPoint[i].X - p.X) * screenX / 1023;
 				int y = (iniPoint[i].Y - p.Y) * screenY / 1023;
