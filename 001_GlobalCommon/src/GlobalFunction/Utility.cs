@@ -65,7 +65,7 @@ namespace GlobalCommon.GlobalFunction
         #endregion
         #endregion
 
-        #region [AutoTS]Utility
+        #region Utility
         /// <summary>
         /// Utility.StringFromCString
         /// C++やVCの char* 等をCSのStringへ変換します。
@@ -356,7 +356,7 @@ namespace GlobalCommon.GlobalFunction
         {
             // Masking off the sign bit keeps the tick count in 0 through int.MaxValue, so it wraps
             // to 0 about every 24.9 days instead of going negative.
-            return (int)(Environment.TickCount & int.MaxValue);
+            return Environment.TickCount & int.MaxValue;
         }
 
         public static int ElapseGetTickCountUHC(int UHCCount)
@@ -427,9 +427,7 @@ namespace GlobalCommon.GlobalFunction
         /// <returns>バージョン文字列（Major.Minor）</returns>
         public static string GetVersionMajorMinorString()
         {
-            int major = Assembly.GetExecutingAssembly().GetName().Version.Major;
-
-            return (major.ToString() + "." +
+            return (Assembly.GetExecutingAssembly().GetName().Version.Major.ToString() + "." +
                     Assembly.GetExecutingAssembly().GetName().Version.Minor.ToString ());
         }
 
@@ -450,11 +448,9 @@ namespace GlobalCommon.GlobalFunction
                     return retColor;
                 }
 
-                string fmtStr = colorStr;
-
                 // "#RRGGBB" becomes "0xRRGGBB", which FromHtml parses as a number. The length
                 // check has already rejected short forms like "#RGB".
-                retColor = ColorTranslator.FromHtml(fmtStr.Replace("#", "0x"));
+                retColor = ColorTranslator.FromHtml(colorStr.Replace("#", "0x"));
 
                 return retColor;
             }
