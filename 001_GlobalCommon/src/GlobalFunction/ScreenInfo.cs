@@ -80,8 +80,8 @@ namespace GlobalCommon.GlobalFunction
                 return true;
             }
 
-            // A dwFlags value of exactly 1 is MONITORINFOF_PRIMARY.
-            ScreenInfo s = new ScreenInfo(mi.szDevice, ((mi.dwFlags == 1) ? true : false),
+            // Only a dwFlags value of exactly MONITORINFOF_PRIMARY marks the primary monitor.
+            ScreenInfo s = new ScreenInfo(mi.szDevice, ((mi.dwFlags == W32FixedValue.MONITORINFOF_PRIMARY) ? true : false),
                 mi.rcMonitor.left, mi.rcMonitor.top, mi.rcMonitor.right - mi.rcMonitor.left, (mi.rcMonitor.bottom - mi.rcMonitor.top),
                 mi.rcWork.left, mi.rcWork.top, mi.rcWork.right - mi.rcWork.left, (mi.rcWork.bottom - mi.rcWork.top));
             DisplayList.Add(s);
