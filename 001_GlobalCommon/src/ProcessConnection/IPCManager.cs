@@ -38,7 +38,7 @@ namespace GlobalCommon.ProcessConnection {
 		/// <summary>
 		/// Set only after channel setup succeeds, so it is still false if Initialize throws.
 		/// </summary>
-		private bool Mode;
+		private bool IsServerMode;
 
 		#endregion
 
@@ -152,10 +152,10 @@ namespace GlobalCommon.ProcessConnection {
 				this.connection = new IPCConnection();
 
 				//処理対象の登録
-				foreach (IPCConnection.CallEventHandler tmp in callback) {
+				foreach (IPCConnection.CallEventHandler handler in callback) {
 					// Every handler is added in array order; with several handlers an event
 					// returns only the last handler's value.
-					this.connection.OnCall += new IPCConnection.CallEventHandler(tmp.Invoke);
+					this.connection.OnCall += new IPCConnection.CallEventHandler(handler.Invoke);
 				}
 
 				//公開
@@ -183,7 +183,7 @@ namespace GlobalCommon.ProcessConnection {
 
 				#endregion
 			}
-			this.Mode = ServerMode;
+			this.IsServerMode = ServerMode;
 		}
 
 		#endregion
@@ -203,8 +203,7 @@ namespace GlobalCommon.ProcessConnection {
 
 			// This is a remote call in client mode and may throw remoting exceptions if the
 			// service is gone.
-			DriverResponse ret = this.connection.DataTrance(request);
-			return ret;
+			return this.connection.DataTrance(request);
 		}
 
 		#endregion
