@@ -82,7 +82,7 @@ namespace GlobalCommon.IniData
         private const int INI_DEFAULT_REBOOT_TPMANAGER_COUNT_MAX = 100;
     
         //TPManager path change リトライ間隔[ms]
-        private const string INI_KEY_REBOOT_TPMANAGERL_INTERVAL = "TPManagerRebootInterval";
+        private const string INI_KEY_REBOOT_TPMANAGER_INTERVAL = "TPManagerRebootInterval";
         private const int INI_DEFAULT_REBOOT_TPMANAGER_INTERVAL = 3000;
         private const int INI_DEFAULT_REBOOT_TPMANAGER_INTERVAL_MIN = 100;
         private const int INI_DEFAULT_REBOOT_TPMANAGER_INTERVAL_MAX = 100000;
@@ -669,8 +669,7 @@ namespace GlobalCommon.IniData
         /// </summary>
         public override string ToString()
         {
-            string notFoundStr = "Not Found.";
-            if (!Available()) return notFoundStr;
+            if (!Available()) return "Not Found.";
             return IniFilePath;
         }
 
@@ -794,7 +793,7 @@ namespace GlobalCommon.IniData
                 else if (INI_DEFAULT_REBOOT_TPMANAGER_COUNT_MAX < TPMgrRebootCount) TPMgrRebootCount = INI_DEFAULT_REBOOT_TPMANAGER_COUNT_MAX;
             }
 
-            isEnable = Utility.getIniString(filepath, INI_KEY_SECTION, INI_KEY_REBOOT_TPMANAGERL_INTERVAL, INI_DEFAULT_REBOOT_TPMANAGER_INTERVAL.ToString(), sb, true);
+            isEnable = Utility.getIniString(filepath, INI_KEY_SECTION, INI_KEY_REBOOT_TPMANAGER_INTERVAL, INI_DEFAULT_REBOOT_TPMANAGER_INTERVAL.ToString(), sb, true);
             if (isEnable)
             {
                 TPMgrRebootInterval = Utility.ConvertStringToInt(sb.ToString(), INI_DEFAULT_REBOOT_TPMANAGER_INTERVAL);
@@ -1003,12 +1002,12 @@ namespace GlobalCommon.IniData
 
         /// <summary>
         /// Iniファイルの情報をmergeする
-        /// soruceFileの項目をdestFileに書き込む処理
+        /// sourceFileの項目をdestFileに書き込む処理
         /// </summary>
-        /// <param name="soruceFile"></param>
+        /// <param name="sourceFile"></param>
         /// <param name="destFile"></param>
         /// <returns></returns>
-        public static bool MergeINI(string soruceFile, string destFile)
+        public static bool MergeINI(string sourceFile, string destFile)
         {
             bool ret = true;
 
@@ -1016,11 +1015,11 @@ namespace GlobalCommon.IniData
             {
                 // Encoding.Default is the system ANSI code page. Section and key names are
                 // therefore decoded with that code page on both read and write.
-                List<string> sectionList = GetSectionAll(soruceFile);
+                List<string> sectionList = GetSectionAll(sourceFile);
 
                 foreach (string section in sectionList)
                 {
-                    Dictionary<string, string> keyAndValue = GetKeyValueAll(soruceFile, section);
+                    Dictionary<string, string> keyAndValue = GetKeyValueAll(sourceFile, section);
                     foreach (KeyValuePair<string, string> keyValue in keyAndValue)
                     {
                         ret &= W32Function.WritePrivateProfileString(section, keyValue.Key, keyValue.Value, destFile);
