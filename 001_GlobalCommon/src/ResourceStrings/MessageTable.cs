@@ -117,14 +117,14 @@ namespace GlobalCommon.ResourceStrings
             {
                 // Hashtable returns null for an absent key instead of throwing, so a missing ID
                 // falls through to the UNKNOWN_MSG text.
-                object obj = this.msgHash[id];
-                if (obj != null)
+                object message = this.msgHash[id];
+                if (message != null)
                 {
                     // With no arguments the text is returned verbatim, so braces in a message only
                     // matter when arguments are passed.
                     if ((args == null) || (args.Length == 0))
                     {
-                        ExportMessage = obj.ToString();
+                        ExportMessage = message.ToString();
                     }
                     else
                     {
@@ -133,7 +133,7 @@ namespace GlobalCommon.ResourceStrings
                             // A message with a placeholder index beyond the supplied arguments,
                             // such as {2} with two arguments, throws FormatException and yields
                             // the INVALIDARGS_MSG text.
-                            ExportMessage = String.Format(obj.ToString(), args);
+                            ExportMessage = String.Format(message.ToString(), args);
                         }
                         catch (FormatException)
                         {
@@ -165,7 +165,7 @@ namespace GlobalCommon.ResourceStrings
             // The Hashtable is cleared before anything else, so a failed reload leaves the table
             // empty, not holding the previous messages.
             String targetFilePath = "";
-            Microsoft.VisualBasic.FileIO.TextFieldParser p = null;
+            Microsoft.VisualBasic.FileIO.TextFieldParser parser = null;
             
             try
             {
@@ -201,41 +201,41 @@ namespace GlobalCommon.ResourceStrings
 													  String.Format (MESSAGE_FILE, TargetCulture));
                         if (File.Exists(targetFilePath) == true)
                         {
-                            p = new Microsoft.VisualBasic.FileIO.TextFieldParser
+                            parser = new Microsoft.VisualBasic.FileIO.TextFieldParser
 											(targetFilePath,
 											 Encoding.GetEncoding(MessageTable.DefaultEncoding));
 
-                            p.TextFieldType =Microsoft.VisualBasic.FileIO.FieldType.Delimited;
-                            p.Delimiters = new string[] { "," };
+                            parser.TextFieldType =Microsoft.VisualBasic.FileIO.FieldType.Delimited;
+                            parser.Delimiters = new string[] { "," };
                             // Lines starting with "//" or "*" are skipped as comments, so a
                             // message key cannot begin with either.
-                            p.CommentTokens = new string[] { "//", "*" };
-                            p.HasFieldsEnclosedInQuotes = true;
+                            parser.CommentTokens = new string[] { "//", "*" };
+                            parser.HasFieldsEnclosedInQuotes = true;
                             // Leading and trailing spaces in messages are kept as written.
-                            p.TrimWhiteSpace = false;
+                            parser.TrimWhiteSpace = false;
 							Utility.DbgLog("Find a resource file:{0}", targetFilePath);
                             break;
                         }
                     }
 
                     // No candidate file exists for any culture.
-                    if (p == null)
+                    if (parser == null)
                     {
                         return false;
                     }
 
-                    while (!(p.EndOfData))
+                    while (!(parser.EndOfData))
                     {
-                        string[] strTmp = p.ReadFields();
+                        string[] fields = parser.ReadFields();
 
                         // Rows with fewer than two fields are ignored; a third field is allowed
                         // and not read.
-                        if (strTmp.Length >= 2) // Tag, Msg, (Lang as optional)
+                        if (fields.Length >= 2) // Tag, Msg, (Lang as optional)
                         {
                             // Remove before Add lets a later duplicate key overwrite an earlier
                             // one instead of throwing.
-                            this.msgHash.Remove(strTmp[0]);
-                            this.msgHash.Add(strTmp[0], strTmp[1]);
+                            this.msgHash.Remove(fields[0]);
+                            this.msgHash.Add(fields[0], fields[1]);
                         }
                     }
                     Utility.DbgLog("Resource file include end. (count:{0})", msgHash.Count);
@@ -252,7 +252,7 @@ namespace GlobalCommon.ResourceStrings
             finally
             {
                 // The parser is closed on success and when reading throws.
-                if (p != null) p.Close();
+                if (parser != null) parser.Close();
             }
 
             return true;
