@@ -262,15 +262,15 @@ namespace GlobalCommon.RegistryRap
         /// <returns>true：成功 false：失敗</returns>
         override protected bool WriteRegistry_Core(string filepath, RegistryKey MouseDCRange, bool WriteDoubleClickRange)
         {
-            // bresult collects failures, which is why each file result is negated. Every step
+            // isFailed collects failures, which is why each file result is negated. Every step
             // still runs after a failure. Registry writes return nothing and report errors only by
             // throwing.
-            bool bresult = false;
+            bool isFailed = false;
 
             // フィルタ情報
             if (filepath != null)
             {
-                bresult |= !setIniString(filepath, "_Filter", UsefulFlag ? "1" : "0");
+                isFailed |= !setIniString(filepath, "_Filter", UsefulFlag ? "1" : "0");
             }
             else
             {
@@ -281,7 +281,7 @@ namespace GlobalCommon.RegistryRap
             // ポート情報
             if (filepath != null)
             {
-                bresult |= !setIniString(filepath, "_Port", SerialPortName);
+                isFailed |= !setIniString(filepath, "_Port", SerialPortName);
             }
             else
             {
@@ -293,7 +293,7 @@ namespace GlobalCommon.RegistryRap
             // 給電情報
             if (filepath != null)
             {
-                bresult |= !setIniString(filepath, "_PowerSupply", PowerSupply ? "1" : "0");
+                isFailed |= !setIniString(filepath, "_PowerSupply", PowerSupply ? "1" : "0");
             }
             else
             {
@@ -302,9 +302,9 @@ namespace GlobalCommon.RegistryRap
 
             // Base values are written after the serial ones, and a base failure also makes the
             // result false.
-            bresult |= !base.WriteRegistry_Core(filepath, MouseDCRange, WriteDoubleClickRange);
+            isFailed |= !base.WriteRegistry_Core(filepath, MouseDCRange, WriteDoubleClickRange);
 
-            return !bresult;
+            return !isFailed;
         }
 
         /// <summary>
