@@ -2035,10 +2035,10 @@ namespace GlobalCommon.RegistryRap
                 rrv.RightClickWidth = int.Parse(strBuff);
 
                 // USBコネクタ部品名強制指定
-                string[] RegKeyName = new string[] { "USB_ID_0_Path",
-                                                   "USB_ID_1_Path",
-                                                   "USB_ID_2_Path",
-                                                   "USB_ID_3_Path"};
+                string[] usbIdPathNames = new string[] { "USB_ID_0_Path",
+                                                       "USB_ID_1_Path",
+                                                       "USB_ID_2_Path",
+                                                       "USB_ID_3_Path"};
 
                 // USB_IDの各ポート値を再取得
                 strBuff = regkey.GetValue("CompulsionUSB", false).ToString();
@@ -2046,7 +2046,7 @@ namespace GlobalCommon.RegistryRap
                 rrv.USB_ID_Path = new string[4];
                 for (int i = 0; i < 4; i++)
                 {
-                    strBuff = regkey.GetValue(RegKeyName[i], "").ToString();
+                    strBuff = regkey.GetValue(usbIdPathNames[i], "").ToString();
                     // Only paths beginning with \\ are kept. Anything else, including a missing
                     // value, becomes an empty string.
                     if (strBuff == null || !strBuff.StartsWith(@"\\"))
@@ -2142,20 +2142,20 @@ namespace GlobalCommon.RegistryRap
                 // written, with an empty string for a missing or malformed path.
                 if (value.CompulsionUSB)
                 {
-                    string[] RegKeyName = new string[] { "USB_ID_0_Path",
-                                                       "USB_ID_1_Path",
-                                                       "USB_ID_2_Path",
-                                                       "USB_ID_3_Path"};
+                    string[] usbIdPathNames = new string[] { "USB_ID_0_Path",
+                                                           "USB_ID_1_Path",
+                                                           "USB_ID_2_Path",
+                                                           "USB_ID_3_Path"};
 
                     for (int i = 0; i < 4; i++)
                     {
                         if (value.USB_ID_Path[i] != null && value.USB_ID_Path[i].StartsWith(@"\\"))
                         {
-                            regkey.SetValue(RegKeyName[i], value.USB_ID_Path[i], RegistryValueKind.String);
+                            regkey.SetValue(usbIdPathNames[i], value.USB_ID_Path[i], RegistryValueKind.String);
                         }
                         else
                         {
-                            regkey.SetValue(RegKeyName[i], "", RegistryValueKind.String);
+                            regkey.SetValue(usbIdPathNames[i], "", RegistryValueKind.String);
                         }
                     }
                 }
@@ -2374,7 +2374,7 @@ namespace GlobalCommon.RegistryRap
                     // Areas numbered 1 to 10 that are not one of the halves get the area prefix
                     // followed by their number, for example the prefix plus "3". Anything else is
                     // labelled as an unknown area.
-                    if (1 <= (int)oac && (int)oac <= 10)
+                    if (1 <= (int)oac && (int)oac <= (int)OperationAreaCollection.PhysicalMax)
                     {
                         name = InLocal.GlobalResourceTranslator.GetCommonString(InLocal.ResStrCommon.OperationAreaPrefix) + ((int)oac).ToString();
                     }
