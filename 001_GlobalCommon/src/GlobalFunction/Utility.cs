@@ -683,7 +683,7 @@ namespace GlobalCommon.GlobalFunction
         {
             int len = bytes.Length;
 
-            bool Unicode = false;
+            bool isBinary = false;
 
             //NUL
             for (int i = 0; i < len; i++)
@@ -695,7 +695,7 @@ namespace GlobalCommon.GlobalFunction
                 if (0x00 <= b && b <= 0x06 || b == 0x7f || b == 0xff)
                 {
                     //BINARYである
-                    Unicode = true;
+                    isBinary = true;
                     if (b == 0x00 && i < len - 1 && bytes[i + 1] <= 0x7f)
                     {
                         return Encoding.Unicode;
@@ -703,26 +703,26 @@ namespace GlobalCommon.GlobalFunction
                 }
             }
 
-            if (Unicode)
+            if (isBinary)
                 return null;
 
             //----------------------------------------
             //ISO-2022-JP(JIS)かを調べる
             //----------------------------------------
             //ISO-2022-JPは、ESC($@ ESC$B ESC(J ESC(B ESC(Iのいずれかを含んでいる
-            bool isJIS = true;
+            bool isAscii = true;
             for (int i = 0; i < len; i++)
             {
                 byte b = bytes[i];
                 // Text with no ESC byte and no high byte is treated as plain ASCII.
                 if (b == 0x1b || 0x80 <= b)
                 {
-                    isJIS = false;
+                    isAscii = false;
                     break;
                 }
             }
 
-            if (isJIS)
+            if (isAscii)
             {
                 //テストに合格
                 return Encoding.ASCII;
