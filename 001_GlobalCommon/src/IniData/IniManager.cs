@@ -570,10 +570,10 @@ namespace GlobalCommon.IniData
                     INI_KEY_FILENAME);
 
             PathRegistryUSBEnable = false;
-            PathRegistryUSB = "SYSTEM\\CurrentControlSet\\Services\\MES_2X\\";
+            PathRegistryUSB = INI_DEFAULT_PATHREGISTRY_USB;
 
             PathRegistrySERIALEnable = false;
-            PathRegistrySERIAL = "SYSTEM\\CurrentControlSet\\Services\\SELBELIO\\";
+            PathRegistrySERIAL = INI_DEFAULT_PATHREGISTRY_SERIAL;
 
             LogLevelEnable = false;
             LogLevel = Utility.LogLevel.ErrL.ToString();
