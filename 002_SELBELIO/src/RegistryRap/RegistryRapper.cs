@@ -221,7 +221,7 @@ namespace SELBELIO.RegistryRap
             }
             set
             {
-                Boolean flag = false;
+                Boolean found = false;
                 // Only values listed in CalibrationPointEnum are kept; any other value, including
                 // 0, becomes 4.
                 foreach (Int32 val in GlobalCommon.DefaultValue.RegDefault.CalibrationPointEnum)
@@ -229,12 +229,12 @@ namespace SELBELIO.RegistryRap
                     if (val == value)
                     {
                         _pointCount = value;
-                        flag = true;
+                        found = true;
                         break;
                     }
                 }
 
-                if (flag == false)
+                if (found == false)
                 {
                     _pointCount = 4;
                 }
@@ -250,7 +250,7 @@ namespace SELBELIO.RegistryRap
             }
             set
             {
-                Boolean flag = false;
+                Boolean found = false;
                 // Only values listed in CalibrationTimeOutEnum are kept; any other value becomes
                 // 15.
                 foreach (Int32 val in GlobalCommon.DefaultValue.RegDefault.CalibrationTimeOutEnum)
@@ -258,12 +258,12 @@ namespace SELBELIO.RegistryRap
                     if (val == value)
                     {
                         _calibrationTimeOut = value;
-                        flag = true;
+                        found = true;
                         break;
                     }
                 }
 
-                if (flag == false)
+                if (found == false)
                 {
                     _calibrationTimeOut = 15;
                 }
@@ -630,15 +630,15 @@ namespace SELBELIO.RegistryRap
 
             // The state is hashed again with the current field values and compared byte by byte
             // with the baseline.
-            byte[] Hash2 = HashCalc();
+            byte[] currentHash = HashCalc();
 
-            if (Hash2.Length != Hash.Length)
+            if (currentHash.Length != Hash.Length)
             {
                 return true;
             }
-            for (int i = 0; i < Hash2.Length; i++)
+            for (int i = 0; i < currentHash.Length; i++)
             {
-                if (Hash2[i] != Hash[i])
+                if (currentHash[i] != Hash[i])
                 {
                     return true;
                 }
@@ -735,23 +735,23 @@ namespace SELBELIO.RegistryRap
                 return false;
             }
 
-            RegistryKey regedit = null;
+            RegistryKey mouseKey = null;
 
             try
             {
                 // The double-click ranges come from the user's mouse settings under HKCU, not from
                 // the device key.
-                regedit = Registry.CurrentUser.OpenSubKey(@"Control Panel\Mouse", false);
-                if (regedit == null)
+                mouseKey = Registry.CurrentUser.OpenSubKey(@"Control Panel\Mouse", false);
+                if (mouseKey == null)
                 {
                     return false;
                 }
 
                 //入力位置検出領域
-                string operationARea = RegKey.GetValue("OperationArea", GlobalCommon.DefaultValue.OperationAreaCollection.SELBELIO_AREA_A1024).ToString();
+                string operationArea = RegKey.GetValue("OperationArea", GlobalCommon.DefaultValue.OperationAreaCollection.SELBELIO_AREA_A1024).ToString();
                 // Enum.Parse accepts a member name or a number; text it cannot parse throws, which
                 // ends the whole load with false.
-                OperationArea = (GlobalCommon.DefaultValue.OperationAreaCollection)Enum.Parse(typeof(GlobalCommon.DefaultValue.OperationAreaCollection), operationARea);
+                OperationArea = (GlobalCommon.DefaultValue.OperationAreaCollection)Enum.Parse(typeof(GlobalCommon.DefaultValue.OperationAreaCollection), operationArea);
                 //ドライバーの有効フラグ                
                 var driverEnable = RegKey.GetValue("DriverEnable", true).ToString();
                 DriverEnable = GlobalCommon.GlobalFunction.Utility.ConvertStringToBool(driverEnable, true);
@@ -777,10 +777,10 @@ namespace SELBELIO.RegistryRap
                 BeepLength = GlobalCommon.GlobalFunction.Utility.ConvertStringToInt(beeptime, 55);
 
                 //ダブルクリック判定上下
-                var dcVert = regedit.GetValue("DoubleClickHeight", 30).ToString();
+                var dcVert = mouseKey.GetValue("DoubleClickHeight", 30).ToString();
                 DoubleClickRangeVertical = GlobalCommon.GlobalFunction.Utility.ConvertStringToInt(dcVert, 30);
                 //ダブルクリック判定左右
-                var dcHorz = regedit.GetValue("DoubleClickWidth", 30).ToString();
+                var dcHorz = mouseKey.GetValue("DoubleClickWidth", 30).ToString();
                 DoubleClickRangeHorizontal = GlobalCommon.GlobalFunction.Utility.ConvertStringToInt(dcHorz, 30);
 
                 //Workaround処理：StabilizationがOUTなどで拡張されているかどうか
@@ -862,10 +862,10 @@ namespace SELBELIO.RegistryRap
 
             finally
             {
-                if (regedit != null)
+                if (mouseKey != null)
                 {
-                    regedit.Close();
-                    regedit = null;
+                    mouseKey.Close();
+                    mouseKey = null;
                 }
                 // Registry keyを閉じる
                 RegistryKeyClose();
@@ -939,8 +939,6 @@ namespace SELBELIO.RegistryRap
 
         public bool CoordinatesCheck()
         {
-            Boolean flag = true;
-
             // Only the first PointCount points are checked, each axis against 0..1023; the cross
             // points are not checked.
             for (int i = 0; i < this.PointCount; i++)
@@ -962,7 +960,7 @@ namespace SELBELIO.RegistryRap
                     return false;
                 }
             }
-            return flag;
+            return true;
         }
         #endregion 
 
@@ -1034,15 +1032,15 @@ namespace SELBELIO.RegistryRap
                 return false;
             }
 
-            byte[] Hash2 = HashCalc();
+            byte[] currentHash = HashCalc();
 
-            if (Hash2.Length != Hash.Length)
+            if (currentHash.Length != Hash.Length)
             {
                 return true;
             }
-            for (int i = 0; i < Hash2.Length; i++)
+            for (int i = 0; i < currentHash.Length; i++)
             {
-                if (Hash2[i] != Hash[i])
+                if (currentHash[i] != Hash[i])
                 {
                     return true;
                 }
