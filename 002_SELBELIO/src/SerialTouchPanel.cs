@@ -649,7 +649,7 @@ namespace SELBELIO
         /// </summary>
         /// <param name="PortName"></param>
         /// <returns></returns>
-        public bool Open(string PortName, bool RetryFlg)
+        public bool Open(string PortName, bool noRetry)
         {
             try
             {
@@ -735,7 +735,7 @@ namespace SELBELIO
                         DisposalSerialBuffer();
 
                         // デバイスリセットコマンド送信
-                        if (!TpdDeviceReset(RetryFlg))
+                        if (!TpdDeviceReset(noRetry))
                         {
                             _targetDevice.Close();
                             return false;
@@ -1330,7 +1330,7 @@ namespace SELBELIO
         private bool TpdRateConfiguration(bool isInitEEPROM)
         {
             short retValue;
-            W32Struct.TPD_EEPROM_LOAD_DATA initDate;
+            W32Struct.TPD_EEPROM_LOAD_DATA initData;
 
             try
             {
@@ -1361,13 +1361,13 @@ namespace SELBELIO
                     // false, so this write does not nest.
                     if (isInitEEPROM && idc_TPDCMD_RESULT.GetNAKReason(retValue) == idc_TPDCMD_RESULT.CMDRESULT_NAK_EEPROMEMPTY)
                     {
-                        initDate = new W32Struct.TPD_EEPROM_LOAD_DATA();
-                        initDate.PointNum = 4;
-                        initDate.RAW_X = new ushort[] { 102, 921, 102, 921 };
-                        initDate.RAW_Y = new ushort[] { 102, 102, 921, 921 };
-                        initDate.CAL_X = new ushort[] { 102, 921, 102, 921 };
-                        initDate.CAL_Y = new ushort[] { 102, 102, 921, 921 };
-                        TpdDeviceSetupCalibrationManual(ref initDate);
+                        initData = new W32Struct.TPD_EEPROM_LOAD_DATA();
+                        initData.PointNum = 4;
+                        initData.RAW_X = new ushort[] { 102, 921, 102, 921 };
+                        initData.RAW_Y = new ushort[] { 102, 102, 921, 921 };
+                        initData.CAL_X = new ushort[] { 102, 921, 102, 921 };
+                        initData.CAL_Y = new ushort[] { 102, 102, 921, 921 };
+                        TpdDeviceSetupCalibrationManual(ref initData);
                     }
                 }
                 return true;
@@ -1500,7 +1500,7 @@ namespace SELBELIO
         private bool TpdDeviceSetupCalibration()
         {
             idc_TPDCMD cmd;
-            byte point5x = 0, point5y = 0;
+            byte pointNumX = 0, pointNumY = 0;
             List<byte> sendBytes = new List<byte>();
             RegistryRap.RegistryRapper tempReg;
             int execCnt = 0;
@@ -1542,8 +1542,8 @@ namespace SELBELIO
                     case 4:
                     {
                         cmd = idc_TPDCMD.TPDCMD_MODE_SETUP_1;
-                        point5x = 2;
-                        point5y = 2;
+                        pointNumX = 2;
+                        pointNumY = 2;
                         break;
                     }
                     case 5:
@@ -1554,8 +1554,8 @@ namespace SELBELIO
                     case 9:
                     {
                         cmd = idc_TPDCMD.TPDCMD_MODE_SETUP_1;
-                        point5x = 3;
-                        point5y = 3;
+                        pointNumX = 3;
+                        pointNumY = 3;
                         break;
                     }
                     default:
@@ -1569,8 +1569,8 @@ namespace SELBELIO
                 // キャリブレーションデータを連結
                 if (cmd == idc_TPDCMD.TPDCMD_MODE_SETUP_1)
                 {
-                    sendBytes.Add(point5x);
-                    sendBytes.Add(point5y);
+                    sendBytes.Add(pointNumX);
+                    sendBytes.Add(pointNumY);
                 }
                 // Each point is 8 bytes, big-endian: raw X, raw Y, expected X, expected Y. At most
                 // 9 points are sent. Example for 9 points: 2 + 72 + 4 trailer bytes = 78 bytes.
@@ -1647,7 +1647,7 @@ namespace SELBELIO
         private bool TpdDeviceSetupCalibrationManual(ref W32Struct.TPD_EEPROM_LOAD_DATA CalibData)
         {
             idc_TPDCMD cmd;
-            byte point5x = 0, point5y = 0;
+            byte pointNumX = 0, pointNumY = 0;
             List<byte> sendBytes = new List<byte>();
             int execCnt = 0;
 
@@ -1677,8 +1677,8 @@ namespace SELBELIO
                     case 4:
                         {
                             cmd = idc_TPDCMD.TPDCMD_MODE_SETUP_1;
-                            point5x = 2;
-                            point5y = 2;
+                            pointNumX = 2;
+                            pointNumY = 2;
                             break;
                         }
                     case 5:
@@ -1689,8 +1689,8 @@ namespace SELBELIO
                     case 9:
                         {
                             cmd = idc_TPDCMD.TPDCMD_MODE_SETUP_1;
-                            point5x = 3;
-                            point5y = 3;
+                            pointNumX = 3;
+                            pointNumY = 3;
                             break;
                         }
                     default:
@@ -1703,8 +1703,8 @@ namespace SELBELIO
                 // キャリブレーションデータを連結
                 if (cmd == idc_TPDCMD.TPDCMD_MODE_SETUP_1)
                 {
-                    sendBytes.Add(point5x);
-                    sendBytes.Add(point5y);
+                    sendBytes.Add(pointNumX);
+                    sendBytes.Add(pointNumY);
                 }
                 // The same 8-byte big-endian layout per point as the registry path. The loop is
                 // limited by PointNum, and at most 9 points are sent.
@@ -2022,7 +2022,7 @@ namespace SELBELIO
         /// デバイスのリセット
         /// </summary>
         /// <returns>処理結果</returns>
-        private bool TpdDeviceReset(bool RetryFlg)
+        private bool TpdDeviceReset(bool noRetry)
         {
             short retValue=0;
             DebugLog("debug info", "TpdDeviceReset start.");
@@ -2058,7 +2058,7 @@ namespace SELBELIO
                         DebugLog("debug info", "TpdDeviceReset end.");
                         return true;
                     }
-                    if (RetryFlg)
+                    if (noRetry)
                     {
                         DebugLog("debug info", "TpdDeviceReset NoRetry Error end.");
                         break;
