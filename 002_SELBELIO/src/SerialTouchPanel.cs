@@ -288,7 +288,7 @@ namespace SELBELIO
             }
             public static byte GetNAKReason(short value)
             {
-                return (byte)((byte)value & 0xFF);
+                return (byte)(value & 0xFF);
             }
         }
 
@@ -987,7 +987,6 @@ namespace SELBELIO
         private void DisposalSerialBuffer()
         {
             byte[] dummy;
-            int rcvLen;
 
             try
             {
@@ -997,7 +996,7 @@ namespace SELBELIO
                     while (_targetDevice.BytesToRead != 0)
                     {
                         // 受信データが空になるまで全て破棄する
-                        rcvLen = _targetDevice.Read(dummy, 0, dummy.Length);
+                        _targetDevice.Read(dummy, 0, dummy.Length);
                     }
                 }
             }
@@ -1196,8 +1195,7 @@ namespace SELBELIO
                                 {
                                     // The current mode byte is returned in the high byte of X,
                                     // with STAT 0xFF as the marker.
-                                    TPDPACKET status = new TPDPACKET((byte)0xFF, (ushort)(_nowDeviceMode << 8), 0);
-                                    OutBuffer = status;
+                                    OutBuffer = new TPDPACKET(0xFF, (ushort)(_nowDeviceMode << 8), 0);
                                 }
                                 break;
                             }
@@ -1876,7 +1874,7 @@ namespace SELBELIO
             {
                 Info = new TPD_DEVINFO(
                     _targetDevice.PortName,
-                    ((((_regdata.UsefulFlag) && IsOpen) ? 1 : 0) != 0),
+                    _regdata.UsefulFlag && IsOpen,
                     _isDeviceOnEEPROM,
                     _isHWCalibration,
                     _isDigitalMode);
