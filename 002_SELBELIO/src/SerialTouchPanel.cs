@@ -549,17 +549,17 @@ namespace SELBELIO
                 idc_TPDCMD_DIRECTION.DEVICE_TO_HOST,
                 new byte[1] { 0x15 },
                 0,
-                255),
+                idm_TPDMODE.DEVICE_STATE_NOSWT),
         };
 
         private SerialPort _targetDevice = null;
         private int _rcvLen = 0;
         private byte[] _rcvBytes = new byte[(int)(idp_TPDPACKET_SIZE.MAX)];
 
-        private byte _peid_up = 0x10;
-        private byte _peid_down = 0x11;
+        private byte _peid_up = TPDPACKET_STAT.TP_STAT_UP_00;
+        private byte _peid_down = TPDPACKET_STAT.TP_STAT_DOWN_00;
 
-        private TPDPACKET _lastPacket = new TPDPACKET(0x10, 0, 0);
+        private TPDPACKET _lastPacket = new TPDPACKET(TPDPACKET_STAT.TP_STAT_UP_00, 0, 0);
 
         private RegistryRap.SerialRegistryRapper _regdata = null;
         private byte _nowDeviceMode;
@@ -810,10 +810,10 @@ namespace SELBELIO
                 {
                     if (Math.Abs(DateTime.Now.Ticks - _beforeTick) > 1000000) //経過時間が100ms
                     {
-                        if (_readingByteCount > 0 && _rcvBytes[_readingByteCount - 1] == 0x12)
+                        if (_readingByteCount > 0 && _rcvBytes[_readingByteCount - 1] == TPDPACKET_STAT.TP_STAT_RESETREQUEST)
                         {
                             DebugLog("info", "ProcessTouchData 実は、リセットコマンドでした　その１");
-                            result = new TPDPACKET(0x12, 0, 0);
+                            result = new TPDPACKET(TPDPACKET_STAT.TP_STAT_RESETREQUEST, 0, 0);
                             return FinishTouchData(result);
                         }
                         else
@@ -881,13 +881,13 @@ namespace SELBELIO
                     }
                     
                     //リセットコマンドも5バイトなので、最後のバイトが0x12なら時間をチェックしてみる。
-                    if( _rcvLen != 4 && _rcvBytes[4] == 0x12 ) 
+                    if( _rcvLen != 4 && _rcvBytes[4] == TPDPACKET_STAT.TP_STAT_RESETREQUEST ) 
                     {
                         DebugLog("info", "ProcessTouchData リセットコマンドかも？？？？{0}", _beforeTick);
                         if (Math.Abs(DateTime.Now.Ticks - _beforeTick) > 1000000) //経過時間が100ms
                         {
                             DebugLog("info", "ProcessTouchData 実は、リセットコマンドでした　その２");
-                            result = new TPDPACKET(0x12, 0, 0);
+                            result = new TPDPACKET(TPDPACKET_STAT.TP_STAT_RESETREQUEST, 0, 0);
                             return FinishTouchData(result);
                         }
                     }
@@ -912,7 +912,7 @@ namespace SELBELIO
                     // can be told apart from the first release after a pen-down.
                     if (_lastPacket.STAT == _peid_up && _rcvBytes[0] == _peid_up)
                     {
-                        result.STAT = 0x0F;
+                        result.STAT = TPDPACKET_STAT.TP_STAT_SAUP;
                     }
                     else
                     {
@@ -922,11 +922,11 @@ namespace SELBELIO
                     DebugLog("info", "ProcessTouchData ペンアップend[0x{0}]", _rcvBytes[0].ToString("X02"));
 
                 }
-                else if (_rcvBytes[0] == 0x12)
+                else if (_rcvBytes[0] == TPDPACKET_STAT.TP_STAT_RESETREQUEST)
                 {
                     // リセット
                     DebugLog("info", "ProcessTouchData リセットstart[0x{0}]", _rcvBytes[0].ToString("X02"));
-                    result = new TPDPACKET(0x12, 0, 0);
+                    result = new TPDPACKET(TPDPACKET_STAT.TP_STAT_RESETREQUEST, 0, 0);
                     DebugLog("info", "ProcessTouchData リセットend[0x{0}]", _rcvBytes[0].ToString("X02"));
                 }
                 else
@@ -959,15 +959,15 @@ namespace SELBELIO
                     // Pen IDs with flag bits set (0x5x, 0x9x, 0xDx, chosen in TpdGetDeviceInfo)
                     // are folded back to plain 0x11 / 0x10, so callers only ever see those two
                     // values for pen events.
-                    case 0x51:  // ペンダウン中の何らかの情報通知は、ペンダウンに置き換える
-                    case 0x91:
-                    case 0xD1:
-                        result.STAT = 0x11;
+                    case TPDPACKET_STAT.TP_STAT_DOWN_01:  // ペンダウン中の何らかの情報通知は、ペンダウンに置き換える
+                    case TPDPACKET_STAT.TP_STAT_DOWN_10:
+                    case TPDPACKET_STAT.TP_STAT_DOWN_11:
+                        result.STAT = TPDPACKET_STAT.TP_STAT_DOWN_00;
                         break;
-                    case 0x50:  // ペンアップ中の何らかの情報通知は、ペンアップに置き換える
-                    case 0x90:
-                    case 0xD0:
-                        result.STAT = 0x10;
+                    case TPDPACKET_STAT.TP_STAT_UP_01:  // ペンアップ中の何らかの情報通知は、ペンアップに置き換える
+                    case TPDPACKET_STAT.TP_STAT_UP_10:
+                    case TPDPACKET_STAT.TP_STAT_UP_11:
+                        result.STAT = TPDPACKET_STAT.TP_STAT_UP_00;
                         break;
                     default:
                         break;
@@ -1195,7 +1195,7 @@ namespace SELBELIO
                                 {
                                     // The current mode byte is returned in the high byte of X,
                                     // with STAT 0xFF as the marker.
-                                    OutBuffer = new TPDPACKET(0xFF, (ushort)(_nowDeviceMode << 8), 0);
+                                    OutBuffer = new TPDPACKET(TPDPACKET_STAT.TP_STAT_PANELINFO, (ushort)(_nowDeviceMode << 8), 0);
                                 }
                                 break;
                             }
@@ -1306,7 +1306,7 @@ namespace SELBELIO
 
                 // 0xFF in AfterState means the command leaves the tracked mode unchanged; GETINFO
                 // uses this.
-                if (cmdInf.AfterState != 0xFF)
+                if (cmdInf.AfterState != idm_TPDMODE.DEVICE_STATE_NOSWT)
                 {
                     _nowDeviceMode = cmdInf.AfterState;
                 }
@@ -1774,7 +1774,7 @@ namespace SELBELIO
             CalibData = new W32Struct.TPD_EEPROM_LOAD_DATA();
 
             // 応答取得コマンドの取得
-            idc_TPDCMD_PARAM cmdInf = idc_CommandTable[17];
+            idc_TPDCMD_PARAM cmdInf = idc_CommandTable[(int)idc_TPDCMD.DCMD_READ_CORRECT];
 
             // キャリブレーション読込用バッファ
             byte[] rcvData = new byte[6 + (4 * 25 * 2)];
@@ -1811,7 +1811,7 @@ namespace SELBELIO
                         return false;
                     }
 
-                    if (cmdInf.AfterState != 0xFF)
+                    if (cmdInf.AfterState != idm_TPDMODE.DEVICE_STATE_NOSWT)
                     {
                         _nowDeviceMode = cmdInf.AfterState;
                     }
@@ -1916,7 +1916,7 @@ namespace SELBELIO
                     return false;
                 }
 
-                if (cmdInf.AfterState != 0xFF)
+                if (cmdInf.AfterState != idm_TPDMODE.DEVICE_STATE_NOSWT)
                 {
                     _nowDeviceMode = cmdInf.AfterState;
                 }
@@ -1954,8 +1954,8 @@ namespace SELBELIO
                 if (_isDigitalMode)
                 {
                     _isDeviceOnEEPROM = false;
-                    _peid_down = 0x11;
-                    _peid_up = 0x10;
+                    _peid_down = TPDPACKET_STAT.TP_STAT_DOWN_00;
+                    _peid_up = TPDPACKET_STAT.TP_STAT_UP_00;
                     Utility.SDRLog("Digital mode status Information.[{0}:stat=0x{1} EEPROM={2}->{3} PenDown=0x{4}]",
                         _targetDevice.PortName,
                         rcvData[0].ToString("X02"),
@@ -1977,23 +1977,23 @@ namespace SELBELIO
                     // Bits 0x04 and 0x08 of the flags byte pick which pen-down/pen-up header pair
                     // the panel sends. ProcessTouchData compares incoming bytes against these, so
                     // they must match the panel's setting.
-                    switch (rcvData[1] & (0x04 + 0x08))
+                    switch (rcvData[1] & TPDPACKET_STAT.BITMASK_PEID)
                     {
-                        case (byte)0x00:
-                            _peid_down = 0x11;
-                            _peid_up = 0x10;
+                        case TPDPACKET_STAT.PEID_00:
+                            _peid_down = TPDPACKET_STAT.TP_STAT_DOWN_00;
+                            _peid_up = TPDPACKET_STAT.TP_STAT_UP_00;
                             break;
-                        case (byte)0x04:
-                            _peid_down = 0x51;
-                            _peid_up = 0x50;
+                        case TPDPACKET_STAT.PEID_01:
+                            _peid_down = TPDPACKET_STAT.TP_STAT_DOWN_01;
+                            _peid_up = TPDPACKET_STAT.TP_STAT_UP_01;
                             break;
-                        case (byte)0x08:
-                            _peid_down = 0x91;
-                            _peid_up = 0x90;
+                        case TPDPACKET_STAT.PEID_10:
+                            _peid_down = TPDPACKET_STAT.TP_STAT_DOWN_10;
+                            _peid_up = TPDPACKET_STAT.TP_STAT_UP_10;
                             break;
-                        case (byte)0x0C:
-                            _peid_down = 0xD1;
-                            _peid_up = 0xD0;
+                        case TPDPACKET_STAT.PEID_11:
+                            _peid_down = TPDPACKET_STAT.TP_STAT_DOWN_11;
+                            _peid_up = TPDPACKET_STAT.TP_STAT_UP_11;
                             break;
                     }
                     Utility.SDRLog("DMC mode status information.[{0}:stat=0x{1}->0x{2} flags=0x{3} EEPROM={4} PenDown=0x{5}]",
