@@ -1449,19 +1449,19 @@ namespace SELBELIO
         private bool TpdRegistryConfiguration()
         {
             bool isMatch;
-            int regCount;
+            int deviceNo;
 
             try
             {
                 isMatch = false;
                 // Up to four registry slots (0–3) are tried. _regdata is left holding the last
                 // slot loaded, so on no match it does not refer to this port.
-                for (regCount = 0; regCount < 4; regCount++)
+                for (deviceNo = 0; deviceNo < 4; deviceNo++)
                 {
-                    _regdata = new RegistryRap.SerialRegistryRapper(regCount);
+                    _regdata = new RegistryRap.SerialRegistryRapper(deviceNo);
                     if (!_regdata.LoadRegistry())
                     {
-                        Utility.SDRLog("Registry load error.[{0}:{1}]", regCount, _targetDevice.PortName);
+                        Utility.SDRLog("Registry load error.[{0}:{1}]", deviceNo, _targetDevice.PortName);
                         continue;
                     }
 
