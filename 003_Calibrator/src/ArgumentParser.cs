@@ -18,7 +18,7 @@ namespace Calibrator {
             public int Y;
             public int Width;
             public int Height;
-            public int TargetIsUSB;
+            public int DeviceType;
             public int DeviceNo;
             public string UniqueID;
 
@@ -30,7 +30,7 @@ namespace Calibrator {
                 Y = -1;
                 Width = -1;
                 Height = -1;
-                TargetIsUSB = -1;
+                DeviceType = -1;
                 DeviceNo = -1;
                 UniqueID = "";
             }
@@ -41,8 +41,8 @@ namespace Calibrator {
             /// <returns>If values are set flag as true, not is false.</returns>
             public bool ValueSafety() {
                 // init value check
-                if ((TargetIsUSB != (int)GlobalCommon.DefaultValue.DeviceTypes.USB)
-                    && (TargetIsUSB != (int)GlobalCommon.DefaultValue.DeviceTypes.SERIAL)) {
+                if ((DeviceType != (int)GlobalCommon.DefaultValue.DeviceTypes.USB)
+                    && (DeviceType != (int)GlobalCommon.DefaultValue.DeviceTypes.SERIAL)) {
                     // A missing or unrecognised /DEV: option leaves -1 here and fails.
                     return false;
                 }
@@ -88,7 +88,7 @@ namespace Calibrator {
         /// <summary>
         /// Check USB device or serial device.
         /// </summary>
-        public bool TargetIsUSB { get { return Settings.TargetIsUSB == (int)GlobalCommon.DefaultValue.DeviceTypes.USB; } }
+        public bool TargetIsUSB { get { return Settings.DeviceType == (int)GlobalCommon.DefaultValue.DeviceTypes.USB; } }
 
         /// <summary>
         /// Target touch panel number.
@@ -132,10 +132,10 @@ namespace Calibrator {
 
                             // USB or Serial
                             case "USB":
-                                Settings.TargetIsUSB = (int)GlobalCommon.DefaultValue.DeviceTypes.USB;
+                                Settings.DeviceType = (int)GlobalCommon.DefaultValue.DeviceTypes.USB;
                                 break;
                             case "SERIAL":
-                                Settings.TargetIsUSB = (int)GlobalCommon.DefaultValue.DeviceTypes.SERIAL;
+                                Settings.DeviceType = (int)GlobalCommon.DefaultValue.DeviceTypes.SERIAL;
                                 break;
                             default:
                                 return (int)GlobalCommon.DefaultValue.Results.ArgumentNotFound;
