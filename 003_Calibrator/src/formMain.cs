@@ -470,7 +470,7 @@ namespace Calibrator
             byte OperationArea = (byte)regs.OperationArea;
 			ScreenInfo scrInfo;
 
-			if ((int)OperationArea <= screens.Length)
+			if (OperationArea <= screens.Length)
 			{
 				// OperationArea is 1-based, so 1 selects screens[0]. The form then covers that
 				// whole screen.
@@ -2003,8 +2003,8 @@ namespace Calibrator
             // Panel pixels are scaled to 0..1023 with integer division. Example: width 1920 and
             // e.X 960 give 960 × 1023 / 1920 = 511 (511.5 truncated). Captures are stored by tap
             // order, not by the rotated slot.
-            regs.CalibPt_CaptureX[TargetDrawCount - 1] = (int)(e.X * 1023 / this.Width);
-            regs.CalibPt_CaptureY[TargetDrawCount - 1] = (int)(e.Y * 1023 / this.Height);
+            regs.CalibPt_CaptureX[TargetDrawCount - 1] = e.X * 1023 / this.Width;
+            regs.CalibPt_CaptureY[TargetDrawCount - 1] = e.Y * 1023 / this.Height;
 
             if (GlobalFunction.Utility.IsDebug())
             {
@@ -2165,8 +2165,8 @@ namespace Calibrator
 				// rectangle is empty, and MouseUp then skips the area checks.
 				int x = (iniPoint[i].X - p.X) * screenX / 1023;
 				int y = (iniPoint[i].Y - p.Y) * screenY / 1023;
-				int width = (int)(p.X * 2) * screenX / 1023;
-				int height = (int)(p.Y * 2) * screenY / 1023;
+				int width = p.X * 2 * screenX / 1023;
+				int height = p.Y * 2 * screenY / 1023;
 				enableArea[i] = new Rectangle( x, y, width, height );
 			}
 			return true;
