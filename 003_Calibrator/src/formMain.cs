@@ -389,12 +389,11 @@ namespace Calibrator
         /// </summary>
         private void formMain_Load( object sender, EventArgs e )
         {
-            // CalibrationTimeOut is multiplied by 1000, the value of
-            // INI_DEFAULT_CALIB_BEEP_TIME_MAX, so 30 gives 30000 ms. At 0 the designer interval
-            // stays but is never used.
+            // CalibrationTimeOut is in seconds and is multiplied by 1000 for the interval in ms,
+            // so 30 gives 30000 ms. At 0 the designer interval stays but is never used.
             if( regs.CalibrationTimeOut != 0 )
             {
-                timeTimeOut.Interval = regs.CalibrationTimeOut * INI_DEFAULT_CALIB_BEEP_TIME_MAX;
+                timeTimeOut.Interval = regs.CalibrationTimeOut * 1000;
             }
 
 			try
