@@ -1546,7 +1546,7 @@ namespace Calibrator
 			// (0,10)-(10,0) give a1 = 1, b1 = 0, a2 = -1, b2 = 10, so x = (10 - 0) / (1 + 1) = 5
 			// and y = 5.
 			double			dbX = 0;                        // x座標
-			double			dbY = 0;                        // 縦線のx座標
+			double			dbVertX = 0;                    // 縦線のx座標
 			double			a1 = 0;                         // 直線1の直線式 y=a1x+b1の a1
 			double			b1 = 0;                         // 直線1の直線式 y=a1x+b1の b1
 			double			a2 = 0;                         // 直線2の直線式 y=a2x+b2の a2
@@ -1595,7 +1595,7 @@ namespace Calibrator
 								}
 								else if ( dbX1 == 0 )		// 縦線
 								{
-									dbY				=	pPLine1E.X;
+									dbVertX			=	pPLine1E.X;
 									nFlag			=	1;
 								}
 								else if ( dbY1 == 0 )		// 横線
@@ -1615,7 +1615,7 @@ namespace Calibrator
 								}
 								else if ( dbX2 == 0 )		// 縦線
 								{
-									dbY				=	pPLine2E.X;    // 交点のx座標(縦線)
+									dbVertX			=	pPLine2E.X;    // 交点のx座標(縦線)
 
 									if ( nFlag == 1 )       // 縦線と縦線の場合には明かに平行なので計算出来ない。この状態はフリーズアップになるのでフラグ調整
 									{
@@ -1628,7 +1628,7 @@ namespace Calibrator
 										// One line is vertical and the other horizontal, so the
 										// crossing is simply the x of the vertical line and the y
 										// of the horizontal one.
-										pRetdbPoint.X	=	dbY;
+										pRetdbPoint.X	=	dbVertX;
 										pRetdbPoint.Y	=	dbTmpY;
 										return true;
 									}
@@ -1647,7 +1647,7 @@ namespace Calibrator
 									}
 									else if ( nFlag == 1 )
 									{
-										pRetdbPoint.X	=	dbY;
+										pRetdbPoint.X	=	dbVertX;
 										pRetdbPoint.Y	=	dbTmpY;
 										return true;
 									}
@@ -1689,8 +1689,8 @@ namespace Calibrator
 										}
 										else
 										{
-											pRetdbPoint.X	=	dbY;
-											pRetdbPoint.Y	=	a2 * dbY + b2;
+											pRetdbPoint.X	=	dbVertX;
+											pRetdbPoint.Y	=	a2 * dbVertX + b2;
 										}
 										break;
 
@@ -1721,8 +1721,8 @@ namespace Calibrator
 										}
 										else
 										{
-											pRetdbPoint.X	=	dbY;                                                                    // 垂直方向で確定している場合には、その値で返す。
-											pRetdbPoint.Y	=	a1 * dbY + b1;
+											pRetdbPoint.X	=	dbVertX;                                                                // 垂直方向で確定している場合には、その値で返す。
+											pRetdbPoint.Y	=	a1 * dbVertX + b1;
 										}
 										break;
 
