@@ -788,7 +788,7 @@ namespace Calibrator
 
                 CalibrationFinish();
                 // The EEPROM path needs both the device flag and the settings flag, and it closes
-                // right after saving. In every other case UPWD_KIOSKMODEOFF is requested and
+                // right after saving. In every other case CalibrationOnSW is requested and
                 // OK/Cancel are shown.
                 if (this.IsEEPROM == true && regs.EEPROMEnable == true)
                 {
@@ -956,7 +956,7 @@ namespace Calibrator
         private void timeTimeOut_Tick( object sender, EventArgs e )
         {
             // This fires only after TimeOutTimerChange(true). If new values were already saved,
-            // the snapshot taken in the constructor is written back and UPWD_CALIBRATEOFF is
+            // the snapshot taken in the constructor is written back and CalibrationOff is
             // requested before the user chooses to retry or close.
             GlobalFunction.Utility.DbgLog( "Calibration timeout." );
 
