@@ -26,19 +26,19 @@ namespace TPManager
         /// <summary>座標オフセット</summary>
         private const int POINT_OFFSET = 0;
         /// <summary>移動発生</summary>
-        private const int MOUSE_MOVE = 0x0001;
+        private const int MOUSE_MOVE = W32FixedValue.MOUSEEVENTF_MOVED;
         /// <summary>マウスの左ボタンが押下された</summary>
-        private const int MOUSE_CLICK_DOWN = 0x0002;
+        private const int MOUSE_CLICK_DOWN = W32FixedValue.MOUSEEVENTF_LEFTDOWN;
         /// <summary>マウスの左ボタンが離された</summary>
-        private const int MOUSE_CLICK_UP = 0x0004;
+        private const int MOUSE_CLICK_UP = W32FixedValue.MOUSEEVENTF_LEFTUP;
         /// <summary>マウスの右ボタンが押下された</summary>
-        private const int MOUSE_CLICK_RIGHT_DOWN = 0x0008;
+        private const int MOUSE_CLICK_RIGHT_DOWN = W32FixedValue.MOUSEEVENTF_RIGHTDOWN;
         /// <summary>マウスの右ボタンが離された</summary>
-        private const int MOUSE_CLICK_RIGHT_UP = 0x0010;
+        private const int MOUSE_CLICK_RIGHT_UP = W32FixedValue.MOUSEEVENTF_RIGHTUP;
         /// <summary>絶対座標</summary>
-        private const int MOUSE_ABSOLUTE = 0x8000;
+        private const int MOUSE_ABSOLUTE = W32FixedValue.MOUSEEVENTF_ABSOLUTE;
         /// <summary>タッチイベント通知メッセージ</summary>
-        private const uint MSG_TOUCHEVENT = 0x83E8;
+        private const uint MSG_TOUCHEVENT = W32FixedValue.TPTouchEvent;
         #endregion
 
         /// <summary>

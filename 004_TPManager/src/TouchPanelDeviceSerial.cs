@@ -373,19 +373,19 @@ namespace TPManager
 
                 switch (packet.STAT)
                 {
-                    case 0x11:  // Mouse Event Press
+                    case W32FixedValue.TP_STAT_DOWN:  // Mouse Event Press
                         dat.type = TPDataType.Mouse;
                         dat.stat = MouseButtonState.Press;
                         dat.x = packet.X;
                         dat.y = packet.Y;
                         break;
-                    case 0x10:  // Mouse Event Release
+                    case W32FixedValue.TP_STAT_UP:  // Mouse Event Release
                         dat.type = TPDataType.Mouse;
                         dat.stat = MouseButtonState.Release;
                         dat.x = packet.X;
                         dat.y = packet.Y;
                         break;
-                    case 0xFF:  // User Control Data
+                    case W32FixedValue.TP_STAT_DATA:  // User Control Data
                         {
                             // For user control data, the X field carries the device state value
                             // instead of a coordinate.
@@ -394,10 +394,10 @@ namespace TPManager
                             dat.type = TPDataType.State;
                             break;
                         }
-                    case 0x12:  // MCU Reset Info
+                    case W32FixedValue.TP_STAT_AHWR:  // MCU Reset Info
                         dat.type = TPDataType.Reset;
                         break;
-                    case 0x0F:
+                    case W32FixedValue.TP_STAT_SAUP:
                         dat.type = TPDataType.StandAloneUP;
                         dat.x = packet.X;
                         dat.y = packet.Y;

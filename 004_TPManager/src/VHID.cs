@@ -188,8 +188,8 @@ namespace TPManager
 
             // Check All Event        
             W32Struct.HIDMINI_CONTROL_INFO strEvent = new W32Struct.HIDMINI_CONTROL_INFO();
-            strEvent.ReportId = 2;
-            strEvent.ControlCode = 3;
+            strEvent.ReportId = W32FixedValue.HIDCONTROL_SELLECTION_REPORT_ID;
+            strEvent.ControlCode = W32FixedValue.HIDMINI_CONTROL_CODE_MOUSE_EVENT;
 
             try
             {
@@ -208,17 +208,17 @@ namespace TPManager
                             // Mouse Left Button
                             switch (Inputs[i].mi.dwFlags)
                             {
-                                case 0x2: //LEFTDOWN
-                                    strEvent.ControlBuffer.Button = 0x1;
+                                case W32FixedValue.MOUSEEVENTF_LEFTDOWN:
+                                    strEvent.ControlBuffer.Button = W32FixedValue.VHID_MOUSE_EVENT_LBUTTON_PRESS;
                                     break;
-                                case 0x8: //RIGHTDOWN
-                                    strEvent.ControlBuffer.Button = 0x2;
+                                case W32FixedValue.MOUSEEVENTF_RIGHTDOWN:
+                                    strEvent.ControlBuffer.Button = W32FixedValue.VHID_MOUSE_EVENT_RBUTTON_PRESS;
                                     break;
-                                case 0x4: //LEFTUP
-                                    strEvent.ControlBuffer.Button = 0x0;
+                                case W32FixedValue.MOUSEEVENTF_LEFTUP:
+                                    strEvent.ControlBuffer.Button = W32FixedValue.VHID_MOUSE_EVENT_LBUTTON_RELEASE;
                                     break;
-                                case 0x10: //RIGHTUP
-                                    strEvent.ControlBuffer.Button = 0x0;
+                                case W32FixedValue.MOUSEEVENTF_RIGHTUP:
+                                    strEvent.ControlBuffer.Button = W32FixedValue.VHID_MOUSE_EVENT_RBUTTON_RELEASE;
                                     break;
                                 case 0x3:
                                     break;
@@ -393,10 +393,10 @@ namespace TPManager
                 sec.lpSecurityDescriptor = IntPtr.Zero;
                 sec.bInheritHandle = true;
                 sec.nLength = Marshal.SizeOf(sec);
-                // The device is opened for read with no sharing, and 0x3 is passed as the creation
-                // disposition; a second opener will fail while this handle is held.
+                // The device is opened for read with no sharing, and OPEN_EXISTING is passed as the
+                // creation disposition; a second opener will fail while this handle is held.
                 IntPtr pHandle = W32Function.CreateFile(path, W32FixedValue.GENERIC_READ,
-                                                         0, ref sec, 0x3, 0, 0);                
+                                                         0, ref sec, (uint)W32FixedValue.OPEN_EXISTING, 0, 0);                
                 if (IsAvailableHandle(pHandle) == false)
                 {
                     // A failed open still returns the invalid handle so callers test it with

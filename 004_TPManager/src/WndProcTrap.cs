@@ -58,7 +58,7 @@ namespace TPManager
             base.WndProc(ref m);
             switch (m.Msg)
             {
-                case 0x007E:  //WM_DISPLAYCHANGE
+                case GlobalCommon.Win32Rap.W32FixedValue.WM_DISPLAYCHANGE:
                 {
                     GlobalCommon.GlobalFunction.Utility.DbgLog("Catch event at display change.");
                     // Stopping both timers drops any pending device notice, since the display
@@ -69,7 +69,7 @@ namespace TPManager
                     timDispChange.Start();
                 }
                 break;
-                case 0x219:   //WM_DEVICECHANGE
+                case GlobalCommon.Win32Rap.W32FixedValue.WM_DEVICECHANGE:
                 {
                     GlobalCommon.GlobalFunction.Utility.DbgLog("Catch event at device change.");
                     // A pending display notice is kept: a new monitor sends both messages, and only
