@@ -209,7 +209,7 @@ namespace TPManager
                 }
 
                 /* Path confirm */
-                foreach(var tmpPath in (string[])this.CursorPath)
+                foreach(var tmpPath in this.CursorPath)
                 {
                     // All images are checked before any are loaded, so a missing file fails fast
                     // without creating a partial cursor set.
@@ -236,7 +236,7 @@ namespace TPManager
                         "Resource", this.CursorPath[i]
                     );
                     var img         = System.Drawing.Image.FromFile(imgPath, true);
-                    using (var gcColor = System.Drawing.Graphics.FromImage((System.Drawing.Image)bmpColor))
+                    using (var gcColor = System.Drawing.Graphics.FromImage(bmpColor))
                     {
                         /* Image draw */
                         gcColor.DrawImage(img, 0, 0, 64, 64);

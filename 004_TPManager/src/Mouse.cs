@@ -892,7 +892,7 @@ namespace TPManager
             Utility.KeyLog("---------- SendEvent_Core call from {0} ----------", (new StackTrace(1, true)).GetFrame(0).GetMethod().Name);
             for (int i = 0; i < EventList.Length; i++)
             {
-                Utility.KeyLog("----- flag:{0}, X:{1}, Y:{2} -----", "0x" + Convert.ToString((int)EventList[i].mi.dwFlags, 16).PadLeft(8, '0'), EventList[i].mi.dx, EventList[i].mi.dy);
+                Utility.KeyLog("----- flag:{0}, X:{1}, Y:{2} -----", "0x" + Convert.ToString(EventList[i].mi.dwFlags, 16).PadLeft(8, '0'), EventList[i].mi.dx, EventList[i].mi.dy);
                 if (true == VHIDMode)
                 {
                     // VHID accepts 0..1023, so 1024 from the acceleration clamp is pulled down by
@@ -956,16 +956,13 @@ namespace TPManager
             // The touch message is posted regardless of TouchEventEnable and of the area filter.
             if (TouchEventTargetHandle.Handle != IntPtr.Zero)
             {
-                INPUT tmpInput;
                 foreach (INPUT input in EventList)
                 {
-                    tmpInput = input;
-
                     int flags;
                     // In Win32 mode a move event carries no button flag. The last sent button
                     // state is therefore substituted, so that the target window can tell a drag
                     // from a hover.
-                    if ((false == VHIDMode) && (MOUSE_MOVE == (tmpInput.mi.dwFlags & MOUSE_MOVE)))
+                    if ((false == VHIDMode) && (MOUSE_MOVE == (input.mi.dwFlags & MOUSE_MOVE)))
                     {
                         switch (_lastStat)
                         {
@@ -982,13 +979,13 @@ namespace TPManager
                                 flags = MOUSE_CLICK_RIGHT_UP;
                                 break;
                             default:
-                                flags = tmpInput.mi.dwFlags;
+                                flags = input.mi.dwFlags;
                                 break;
                         }
                     }
                     else
                     {
-                        flags = tmpInput.mi.dwFlags;
+                        flags = input.mi.dwFlags;
                     }
 
                     int wParam = 0;

@@ -182,7 +182,7 @@ namespace TPManager
                     {
                         // On a failed load the old _regData is kept. Start only rejects a null
                         // _regData, so only this method's false return blocks the start.
-                        _regData = (USBRegistryRapper)rr;
+                        _regData = rr;
                     }
                     else
                     {

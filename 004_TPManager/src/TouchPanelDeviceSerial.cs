@@ -65,8 +65,7 @@ namespace TPManager
                     Result == null || Result.GetType() != typeof(SELBELIO.TPD_DEVINFO))
                 {
                     Utility.ErrLogL("GetDeviceInfo err[{0}][path={1},id={2}]", false, _path, _id);
-                    ret = false;
-                    return ret;
+                    return false;
                 }
 
                 SELBELIO.TPD_DEVINFO devinfo = (SELBELIO.TPD_DEVINFO)Result;
@@ -351,7 +350,6 @@ namespace TPManager
             }
 
             TPDPACKET packet;
-            bool ret;
 
             try
             {
