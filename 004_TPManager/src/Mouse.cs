@@ -877,7 +877,7 @@ namespace TPManager
             uint result = 1;
             INPUT[] tmpEventList = new INPUT[1];
             // POINTレジストリから値取得
-            bool whiteOutside = true;  // 領域外はじき出し処理実施
+            bool pointInRange = true;  // 領域外はじき出し処理実施
             bool pointInX = false;
             bool pointInY = false;
             #region レジストリからの取得
@@ -915,11 +915,11 @@ namespace TPManager
                     {
                         pointInX = ((rangeStartX <= calXforAPI && calXforAPI <= IniManager.GetInstance().GetRangeEndX()[reg.DeviceNo]) ? true : false);
                         pointInY = ((rangeStartY <= calYforAPI && calYforAPI <= IniManager.GetInstance().GetRangeEndY()[reg.DeviceNo]) ? true : false);
-                        whiteOutside = ((pointInX && pointInY) ? true : false);
+                        pointInRange = ((pointInX && pointInY) ? true : false);
                     }
                     else
                     {
-                        whiteOutside = true;
+                        pointInRange = true;
                     }
                     #region パネル値を各デバイスの値に戻す
                     for (int i = 0; i < EventList.Length; i++)
@@ -927,7 +927,7 @@ namespace TPManager
                         tmpEventList[0] = EventList[i];
                         // Button-up events are always sent, even outside the permitted area. A
                         // button that went down inside can therefore always be released.
-                        if (true == whiteOutside
+                        if (true == pointInRange
                         || tmpEventList[0].mi.dwFlags == MOUSE_CLICK_UP
                         || tmpEventList[0].mi.dwFlags == MOUSE_CLICK_RIGHT_UP)
                         {
@@ -1045,7 +1045,7 @@ namespace TPManager
             bool ret;
             bool pointInX = false;
             bool pointInY = false;
-            bool whiteOutside = true;  // 領域外はじき出し処理実施
+            bool pointInRange = true;  // 領域外はじき出し処理実施
             uint sendResult;
             int rawX = x;
             int rawY = y;
@@ -1167,11 +1167,11 @@ namespace TPManager
                 {
                     pointInX = ((IniManager.GetInstance().GetRangeStartX()[reg.DeviceNo] <= calX && calX <= IniManager.GetInstance().GetRangeEndX()[reg.DeviceNo]) ? true : false);
                     pointInY = ((IniManager.GetInstance().GetRangeStartY()[reg.DeviceNo] <= calY && calY <= IniManager.GetInstance().GetRangeEndY()[reg.DeviceNo]) ? true : false);
-                    whiteOutside = ((pointInX && pointInY) ? true : false);
+                    pointInRange = ((pointInX && pointInY) ? true : false);
                 }
                 else
                 {
-                    whiteOutside = true;
+                    pointInRange = true;
                 }
 
                 // RightWaiting sends only the position update and returns false, so the caller
@@ -1211,7 +1211,7 @@ namespace TPManager
                         // when events are really sent to the OS.
                         if (reg.BeepEnable && TouchEventEnable)
                         {
-                            if (whiteOutside)
+                            if (pointInRange)
                             {
                                 new MyBeep(reg.BeepTone, reg.BeepLength);
                             }
@@ -1229,7 +1229,7 @@ namespace TPManager
                         // When the state is released and the point is outside the permitted area,
                         // the position event is given the down flag.
                         if ((_lastStat == MouseButtonState.Release)
-                        && (whiteOutside == false))
+                        && (pointInRange == false))
                         {
                             tmpInput.mi.dwFlags = MOUSE_CLICK_DOWN;
                         }
@@ -1274,7 +1274,7 @@ namespace TPManager
                                         // _lastPressPoint remembers that this press started
                                         // outside the area. SendEvent_Core uses it to reset the
                                         // state when the touch comes back inside.
-                                        if (!whiteOutside)
+                                        if (!pointInRange)
                                             _lastPressPoint = false;
                                         if (reg.ImmediateMode)
                                         {
@@ -1284,7 +1284,7 @@ namespace TPManager
                                         }
                                         if (reg.BeepEnable && TouchEventEnable)
                                         {
-                                            if (whiteOutside)
+                                            if (pointInRange)
                                             {
                                                 new MyBeep(reg.BeepTone, reg.BeepLength);
                                             }
@@ -1312,7 +1312,7 @@ namespace TPManager
                                         tmpRightPress.mi.dwFlags = MOUSE_CLICK_RIGHT_DOWN;
                                         EventList.Add(tmpRightPress);
                                         _lastStat = MouseButtonState.RightPress;
-                                        if (!whiteOutside)
+                                        if (!pointInRange)
                                             _lastPressPoint = false;
                                         if (reg.ImmediateMode)
                                         {
@@ -1324,7 +1324,7 @@ namespace TPManager
                                         }
                                         if (reg.BeepEnable && TouchEventEnable)
                                         {
-                                            if (whiteOutside)
+                                            if (pointInRange)
                                             {
                                                 new MyBeep(reg.BeepTone, reg.BeepLength);
                                             }

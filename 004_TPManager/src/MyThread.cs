@@ -751,11 +751,11 @@ namespace TPManager
                 return;
             }
             int Center = GlobalCommon.IniData.IniManager.GetInstance().CenterDef;
-            bool ret = false;
-            ret |= !_mouse.SendEvent(true, false, 2, MouseButtonState.Move, 511 + Center, 511 + Center);
+            bool failed = false;
+            failed |= !_mouse.SendEvent(true, false, 2, MouseButtonState.Move, 511 + Center, 511 + Center);
             Thread.Sleep(1);
-            ret |= !_mouse.SendEvent(true, false, 2, MouseButtonState.Move, 511, 511);
-            if (ret)
+            failed |= !_mouse.SendEvent(true, false, 2, MouseButtonState.Move, 511, 511);
+            if (failed)
             {
                 Utility.ErrLogL("Standalone penup event send is failed.");
                 return;

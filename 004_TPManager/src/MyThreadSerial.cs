@@ -184,7 +184,7 @@ namespace TPManager
             _thread.Start();
 
             //threadの立ち上がりをチェックする
-            bool fGener = false;
+            bool started = false;
             int timeoutst = Utility.GetTickCount_UnsignedHalfCycle();
             // Waits up to TIMEOUT_THREAD_RUNNING in 10 ms steps for the worker to set
             // _fThreadRunning. It returns false on timeout and leaves the thread running.
@@ -194,13 +194,13 @@ namespace TPManager
                 {
                     //シリアルチェックribootは既に_fThreadRunning=true
                     Utility.KeyLog("The successful operation start[wait={0}]", Utility.ElapseGetTickCountUHC(timeoutst));
-                    fGener = true;
+                    started = true;
                     break;
                 }
                 Thread.Sleep(10);
             }
 
-            return fGener;
+            return started;
         }
 
         /// <summary>

@@ -134,7 +134,7 @@ namespace TPManager
             _thread.Start();
 
             //threadの立ち上がりをチェックする
-            bool fGener = false;
+            bool started = false;
             int timeoutst = Utility.GetTickCount_UnsignedHalfCycle();
             // Polls every 10 ms until the worker reports running. A timeout returns false, but the
             // background thread is not stopped.
@@ -144,13 +144,13 @@ namespace TPManager
                 {
                     //シリアルチェックribootは既に_fThreadRunning=true
                     Utility.KeyLog("The successful operation start[wait={0}]", Utility.ElapseGetTickCountUHC(timeoutst));
-                    fGener = true;
+                    started = true;
                     break;
                 }
                 Thread.Sleep(10);
             }
 
-            return fGener;
+            return started;
         }
 
         /// <summary>
@@ -161,23 +161,23 @@ namespace TPManager
         /// <returns></returns>
         protected override bool PrepareStart(TouchPanelDevice tp)
         {
-            bool fGener = true;
+            bool ok = true;
             try
             {
                 // A non-numeric device ID throws here and is turned into a false return by the
                 // catch below.
-                int iNumeric = int.Parse(tp._id);
+                int deviceNo = int.Parse(tp._id);
                 // Reuses the settings already loaded when the device number is unchanged, which
                 // avoids reading the registry again on a restart.
-                if (_regData != null && _regData.DeviceNo == iNumeric)
+                if (_regData != null && _regData.DeviceNo == deviceNo)
                 {
-                    Utility.DbgLog("same regno[{0}=={1}]", _regData.DeviceNo, iNumeric);
+                    Utility.DbgLog("same regno[{0}=={1}]", _regData.DeviceNo, deviceNo);
                 }
                 else
                 {
-                    Utility.DbgLog("create registry[{0}]", iNumeric);
+                    Utility.DbgLog("create registry[{0}]", deviceNo);
                     //使用する分、DeviceNo指定でRegistgryのクラスを作る。
-                    RegistryRapper rr = new USBRegistryRapper(iNumeric);
+                    RegistryRapper rr = new USBRegistryRapper(deviceNo);
                     if (rr.LoadRegistry())
                     {
                         // On a failed load the old _regData is kept. Start only rejects a null
@@ -186,11 +186,11 @@ namespace TPManager
                     }
                     else
                     {
-                        Utility.ErrLogH("LoadRegistry err[{0}]", iNumeric);
-                        fGener = false;
+                        Utility.ErrLogH("LoadRegistry err[{0}]", deviceNo);
+                        ok = false;
                     }
                 }
-                return fGener;
+                return ok;
             }
             catch (Exception)
             {

@@ -82,17 +82,17 @@ namespace TPManager
                         reg.RegistryKeyClear(false);
                         mouse.reg = reg;
                         int ofs = IniManager.GetInstance().CenterDef;
-                        bool ret = false;
+                        bool failed = false;
                         // Moves the pointer to the centre shifted by CenterDef, then back to
                         // 511,511. With CenterDef 10 that is (521,521) then (511,511), so the
                         // second move is a real position change even when the pointer already sits
                         // at 511.
-                        ret |= !(mouse.SendEvent(true, false, 2, MouseButtonState.Move, 511 + ofs, 511 + ofs));
+                        failed |= !(mouse.SendEvent(true, false, 2, MouseButtonState.Move, 511 + ofs, 511 + ofs));
                         Thread.Sleep(1);
-                        ret |= !(mouse.SendEvent(true, false, 2, MouseButtonState.Move, 511, 511));
-                        // ret collects failures: it turns true if either SendEvent returns false,
-                        // so the logged value is true only when both moves succeeded.
-                        Utility.DbgLog("HibernationRepairWork!({0})", !(ret));
+                        failed |= !(mouse.SendEvent(true, false, 2, MouseButtonState.Move, 511, 511));
+                        // failed turns true if either SendEvent returns false, so the logged value
+                        // is true only when both moves succeeded.
+                        Utility.DbgLog("HibernationRepairWork!({0})", !(failed));
                     }
                     else
                     {
@@ -360,15 +360,14 @@ namespace TPManager
         private DriverResponse ReqStatusGet(DriverRequest request)
         {
             DriverResponse response = new DriverResponse();
-            bool err = false;
+            bool ok = false;
 
             DeviceActivation value = DeviceActivation.Other;
             ServiceThreadsManager stm = ServiceThreadsManager.GetInstance(request.DeviceType);
-            // Here the flag is true on success despite its name. DeviceAct is filled only then,
-            // and on failure it keeps its default.
-            err = stm.GetDeviceState(request.UniqueCode, ref value);
+            // DeviceAct is filled only on success, and on failure it keeps its default.
+            ok = stm.GetDeviceState(request.UniqueCode, ref value);
 
-            if (!err)
+            if (!ok)
             {
                 Utility.ErrLogL("GetDeviceState[{0},{1}]",
                     request.DeviceType, request.UniqueCode);
@@ -379,7 +378,7 @@ namespace TPManager
                 response.DeviceAct = value;
             }
 
-            response.Result = err;
+            response.Result = ok;
 
             return response;
         }
@@ -414,9 +413,9 @@ namespace TPManager
 
             Utility.DbgLog("ReqGetDeviceList start.[type:{0}]", request.DeviceType);
 
-            List<DeviceStatusItem> tmp = new List<DeviceStatusItem>();
+            List<DeviceStatusItem> items = new List<DeviceStatusItem>();
             DriverResponse response = new DriverResponse();
-            bool err = true;
+            bool ok = true;
             // A true bool in the first ExValue slot forces a device rescan before the list is
             // built. Note that an empty, non-null ExValue would throw at index 0.
             if (request.ExValue != null &&
@@ -438,11 +437,11 @@ namespace TPManager
                     // Entries with DeviceNo -1 are left out of the list.
                     if (keylist[i].DeviceNo != -1)
                     {
-                        tmp.Add(MakeDeviceStatusItem(request, keylist[i]));
+                        items.Add(MakeDeviceStatusItem(request, keylist[i]));
                     }
                 }
-                response.Value = tmp.ToArray();
-                response.Result = err;
+                response.Value = items.ToArray();
+                response.Result = ok;
             }
             Utility.DbgLog("ReqGetDeviceList end.[type:{0}]", request.DeviceType);
             return response;
@@ -491,21 +490,21 @@ namespace TPManager
         private DriverResponse StartOperationBehavior(DriverRequest request, RawMode rawmode)
         {
             DriverResponse response = new DriverResponse();
-            bool err = false;
+            bool ok = false;
 
             ServiceThreadsManager stm = ServiceThreadsManager.GetInstance(request.DeviceType);
             // The registry is reloaded before the mode change, so the new mode runs with the
             // settings the client just wrote. The reload result is not checked.
             stm.ReloadRegistry(request.UniqueCode, request.DeviceNo);
-            err = stm.ChangeRunningMode(request.UniqueCode, rawmode);
+            ok = stm.ChangeRunningMode(request.UniqueCode, rawmode);
 
-            if (!err)
+            if (!ok)
             {
                 Utility.ErrLogL("ChangeRunningMode[{0},{1}]",
                     request.DeviceType, request.UniqueCode);
             }
 
-            response.Result = err;
+            response.Result = ok;
 
             return response;
         }
@@ -519,17 +518,17 @@ namespace TPManager
         {
             const int RetryMax = 10;
             DriverResponse response = new DriverResponse();
-            bool err;
+            bool ok;
 
             ServiceThreadsManager stm = ServiceThreadsManager.GetInstance(request.DeviceType);
             response.Result = false;
 
-            err = stm.ReloadRegistry(request.UniqueCode, request.DeviceNo);
+            ok = stm.ReloadRegistry(request.UniqueCode, request.DeviceNo);
 
-            if (!err)
+            if (!ok)
             {
                 Utility.ErrLogL("ReloadRegistry err[{0}][{1},{2},{3}]",
-                    err, request.DeviceType, request.UniqueCode, request.DeviceNo);
+                    ok, request.DeviceType, request.UniqueCode, request.DeviceNo);
             }
             else
             {
@@ -540,11 +539,11 @@ namespace TPManager
                 for (int i = 0; i < RetryMax; i++)
                 {
                     stm = ServiceThreadsManager.GetInstance(request.DeviceType);
-                    err = stm.GetDeviceKey(request.UniqueCode, request.DeviceNo, ref keys);
-                    if (!err)
+                    ok = stm.GetDeviceKey(request.UniqueCode, request.DeviceNo, ref keys);
+                    if (!ok)
                     {
                         Utility.ErrLogL("GetDeviceKey err RetryCount[{4}/10][{0}][{1},{2},{3}]",
-                            err, request.DeviceType, request.UniqueCode, request.DeviceNo, i + 1);
+                            ok, request.DeviceType, request.UniqueCode, request.DeviceNo, i + 1);
                         Thread.Sleep(100);
                     }
                     else
@@ -567,17 +566,17 @@ namespace TPManager
         private DriverResponse ReqCalibrationStart(DriverRequest request)
         {
             DriverResponse response = new DriverResponse();
-            bool err = false;
+            bool ok = false;
 
             ServiceThreadsManager stm = ServiceThreadsManager.GetInstance(request.DeviceType);
-            err = stm.StartCalibration(request.UniqueCode);
-            if (!err)
+            ok = stm.StartCalibration(request.UniqueCode);
+            if (!ok)
             {
                 Utility.ErrLogL("StartCalibration[{0},{1}]",
                     request.DeviceType, request.UniqueCode);
             }
 
-            response.Result = err;
+            response.Result = ok;
 
             return response;
         }
@@ -590,17 +589,17 @@ namespace TPManager
         private DriverResponse ReqCalibrationSetup(DriverRequest request)
         {
             DriverResponse response = new DriverResponse();
-            bool err = false;
+            bool ok = false;
 
             ServiceThreadsManager stm = ServiceThreadsManager.GetInstance(request.DeviceType);
-            err = stm.SetupCalibration(request.UniqueCode);
-            if (!err)
+            ok = stm.SetupCalibration(request.UniqueCode);
+            if (!ok)
             {
                 Utility.ErrLogL("SetupCalibration Err.[{0},{1}]",
                     request.DeviceType, request.UniqueCode);
             }
 
-            response.Result = err;
+            response.Result = ok;
 
             return response;
         }
@@ -613,13 +612,13 @@ namespace TPManager
         private DriverResponse ReqCalibrationManual(DriverRequest request)
         {
             DriverResponse response = new DriverResponse();
-            bool err = false;
+            bool ok = false;
             // Only a boxed TPD_EEPROM_LOAD_DATA is accepted. A null first element would throw on
             // GetType rather than be rejected.
             if (request.ExValue == null || request.ExValue.Length == 0 || request.ExValue[0].GetType() != typeof(W32Struct.TPD_EEPROM_LOAD_DATA))
             {
                 Utility.ErrLogL("invalid args[{0}][{1},{2}]", request.ExValue == null ? 0 : request.ExValue.Length, request.DeviceType, request.UniqueCode);
-                response.Result = err;
+                response.Result = ok;
                 return response;
             }
 
@@ -627,14 +626,14 @@ namespace TPManager
             Utility.DbgLog("pNum:{0}, XNum:{1}, YNum:{2}", val.PointNum, val.PointNum_X, val.PointNum_Y);
 
             ServiceThreadsManager stm = ServiceThreadsManager.GetInstance(request.DeviceType);
-            err = stm.SetupCalibrationManual(request.UniqueCode, ref val);
+            ok = stm.SetupCalibrationManual(request.UniqueCode, ref val);
 
-            if (!err)
+            if (!ok)
             {
                 Utility.ErrLogL("SetupCalibrationManual Err.[{0},{1}]", request.DeviceType, request.UniqueCode);
             }
 
-            response.Result = err;
+            response.Result = ok;
 
             return response;
         }
@@ -647,18 +646,18 @@ namespace TPManager
         private DriverResponse ReqCalibrationLoad(DriverRequest request)
         {
             DriverResponse response = new DriverResponse();
-            bool err = false;
+            bool ok = false;
             W32Struct.TPD_EEPROM_LOAD_DATA val = new W32Struct.TPD_EEPROM_LOAD_DATA();
 
             ServiceThreadsManager stm = ServiceThreadsManager.GetInstance(request.DeviceType);
-            err = stm.LoadCalibration(request.UniqueCode, ref val);
-            if (!err)
+            ok = stm.LoadCalibration(request.UniqueCode, ref val);
+            if (!ok)
             {
                 Utility.ErrLogL("LoadCalibration[{0},{1}]",
                     request.DeviceType, request.UniqueCode);
             }
 
-            response.Result = err;
+            response.Result = ok;
             // val is returned even when loading fails, so the client has to check Result before
             // using it.
             response.ExValue = new object[] { val };
@@ -684,17 +683,17 @@ namespace TPManager
         private DriverResponse ReqDeviceReset(DriverRequest request)
         {
             DriverResponse response = new DriverResponse();
-            bool err = false;
+            bool ok = false;
 
             ServiceThreadsManager stm = ServiceThreadsManager.GetInstance(request.DeviceType);
-            err = stm.ResetDevice(request.UniqueCode);
-            if (!err)
+            ok = stm.ResetDevice(request.UniqueCode);
+            if (!ok)
             {
                 Utility.ErrLogL("ResetDevice[{0},{1}]",
                     request.DeviceType, request.UniqueCode);
             }
 
-            response.Result = err;
+            response.Result = ok;
 
             return response;
         }
@@ -707,7 +706,7 @@ namespace TPManager
         private DriverResponse ReqIDChange(DriverRequest request)
         {
             DriverResponse response = new DriverResponse();
-            bool err = false;
+            bool ok = false;
 
             
             // ExValue is not null-checked here, unlike the other handlers. Exactly one element is
@@ -722,8 +721,8 @@ namespace TPManager
             {
                 ServiceThreadsManager stm = ServiceThreadsManager.GetInstance(request.DeviceType);
                 string newid = request.ExValue[0].ToString();
-                err = stm.ChangeDeviceID(request.UniqueCode, newid);
-                if (!err)
+                ok = stm.ChangeDeviceID(request.UniqueCode, newid);
+                if (!ok)
                 {
                     Utility.ErrLogL("ChangeDeviceID[{0},{1}]",
                         request.DeviceType, request.UniqueCode);
@@ -731,11 +730,11 @@ namespace TPManager
                 else
                 {
                     DeviceKeys keys = new DeviceKeys();
-                    err = stm.GetDeviceKey(request.UniqueCode, request.DeviceNo, ref keys);
-                    if (!err)
+                    ok = stm.GetDeviceKey(request.UniqueCode, request.DeviceNo, ref keys);
+                    if (!ok)
                     {
                         Utility.ErrLogL("GetDeviceKey err[{0}][{1},{2},{3}]",
-                            err, request.DeviceType, request.UniqueCode, request.DeviceNo);
+                            ok, request.DeviceType, request.UniqueCode, request.DeviceNo);
                     }
                     else
                     {
@@ -746,7 +745,7 @@ namespace TPManager
             }
             // This overwrites the Result set above. The end value is the last success flag:
             // ChangeDeviceID's result, or GetDeviceKey's result when the change succeeded.
-            response.Result = err;
+            response.Result = ok;
 
             return response;
         }
@@ -760,12 +759,12 @@ namespace TPManager
         {
             DriverResponse response = new DriverResponse();
             DeviceStatusItem[] value = new DeviceStatusItem[] { new DeviceStatusItem() };
-            bool err = false, status;
+            bool ok = false, status;
 
             ServiceThreadsManager stm = ServiceThreadsManager.GetInstance(request.DeviceType);
-            err = stm.GetTouchEventStatus(request.UniqueCode, out status);
+            ok = stm.GetTouchEventStatus(request.UniqueCode, out status);
 
-            if (!err)
+            if (!ok)
             {
                 Utility.ErrLogL("ResetDevice[{0},{1}]",
                     request.DeviceType, request.UniqueCode);
@@ -776,7 +775,7 @@ namespace TPManager
             value[0].TPEventEnable = status;
 
             response.Value = value;
-            response.Result = err;
+            response.Result = ok;
             return response;
         }
 
@@ -789,11 +788,11 @@ namespace TPManager
         {
             DriverResponse response = new DriverResponse();
             DeviceStatusItem[] value = new DeviceStatusItem[] { new DeviceStatusItem() };
-            bool err = false;
+            bool ok = false;
 
-            // The value must be exactly one boxed bool; the comparison is against the type of err.
+            // The value must be exactly one boxed bool; the comparison is against the type of ok.
             if (request.ExValue == null || request.ExValue.Length != 1 ||
-                    request.ExValue[0].GetType() != err.GetType())
+                    request.ExValue[0].GetType() != ok.GetType())
             {
                 Utility.ErrLogL("invalid args[{0}][{1},{2}]",
                     request.ExValue == null ? 0 : request.ExValue.Length,
@@ -803,9 +802,9 @@ namespace TPManager
             {
 
                 ServiceThreadsManager stm = ServiceThreadsManager.GetInstance(request.DeviceType);
-                err = stm.SetTouchEventStatus(request.UniqueCode, (bool)request.ExValue[0]);
+                ok = stm.SetTouchEventStatus(request.UniqueCode, (bool)request.ExValue[0]);
 
-                if (!err)
+                if (!ok)
                 {
                     Utility.ErrLogL("ResetDevice[{0},{1}]",
                         request.DeviceType, request.UniqueCode);
@@ -813,7 +812,7 @@ namespace TPManager
 
                 response.Value = value;
             }
-            response.Result = err;
+            response.Result = ok;
             return response;
         }
 
@@ -826,7 +825,7 @@ namespace TPManager
         {
             Utility.DbgLog("ReqTouchPanelEventNotifyOn start.[type:{0} id:{1}]", request.DeviceType, request.DeviceNo);
             DriverResponse response = new DriverResponse();
-            bool err = false;
+            bool ok = false;
             IntPtr hWnd = new IntPtr();
             // The window handle must come as exactly one boxed IntPtr. The HandleRef carries no
             // owning object.
@@ -841,15 +840,15 @@ namespace TPManager
             {
                 hWnd = (IntPtr)request.ExValue[0];
                 ServiceThreadsManager stm = ServiceThreadsManager.GetInstance(request.DeviceType);
-                err = stm.RegisterTouchEventNotify(request.UniqueCode, new HandleRef(null, hWnd));
+                ok = stm.RegisterTouchEventNotify(request.UniqueCode, new HandleRef(null, hWnd));
 
-                if (!err)
+                if (!ok)
                 {
                     Utility.ErrLogL("ResetDevice[{0},{1}]",
                         request.DeviceType, request.UniqueCode);
                 }
             }
-            response.Result = err;
+            response.Result = ok;
             return response;
         }
 
@@ -861,18 +860,18 @@ namespace TPManager
         private DriverResponse ReqTouchPanelEventNotifyOff(DriverRequest request)
         {
             DriverResponse response = new DriverResponse();
-            bool err = false;
+            bool ok = false;
 
             ServiceThreadsManager stm = ServiceThreadsManager.GetInstance(request.DeviceType);
-            err = stm.DeregisterTouchEventNotify(request.UniqueCode);
+            ok = stm.DeregisterTouchEventNotify(request.UniqueCode);
 
-            if (!err)
+            if (!ok)
             {
                 Utility.ErrLogL("ResetDevice[{0},{1}]",
                     request.DeviceType, request.UniqueCode);
             }
 
-            response.Result = err;
+            response.Result = ok;
 
             return response;
         }
@@ -886,7 +885,7 @@ namespace TPManager
         private DriverResponse ReqSendCommand(DriverRequest request)
         {
             DriverResponse response = new DriverResponse();
-            bool err = false;
+            bool ok = false;
             // rsp starts at 8 bytes. It is passed by ref so the manager can swap in a larger
             // buffer, and whatever array comes back is returned.
             byte[] rsp = new byte[8];
@@ -896,15 +895,15 @@ namespace TPManager
             ServiceThreadsManager stm = ServiceThreadsManager.GetInstance(request.DeviceType);
             // ExValue[0] is cast to byte[] with no check. A missing or wrong-typed value throws
             // instead of returning Result false.
-            err = stm.SendCommand(request.UniqueCode, (byte[])(request.ExValue[0]), ref rsp);
+            ok = stm.SendCommand(request.UniqueCode, (byte[])(request.ExValue[0]), ref rsp);
 
-            if (!err)
+            if (!ok)
             {
                 Utility.ErrLogL("ResetDevice[{0},{1}]",
                     request.DeviceType, request.UniqueCode);
             }
 
-            response.Result = err;
+            response.Result = ok;
             response.ExValue = new object[] { rsp };
 
             return response;
@@ -971,18 +970,18 @@ namespace TPManager
         private DriverResponse ReqTPSetRightClickMode(DriverRequest request)
         {
             DriverResponse response = new DriverResponse();
-            bool err = false;
+            bool ok = false;
 
             ServiceThreadsManager stm = ServiceThreadsManager.GetInstance(request.DeviceType);
-            err = stm.TPSetRightClickMode(request.UniqueCode);
+            ok = stm.TPSetRightClickMode(request.UniqueCode);
 
-            if (!err)
+            if (!ok)
             {
                 Utility.ErrLogL("TPSetRightClickMode[{0},{1}]",
                     request.DeviceType, request.UniqueCode);
             }
 
-            response.Result = err;
+            response.Result = ok;
 
             return response;
         }

@@ -69,24 +69,24 @@ namespace TPManager
         /// </summary>
         public static ServiceThreadsManager GetInstance(GlobalCommon.DefaultValue.DeviceTypes type)
         {
-            ServiceThreadsManager hoge = null;
+            ServiceThreadsManager instance = null;
             // Returns the transport's own singleton, so callers of either type share one manager
             // per transport. Any other DeviceTypes value throws rather than returning null.
             switch (type)
             {
                 case GlobalCommon.DefaultValue.DeviceTypes.USB:
-                    hoge = ServiceThreadsManagerUSB.GetInstance();
+                    instance = ServiceThreadsManagerUSB.GetInstance();
                     break;
 
                 case GlobalCommon.DefaultValue.DeviceTypes.SERIAL:
-                    hoge = ServiceThreadsManagerSerial.GetInstance();
+                    instance = ServiceThreadsManagerSerial.GetInstance();
                     break;
 
                 default:
                     throw new System.ArgumentOutOfRangeException();
             }
 
-            return hoge;
+            return instance;
         }
         
         #endregion
