@@ -882,11 +882,11 @@ namespace TPManager
             bool pointInY = false;
             #region レジストリからの取得
             int rangeStartX = IniManager.GetInstance().GetRangeStartX()[reg.DeviceNo];    // 有効座標範囲左上X軸値
-            int rangeWStartX = IniManager.GetInstance().GetRangeEndX()[reg.DeviceNo] - IniManager.GetInstance().GetRangeStartX()[reg.DeviceNo];             // 左上座標から操作範囲の長さ
+            int rangeWidth = IniManager.GetInstance().GetRangeEndX()[reg.DeviceNo] - IniManager.GetInstance().GetRangeStartX()[reg.DeviceNo];             // 左上座標から操作範囲の長さ
             int rangeStartY = IniManager.GetInstance().GetRangeStartY()[reg.DeviceNo];    // 有効座標範囲左上Y軸値
-            int rangeWStartY = IniManager.GetInstance().GetRangeEndY()[reg.DeviceNo] - IniManager.GetInstance().GetRangeStartY()[reg.DeviceNo];             // 左上座標から操作範囲の長さ
+            int rangeHeight = IniManager.GetInstance().GetRangeEndY()[reg.DeviceNo] - IniManager.GetInstance().GetRangeStartY()[reg.DeviceNo];             // 左上座標から操作範囲の長さ
             bool rangeFlag = IniManager.GetInstance().GetIsRange()[reg.DeviceNo];         // 有効座標範囲フラグ
-            Rectangle rangeRect = new Rectangle(rangeStartX, rangeStartY, rangeWStartX, rangeWStartY);
+            Rectangle rangeRect = new Rectangle(rangeStartX, rangeStartY, rangeWidth, rangeHeight);
             #endregion
             // The caller's method name is logged by skipping this frame.
             Utility.KeyLog("---------- SendEvent_Core call from {0} ----------", (new StackTrace(1, true)).GetFrame(0).GetMethod().Name);
