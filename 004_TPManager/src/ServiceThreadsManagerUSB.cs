@@ -47,7 +47,7 @@ namespace TPManager
             List<string> paths = new List<string>();
             Guid guid = W32FixedValue.TPD_INTERFACE_GUID;
             IntPtr infoset = W32Function.SetupDiGetClassDevs(ref guid, null, IntPtr.Zero, W32FixedValue.DIGCF_PRESENT | W32FixedValue.DIGCF_DEVICEINTERFACE);
-            if (infoset == new IntPtr(-1))
+            if (infoset == new IntPtr(W32FixedValue.INVALID_HANDLE_VALUE))
             {
                 Utility.ErrLogL("SetupDiGetClassDevs err[win32({0})]", Marshal.GetLastWin32Error());
                 return paths;

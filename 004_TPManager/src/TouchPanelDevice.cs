@@ -26,7 +26,7 @@ namespace TPManager
         public bool _firmwareCalibration;
         public DeviceActivation _deviceStatus = DeviceActivation.Other;
 
-        protected IntPtr _handle = new IntPtr(-1);
+        protected IntPtr _handle = new IntPtr(W32FixedValue.INVALID_HANDLE_VALUE);
         protected IOCTL _lastmode = IOCTL.RUN_RAW;
 
         /// <summary>
@@ -153,7 +153,7 @@ namespace TPManager
 
         public virtual bool IsOpen()
         {
-            return _handle != IntPtr.Zero && _handle != new IntPtr(-1);
+            return _handle != IntPtr.Zero && _handle != new IntPtr(W32FixedValue.INVALID_HANDLE_VALUE);
         }
 
         public virtual bool Open()
@@ -187,7 +187,7 @@ namespace TPManager
             if (!IsOpen())
                 return false;
             W32Function.CloseHandle(_handle);
-            _handle = new IntPtr(-1);
+            _handle = new IntPtr(W32FixedValue.INVALID_HANDLE_VALUE);
             _available = false;
             return true;
         }

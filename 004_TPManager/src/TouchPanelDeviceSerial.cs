@@ -161,7 +161,7 @@ namespace TPManager
             stp.Close();
             // An IntPtr of -1 marks the handle as invalid; the serial path never uses _handle, but
             // the shared state is kept consistent with the base class.
-            _handle = new IntPtr(-1);
+            _handle = new IntPtr(W32FixedValue.INVALID_HANDLE_VALUE);
             _available = false;
             return true;
         }

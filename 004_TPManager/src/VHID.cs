@@ -34,7 +34,7 @@ namespace TPManager
             set { _applicationVHIDMode = value; }
         }
 
-        private IntPtr _handle = new IntPtr(-1);
+        private IntPtr _handle = new IntPtr(W32FixedValue.INVALID_HANDLE_VALUE);
         Queue<W32Struct.HIDMINI_CONTROL_INFO> MouseEventQueue = new Queue<W32Struct.HIDMINI_CONTROL_INFO>();
 
     
@@ -102,18 +102,18 @@ namespace TPManager
             W32Function.HidD_GetHidGuid(ref hidGuid);
 
             // Get present device information set
-            IntPtr infoset_handle = new IntPtr(-1);
+            IntPtr infoset_handle = new IntPtr(W32FixedValue.INVALID_HANDLE_VALUE);
             infoset_handle = W32Function.SetupDiGetClassDevs(ref hidGuid, null, IntPtr.Zero, W32FixedValue.DIGCF_PRESENT | W32FixedValue.DIGCF_DEVICEINTERFACE);
 
             // SetupDiGetClassDevs reports failure as INVALID_HANDLE_VALUE, which is -1 at the
             // pointer width of the process.
             if (IntPtr.Size == 4)
             {
-                isDevice = !(infoset_handle.ToInt32() == -1);
+                isDevice = !(infoset_handle.ToInt32() == W32FixedValue.INVALID_HANDLE_VALUE);
             }
             else
             {
-                isDevice = !(infoset_handle.ToInt64() == -1);
+                isDevice = !(infoset_handle.ToInt64() == W32FixedValue.INVALID_HANDLE_VALUE);
             }
 
             if (isDevice == false)
@@ -410,7 +410,7 @@ namespace TPManager
             catch (Exception e)
             {
                 Utility.ErrLogH("Exception[{0}][{1}]", e.Message, e.StackTrace);
-                return new IntPtr(-1);
+                return new IntPtr(W32FixedValue.INVALID_HANDLE_VALUE);
             }
         }
 
@@ -497,11 +497,11 @@ namespace TPManager
             }
             if (IntPtr.Size == 4)
             {
-                return !(Handle.ToInt32() == -1);
+                return !(Handle.ToInt32() == W32FixedValue.INVALID_HANDLE_VALUE);
             }
             else
             {
-                return !(Handle.ToInt64() == -1);
+                return !(Handle.ToInt64() == W32FixedValue.INVALID_HANDLE_VALUE);
             }
         }
         #endregion
